@@ -1,0 +1,15 @@
+using System;
+using FennoNo.RogerClient.Application.Shared.Server.Roger.Dto.DesktopClients;
+
+namespace FennoNo.RogerClient.Application.Shared.Events;
+
+[Serializable]
+public class DesktopClientSettingsEventData
+{
+    public DesktopClientSettingsEventData(BlobStorageTenantSettings bloblStorageTenantSettings)
+    {
+        BlobStorageTenantSettings = bloblStorageTenantSettings;
+    }
+
+    public BlobStorageTenantSettings BlobStorageTenantSettings;
+}

@@ -1,0 +1,5 @@
+namespace FennoNo.RogerClient.Application.Shared.Events;
+
+public class ExitedAppEvent
+{
+}

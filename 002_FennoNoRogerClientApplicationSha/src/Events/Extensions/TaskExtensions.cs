@@ -1,0 +1,37 @@
+using System.Threading.Tasks;
+using FennoNo.RogerClient.Application.Shared.Network.Extensions;
+using Microsoft.Extensions.Logging;
+using System;
+using System.Net.Sockets;
+
+namespace FennoNo.RogerClient.Application.Shared.Events.Extensions;
+
+public static class TaskExtensions
+{
+    public static Task ContinueOnException(this Task task, Action<Exception> onException)
+    {
+        return task.ContinueWith(t => { if (t.Exception != null) onException(t.Exception); });
+    }
+    public static Task WithSocketExceptionHandler(this Task task, ILogger logger, EventId eventId)
+    {
+        return task.ContinueWith(t =>
+        {
+            if (t.Exception != null)
+            {
+                foreach (var ex in t.Exception.Flatten().InnerExceptions)
+                {
+                    if (ex is SocketException sEx)
+                    {
+                        sEx.HandleException(logger, eventId);
+                    }
+                }
+            }
+        });
+    }
+
+    public static void HandleException(this SocketException sex, ILogger logger, EventId eventId)
+    {
+        var message = sex.SocketErrorCode.ToHumanMessage();
+        logger.LogError(eventId, $"Network socket error: '{message}'");
+    }
+}

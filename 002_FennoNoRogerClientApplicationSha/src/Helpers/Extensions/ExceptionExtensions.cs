@@ -1,0 +1,13 @@
+using System;
+using System.Linq;
+
+namespace FennoNo.RogerClient.Application.Shared.Helpers.Extensions;
+
+public static class ExceptionExtensions
+{
+    public static bool IsUnauthorizedAccessException(this AggregateException aeg, out UnauthorizedAccessException accessEx)
+    {
+        accessEx = aeg.Flatten().InnerExceptions.FirstOrDefault(x => x is UnauthorizedAccessException) as UnauthorizedAccessException;
+        return accessEx != null;
+    }
+}

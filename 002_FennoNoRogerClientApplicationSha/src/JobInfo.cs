@@ -1,0 +1,76 @@
+using System;
+using FennoNo.RogerClient.Application.Shared.Models;
+using FennoNo.RogerClient.Application.Shared.RestApi.PrintableJobs;
+using Newtonsoft.Json;
+
+
+namespace FennoNo.RogerClient.Application.Shared
+{
+    /// <summary>
+    /// Job settings exchanged as JSON; nullable members stay null when the payload omits them.
+    /// </summary>
+    [Serializable]
+    public class JobInfo
+    {
+        [JsonProperty("version")]
+        public int Version;
+
+        [PlatformSpecific]
+        [JsonProperty("pjl")]
+        public bool Pjl;
+
+        [PlatformSpecific]
+        [JsonProperty("pdl")]
+        public int? Pdl;
+
+        [JsonProperty("paper")]
+        public int? Paper;
+
+        [JsonProperty("mono_count")]
+        public int? MonoCount;
+
+        [JsonProperty("color_count")]
+        public int? ColorCount;
+
+        [JsonProperty("duplex")]
+        public int? Duplex;
+
+        [JsonProperty("copies")]
+        public int? Copies;
+
+        [JsonProperty("force_mono")]
+        public bool? ForceMono;
+
+        [JsonProperty("stapling")]
+        public int? Stapling;
+
+        [JsonProperty("punching")]
+        public int? Punching;
+
+        [JsonProperty("orientation")]
+        public int? Orientation;
+
+        [JsonProperty("eco_mode")]
+        public bool? EcoMode;
+
+        /// <summary>
+        /// Returns the Paper enum name, or "Other" when Paper is null, 7 or 12, or has no matching
+        /// name.
+        /// </summary>
+        public string GetPaperName()
+        {
+            try
+            {
+                // Enum.GetName returns null, not an exception, for undefined values, so such
+                // values yield null here.
+                return Paper == null || Paper == 7 || Paper == 12
+                    ? "Other"
+                    : Enum.GetName(typeof(Paper), Paper);
+            }
+            catch
+            {
+                return "Other";
+            }
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace RogerClient.Agent.Mac.Net
+{
+    /// <summary>
+    /// Holds no state or behaviour.
+    /// </summary>
+    class ServerStatusService
+    {
+        public ServerStatusService()
+        {
+        }
+    }
+}

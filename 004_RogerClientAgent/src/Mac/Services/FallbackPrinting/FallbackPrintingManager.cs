@@ -1,0 +1,51 @@
+using Microsoft.Extensions.Options;
+using FennoNo.RogerClient.Agent.Shared.Services.FallbackPrinting;
+using FennoNo.RogerClient.Agent.Shared.Services.Sessions;
+using FennoNo.RogerClient.Application.Shared;
+using FennoNo.RogerClient.Application.Shared.Configuration;
+using RogerClient.Agent.Mac.Helpers;
+
+namespace RogerClient.Agent.Mac.Services.FallbackPrinting
+{
+    /// <summary>
+    /// Offers the user a fallback printer for a job when failover is enabled and fallback profiles
+    /// exist.
+    /// </summary>
+    public class FallbackPrintingManager : IFallbackPrinterManager
+    {
+        private readonly FallbackPrinterLastUsedWindow _fallbackPrinterLastUsedWindow;
+        private readonly IUserSessionManager _userSessionManager;
+        private readonly IOptionsSnapshot<GeneralOptions> _generalOptions;
+
+        public FallbackPrintingManager(IUserSessionManager userSessionManager, FallbackPrinterLastUsedWindow fallbackPrinterLastUsedWindow, IOptionsSnapshot<GeneralOptions> generalOptions)
+        {
+            _userSessionManager = userSessionManager;
+            _fallbackPrinterLastUsedWindow = fallbackPrinterLastUsedWindow;
+            _generalOptions = generalOptions;
+        }
+
+        public FallbackNotificationResult GetFbReleasePrinter(Job job)
+        {
+            // With failover disabled no window is shown and the result is NOT_ENABLED.
+            if (!_generalOptions.Value.FailOverEnabled)
+            {
+                return new FallbackNotificationResult(FallbackWindowMessageResultCode.NOT_ENABLED);
+            }
+
+            var profiles = _userSessionManager.FallbackPrintingProfileManager.GetFbPrintersProfiles();
+
+            // With null or empty profiles the result stays CANCELLED and no window opens.
+            FallbackNotificationResult reuslt = new FallbackNotificationResult(FallbackWindowMessageResultCode.CANCELLED);
+            if (profiles?.Count > 0)
+            {
+                _fallbackPrinterLastUsedWindow.Model.JobToDisplay = job.Name;
+                // The result is read from the model right after this call, so the window is
+                // expected to run as a dialog and block until it is closed.
+                WindowHelper.BringWindowToFront(_fallbackPrinterLastUsedWindow, workaround: true, dialog: true);
+                reuslt = _fallbackPrinterLastUsedWindow.Model.FallbackNotificationResult;
+            }
+
+            return reuslt;
+        }
+    }
+}
