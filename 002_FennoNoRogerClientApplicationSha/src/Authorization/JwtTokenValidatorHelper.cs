@@ -23,7 +23,7 @@ namespace FennoNo.RogerClient.Application.Shared.Authorization
         /// given, a missing or different tenant claim also returns false. Each case is logged only
         /// when a logger is passed.
         /// </summary>
-        public static bool IsRogerTokenValid(string tokenStr, ILogger logger = null, EventId eventId = default, int? tenantId = null)
+        public static bool IsRogerTokenValid(this string tokenStr, ILogger logger = null, EventId eventId = default, int? tenantId = null)
         {
             if (String.IsNullOrEmpty(tokenStr))
             {
@@ -111,6 +111,29 @@ namespace FennoNo.RogerClient.Application.Shared.Authorization
 
                 var token = tokenHandler.ReadJwtToken(tokenStr);
                 return token.Subject;
+            }
+            catch (Exception)
+            {
+                // ignored
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// Returns the tenant claim as a number, or null when the token cannot be read or has no
+        /// numeric tenant claim.
+        /// </summary>
+        public static int? GetTenantId(string tokenStr)
+        {
+            try
+            {
+                var tokenHandler = new JwtSecurityTokenHandler();
+                if (!tokenHandler.CanReadToken(tokenStr))
+                    return null;
+
+                var claim = tokenHandler.ReadJwtToken(tokenStr).Claims.FirstOrDefault(x => x.Type == AbpTenantIdClaimKey)?.Value;
+                return int.TryParse(claim, out var tenantId) ? tenantId : null;
             }
             catch (Exception)
             {

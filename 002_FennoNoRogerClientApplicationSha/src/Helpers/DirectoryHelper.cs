@@ -10,7 +10,7 @@ namespace FennoNo.RogerClient.Application.Shared.Helpers
         /// Returns null when the helper reports a failure or when the parent directory does not
         /// exist.
         /// </summary>
-        public static DirectoryInfo EnsureDirectoryExists(string userAppDirectory, string subDirectory, ILogger logger, EventId eventId)
+        public static DirectoryInfo EnsureDirectoryExists(this string userAppDirectory, string subDirectory, ILogger logger, EventId eventId)
         {
             (bool ok, DirectoryInfo ?dir) = ExceptionHandlersHelper.HandleFileResultExceptions(Path.Combine(userAppDirectory, subDirectory), logger, eventId, () =>EnsureDirectoryExistsInternal(userAppDirectory, subDirectory));
             if (!ok)

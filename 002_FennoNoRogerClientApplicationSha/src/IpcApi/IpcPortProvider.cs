@@ -152,6 +152,22 @@ namespace FennoNo.RogerClient.Application.Shared.IpcApi
         }
 
 
+        /// <summary>
+        /// Reads the id from [Services] app.id; a missing or unreadable id is replaced in the data
+        /// by a new one, which is kept only when the caller writes the data back.
+        /// </summary>
+        private Guid GetOrCreateApplicationId(IniData data)
+        {
+            if (Guid.TryParse(data["Services"]["app.id"], out var appId))
+            {
+                return appId;
+            }
+
+            appId = Guid.NewGuid();
+            data["Services"]["app.id"] = appId.ToString();
+            return appId;
+        }
+
         private Guid GetOrCreateUpdateGuid(Guid? newGuid = null)
         {
             // Outside Windows there is no registry, so Guid.Empty is returned.

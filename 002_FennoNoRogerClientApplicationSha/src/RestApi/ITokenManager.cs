@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 namespace FennoNo.RogerClient.Application.Shared.RestApi;
 /// <summary>
 /// Every operation is keyed by Reference, so each Reference member names one token slot. Load can
-/// restore only tokens that were added with persistent set to true. The guid on
+/// restore only tokens that were added with saveToSettings set to true. The guid on
 /// InvalidateTokenAsync is optional and defaults to null.
 /// </summary>
 public interface ITokenManager
@@ -21,8 +21,8 @@ public interface ITokenManager
 	/// </summary>
 	/// <param name="token">Add token for current client</param>
 	/// <param name="reference">Specify client</param>
-	/// <param name="persistent">Data are store if flag is set to true</param>
-	void AddToken(Token token, Reference reference, bool persistent);
+	/// <param name="saveToSettings">Data are store if flag is set to true</param>
+	void AddToken(Token token, Reference reference, bool saveToSettings = true);
 
 	/// <summary>
 	/// Remove token using reference as key from dictionary and remove dependent file if needed

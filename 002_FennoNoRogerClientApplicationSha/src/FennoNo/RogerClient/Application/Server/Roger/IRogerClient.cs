@@ -15,7 +15,7 @@ public interface IRogerClient
 	/// <summary>
 	/// Reference is nullable here, unlike Pair and Login, which always take a concrete reference.
 	/// </summary>
-	public Task<RogerResponseBase<RogerDesktopClientAuthenticationResponse>> DesktopClient_Authenticate(RogerDesktopClientAuthenticateInput input, Reference? reference);
+	public Task<RogerResponseBase<RogerDesktopClientAuthenticationResponse>> DesktopClient_Authenticate(RogerDesktopClientAuthenticateInput input, Reference? reference = null);
 	public Task<RogerResponseBase<RogerDesktopClientAuthenticationResponse>> DesktopClient_Pair(RogerDesktopClientPairInput input, Reference reference);
 	public Task<RogerResponseBase<RogerDesktopClientAuthenticationResponse>> DesktopClient_Login(RogerDesktopClientLoginInput input, Reference reference);
 	/// <summary>

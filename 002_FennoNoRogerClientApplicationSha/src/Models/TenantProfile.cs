@@ -1,9 +1,9 @@
-namespace FennoNo.RogerClient.Application.Shared.Server.Roger.Dto.Profile;
+namespace FennoNo.RogerClient.Application.Shared.Models;
 
 /// <summary>
 /// Tenant details shown to the signed-in user. TenancyName is the short name used in tenant lookup.
 /// </summary>
-public class RogerTenantInfoResponse
+public class TenantProfile
 {
     public int Id { get; set; }
     public string Name { get; set; }
