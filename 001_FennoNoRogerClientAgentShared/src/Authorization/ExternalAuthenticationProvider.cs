@@ -92,7 +92,7 @@ public class ExternalAuthenticationProvider : IAuthenticationProvider
 
             // These types are listed so they log and fall through to a null result instead of
             // reaching the throwing default branch.
-            case AuthorizationProviderType.None:
+            case AuthorizationProviderType.Unknown:
             case AuthorizationProviderType.Facebook:
             case AuthorizationProviderType.Twitter:
                 _logger.LogTrace(LogEvents.Authentication, "Unsupported provider type of external authentication: {ProviderType}", providerType);
@@ -119,7 +119,7 @@ public class ExternalAuthenticationProvider : IAuthenticationProvider
 
                 break;
 
-            case AuthorizationProviderType.None:
+            case AuthorizationProviderType.Unknown:
             case AuthorizationProviderType.Google:
             case AuthorizationProviderType.Facebook:
             case AuthorizationProviderType.Twitter:

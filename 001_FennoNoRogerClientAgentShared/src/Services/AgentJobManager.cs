@@ -8,7 +8,6 @@ using Microsoft.Extensions.Logging;
 using FennoNo.RogerClient.Agent.Shared.Events;
 using FennoNo.RogerClient.Agent.Shared.Helpers;
 using FennoNo.RogerClient.Agent.Shared.Localization;
-using FennoNo.RogerClient.Agent.Shared.Models;
 using FennoNo.RogerClient.Agent.Shared.Services.CloudStorage;
 using FennoNo.RogerClient.Agent.Shared.Services.FallbackPrinting;
 using FennoNo.RogerClient.Agent.Shared.Services.Notifications;
@@ -226,15 +225,15 @@ public class AgentJobManager : IAgentJobManager, IInteractiveActionRequired
 
         switch (eventArgs.Result)
         {
-            case UploadToCloudResult.Success:
+            case UploadToCloudResult.Succeed:
                 HandleSuccessfulUpload(eventArgs);
                 break;
 
-            case UploadToCloudResult.UploadError:
+            case UploadToCloudResult.CloudError:
                 HandleCloudError(eventArgs);
                 break;
 
-            case UploadToCloudResult.FileNotFound:
+            case UploadToCloudResult.SourceFileNotFound:
                 HandleSourceFileNotFound(eventArgs);
                 break;
         }
@@ -253,7 +252,7 @@ public class AgentJobManager : IAgentJobManager, IInteractiveActionRequired
             {
                 // Blob-storage uploads confirm a blob record the server already created. The other
                 // destinations ask the server to create the job.
-                if (eventArgs.JobLocation == JobLocation.Azure)
+                if (eventArgs.JobLocation == JobLocation.BlobStorage)
                 {
                     await ReportSuccessToBlobStorage(eventArgs);
                     return;
@@ -406,10 +405,10 @@ public class AgentJobManager : IAgentJobManager, IInteractiveActionRequired
 
                 switch (job.JobType)
                 {
-                    case JobType.StoreToCloud:
+                    case JobType.CloudSpooling:
                         TryStoreJobOnCloudStorage(job);
                         break;
-                    case JobType.LpmJobs:
+                    case JobType.LocalPrintingMonitoring:
                         TryCreateLpmJobsOnServer(job);
                         break;
                     default:
@@ -489,9 +488,9 @@ public class AgentJobManager : IAgentJobManager, IInteractiveActionRequired
                 // current enable flag and size limit.
                 var remoteBlobStorageTenantSettings = _ipcServerCaller.GetBlobStorageTenantSettings();
                 UpdateLocalBlobStorageSettings(remoteBlobStorageTenantSettings);
-                // Without blob spooling, a Microsoft or AzureAd sign-in is needed to reach the
+                // Without blob spooling, a Microsoft sign-in is needed to reach the
                 // user's own storage. Otherwise the job is not queued again.
-                if (!_isBlobStorageCloudSpoolingEnabled && _sessionManager.GetAuthorizationProvider() != AuthorizationProviderType.Microsoft && _sessionManager.GetAuthorizationProvider() != AuthorizationProviderType.AzureAd)
+                if (!_isBlobStorageCloudSpoolingEnabled && _sessionManager.GetAuthorizationProvider() != AuthorizationProviderType.Microsoft)
                 {
                     _logger.LogInformation(LogEvents.JobsManager, "Can't process any job from this queue because user is not authenticathed with Microsoft account.");
                     _notificationManager.SendNotification(_localizer["JobCloud_UserIsNotAuthenticatedToCloud_ToastMessage"].Value);
@@ -523,7 +522,7 @@ public class AgentJobManager : IAgentJobManager, IInteractiveActionRequired
 
         JobLocation jobCloudDestination = GetJobCloudDestination();
 
-        if (jobCloudDestination == JobLocation.Azure)
+        if (jobCloudDestination == JobLocation.BlobStorage)
         {
             if (IsJobSizeExceeded(job))
             {
@@ -540,19 +539,19 @@ public class AgentJobManager : IAgentJobManager, IInteractiveActionRequired
     }
 
     /// <summary>
-    /// Blob spooling takes priority. Without it, AzureAd goes to OneDrive and every other provider,
-    /// including Microsoft, goes to Google.
+    /// Blob spooling takes priority. Without it, Microsoft goes to OneDrive and every other
+    /// provider goes to Google.
     /// </summary>
     private JobLocation GetJobCloudDestination()
     {
         if (_isBlobStorageCloudSpoolingEnabled)
         {
-            return JobLocation.Azure;
+            return JobLocation.BlobStorage;
         }
 
-        if (_sessionManager.GetAuthorizationProvider() != AuthorizationProviderType.AzureAd)
+        if (_sessionManager.GetAuthorizationProvider() != AuthorizationProviderType.Microsoft)
         {
-            return JobLocation.Google;
+            return JobLocation.GoogleDrive;
         }
 
         return JobLocation.OneDrive;
@@ -770,7 +769,7 @@ public class AgentJobManager : IAgentJobManager, IInteractiveActionRequired
         bool fbJobStatusReleased = false;
 
 
-        if (fbJobResult.Result == FallbackWindowMessageResultCode.Release)
+        if (fbJobResult.Result == FallbackWindowMessageResultCode.Ok)
         {
             var magFbEvent = new FbJobReleaseEventData(fbJob, fbJobResult.FbPrinter, _sessionManager.UserProfile);
             await _eventManager.PublishAsync(magFbEvent);

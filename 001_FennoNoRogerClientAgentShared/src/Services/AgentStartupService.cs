@@ -2,15 +2,10 @@ using System;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using FennoNo.RogerClient.Agent.Shared.Services.Sessions;
-using FennoNo.RogerClient.Application.Shared.Datastore;
 using FennoNo.RogerClient.Application.Shared.Events;
 using FennoNo.RogerClient.Application.Shared.Logging;
 using FennoNo.RogerClient.Application.Shared.Models;
-using FennoNo.RogerClient.Application.Shared.Models.Jobs;
-using FennoNo.RogerClient.Application.Shared.Models.Jobs.Responses;
 using FennoNo.RogerClient.Application.Shared.RestApi;
-using FennoNo.RogerClient.Application.Shared.RestApi.Apis;
-using FennoNo.RogerClient.Application.Shared.RestApi.Jobs;
 using FennoNo.RogerClient.IPCClient;
 
 namespace FennoNo.RogerClient.Agent.Shared.Services

@@ -82,7 +82,7 @@ public class AgentTenantManager : IAgentTenantManager, IInteractiveActionRequire
             _logger.LogEvent<AgentTenantManager, TokenChangedEventArgs>(LogLevel.Trace);
             //Application and roger service tokens are reset when tenant is changed and moved to started state.
             //This is a work around, we cannot change tenant in desktopClientAuthenticationProvider because it does not handle the service clients.
-            if (e.Reference == Reference.DefaultClient)
+            if (e.Reference == Reference.Tenant)
             {
                 ChangeTokenInCurrentTenantIdentity(e.Token);
             }
@@ -144,7 +144,7 @@ public class AgentTenantManager : IAgentTenantManager, IInteractiveActionRequire
     /// </summary>
     public async Task UnsetTenantAsync()
     {
-        await _tokenManager.InvalidateTokenAsync(Reference.DefaultClient);
+        await _tokenManager.InvalidateTokenAsync(Reference.Tenant);
         SetTenantIdentity(null);
         TenantIdentity = null;
 
@@ -161,8 +161,8 @@ public class AgentTenantManager : IAgentTenantManager, IInteractiveActionRequire
     }
 
     /// <summary>
-    /// Any state other than Started clears the identity and all tokens. Started with a null
-    /// identity keeps the current one. The change event always fires, even when nothing changed, so
+    /// Any state other than TenantConfigured clears the identity and all tokens. TenantConfigured
+    /// with a null identity keeps the current one. The change event always fires, even when nothing changed, so
     /// listeners refresh.
     /// </summary>
     private void OnServerInfoChanged(ServerInfoEventData serverInfo)
@@ -174,7 +174,7 @@ public class AgentTenantManager : IAgentTenantManager, IInteractiveActionRequire
 
         // serverInfo is dereferenced here, so a null value from the service throws even though the
         // log call above tolerates it.
-        if (serverInfo.State != AuthenticationState.Started)
+        if (serverInfo.State != AuthenticationState.TenantConfigured)
         {
             TenantIdentity = null;
             _tokenManager.Reset();
@@ -183,7 +183,7 @@ public class AgentTenantManager : IAgentTenantManager, IInteractiveActionRequire
         {
             TenantIdentity = serverInfo.TenantIdentity;
 
-            _tokenManager.AddToken(TenantIdentity.Token, Reference.DefaultClient, true);
+            _tokenManager.AddToken(TenantIdentity.Token, Reference.Tenant, true);
         }
         //fire event to see changes even with the same tenant identity
         TenantIdentityChanged?.Invoke(this, new TenantIdentityChangedEventArgs(TenantIdentity));

@@ -59,14 +59,14 @@ namespace FennoNo.RogerClient.Agent.Shared.Services
 
         public bool IsServerStateOk()
         {
-            // Needs both a live connection and an Ok authentication state; IsTenantConfigured
+            // Needs both a live connection and a TenantConfigured state; IsTenantConfigured
             // checks only the state, so it can stay true while offline.
-            return _serverInfo != null && _serverInfo.Online && _serverInfo.State == AuthenticationState.Ok;
+            return _serverInfo != null && _serverInfo.Online && _serverInfo.State == AuthenticationState.TenantConfigured;
         }
 
         public bool IsTenantConfigured()
         {
-            return _serverInfo?.State == AuthenticationState.Ok;
+            return _serverInfo?.State == AuthenticationState.TenantConfigured;
         }
     }
 }

@@ -18,8 +18,8 @@ public static class SerilogConfiguration
     private static bool _isLogClosed;
 
     /// <summary>
-    /// Logs go under the user's local data folder on Windows or the user data folder on macOS, in
-    /// Brand/ApplicationName/Logs; any other platform throws before a logger exists.
+    /// Logs go under the user's local data folder on Windows or the user data folder on macOS and
+    /// Linux, in Brand/ApplicationName/Logs; any other platform throws before a logger exists.
     /// </summary>
     public static ILogger CreateLogger(IConfiguration configuration)
     {
@@ -31,7 +31,7 @@ public static class SerilogConfiguration
             folderRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 generalSection["Brand"], generalSection["ApplicationName"], "Logs");
         }
-        else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
+        else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX) || RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
         {
             folderRoot = Path.Combine(Utils.GetUserDataFolder(), generalSection["Brand"],
                 generalSection["ApplicationName"], "Logs");

@@ -9,5 +9,7 @@ public enum AuthorizationProviderType
 	Microsoft = 1,
 	Google = 2,
 	FennoNo = 3,
-	Qr = 4
+	Qr = 4,
+	Facebook = 5,
+	Twitter = 6
 }

@@ -9,6 +9,8 @@ namespace FennoNo.RogerClient.Application.Shared.RestApi
 		User,
 		RogerUser,
 		RogerAzure,
-		RogerGoogle
+		RogerGoogle,
+		Dropbox,
+		Device
 	}
 }

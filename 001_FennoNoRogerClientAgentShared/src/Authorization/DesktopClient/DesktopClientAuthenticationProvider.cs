@@ -5,7 +5,6 @@ using Microsoft.Extensions.Logging;
 using FennoNo.RogerClient.Agent.Shared.Events;
 using FennoNo.RogerClient.Application.Server.Roger;
 using FennoNo.RogerClient.Application.Shared.Authorization;
-using FennoNo.RogerClient.Application.Shared.Authorization.DesktopClient;
 using FennoNo.RogerClient.Application.Shared.Logging;
 using FennoNo.RogerClient.Application.Shared.Models;
 using FennoNo.RogerClient.Application.Shared.RestApi;
@@ -66,8 +65,8 @@ namespace FennoNo.RogerClient.Agent.Shared.Authorization.DesktopClient
 
             // The tenant token must be stored under Main before the login, because the first login
             // request is sent with that reference.
-            _tokenManager.AddToken(desktopClientTenantToken, Reference.Main);
-            TokenChanged?.Invoke(this, new TokenChangedEventArgs(desktopClientTenantToken, Reference.Main));
+            _tokenManager.AddToken(desktopClientTenantToken, Reference.Tenant);
+            TokenChanged?.Invoke(this, new TokenChangedEventArgs(desktopClientTenantToken, Reference.Tenant));
 
             // Login user to the desktop client
             var desktopClientUserToken = await LoginUserToDesktopClientAsync(desktopClientTenantToken, rogerUserToken);
@@ -78,8 +77,8 @@ namespace FennoNo.RogerClient.Agent.Shared.Authorization.DesktopClient
 
             _logger.LogInformation(LogEvents.Login, "User login finished successfuly | UserId={UserId}", desktopClientUserToken.UserId);
 
-            _tokenManager.AddToken(desktopClientUserToken, Reference.DesktopClientUser);
-            TokenChanged?.Invoke(this, new TokenChangedEventArgs(desktopClientUserToken, Reference.DesktopClientUser));
+            _tokenManager.AddToken(desktopClientUserToken, Reference.User);
+            TokenChanged?.Invoke(this, new TokenChangedEventArgs(desktopClientUserToken, Reference.User));
 
             // The tenant profile is fetched before the user profile; a failure there propagates,
             // while user profile failures are swallowed.
@@ -151,7 +150,7 @@ namespace FennoNo.RogerClient.Agent.Shared.Authorization.DesktopClient
                 ShortTokenExpiration = false
             };
 
-            var desktopClientUserAuthResponse = await _rogerClient.DesktopClient_Authenticate(desktopClientAuthInput, Reference.Main);
+            var desktopClientUserAuthResponse = await _rogerClient.DesktopClient_Authenticate(desktopClientAuthInput, Reference.Tenant);
             if (!_logger.VerifyResponse(LogEvents.Authentication, desktopClientUserAuthResponse, "Desktop client authentication with tenant token failed"))
             {
                 return null;
@@ -168,7 +167,7 @@ namespace FennoNo.RogerClient.Agent.Shared.Authorization.DesktopClient
 
             // The login call below is sent with DesktopAnonymous, so the user's token is stored
             // under that reference first.
-            _tokenManager.AddToken(rogerUserToken, Reference.DesktopAnonymous);
+            _tokenManager.AddToken(rogerUserToken, Reference.RogerUser);
 
             _logger.LogDebug(LogEvents.Authentication, "Logging user to the desktop client [UserCode={UserCode}]", userCode);
 
@@ -177,7 +176,7 @@ namespace FennoNo.RogerClient.Agent.Shared.Authorization.DesktopClient
                 UserCode = userCode
             };
 
-            var desktopClientLoginResponse = await _rogerClient.DesktopClient_Login(desktopClientUserLoginInput, Reference.DesktopAnonymous);
+            var desktopClientLoginResponse = await _rogerClient.DesktopClient_Login(desktopClientUserLoginInput, Reference.RogerUser);
             if (!_logger.VerifyResponse(LogEvents.Authentication, desktopClientLoginResponse, "Desktop client login failed"))
             {
                 return null;
@@ -193,13 +192,13 @@ namespace FennoNo.RogerClient.Agent.Shared.Authorization.DesktopClient
 
             // Main is set again before the token request because the exchange must use the tenant
             // token; the false flag is passed on to the token manager unchanged.
-            _tokenManager.AddToken(tenantToken, Reference.Main, false);
+            _tokenManager.AddToken(tenantToken, Reference.Tenant, false);
             var desktopClientUserTokenRequest = new RogerDesktopClientTokenInput
             {
                 DeviceCode = deviceCode
             };
 
-            var desktopClientUserTokenResponse = await _rogerClient.DesktopClient_Token(desktopClientUserTokenRequest, Reference.Main);
+            var desktopClientUserTokenResponse = await _rogerClient.DesktopClient_Token(desktopClientUserTokenRequest, Reference.Tenant);
             if (!_logger.VerifyResponse(LogEvents.Authentication, desktopClientUserTokenResponse, "The User-DesktopClient tokens with tenant has not been acquired"))
             {
                 return null;
@@ -248,7 +247,7 @@ namespace FennoNo.RogerClient.Agent.Shared.Authorization.DesktopClient
                 UserCode = userCode
             };
 
-            var desktopClientUserPairResponse = await _rogerClient.DesktopClient_Pair(desktopClientUserPairInput, Reference.DesktopAnonymous);
+            var desktopClientUserPairResponse = await _rogerClient.DesktopClient_Pair(desktopClientUserPairInput, Reference.RogerUser);
 
             if (desktopClientUserPairResponse == null)
             {
@@ -323,7 +322,7 @@ namespace FennoNo.RogerClient.Agent.Shared.Authorization.DesktopClient
         /// </summary>
         private async Task<TenantIdentity> RefreshTenantTokenAsync(TenantIdentity tenantIdentity)
         {
-            var token = await RefreshTokenAsync(tenantIdentity.Token, Reference.Main);
+            var token = await RefreshTokenAsync(tenantIdentity.Token, Reference.Tenant);
 
             tenantIdentity = new TenantIdentity
             {

@@ -85,7 +85,7 @@ public class FennoNoAuthenticationProvider : IFennoNoAuthenticationProvider
             ExpiresIn = authenticaionResult.Result.ExpireInSeconds,
             RefreshTokenExpireIn = authenticaionResult.Result.RefreshTokenExpireInSeconds
         };
-        _tokenManager.AddToken(token, Reference.FennoNo, saveToSettings: true);
+        _tokenManager.AddToken(token, Reference.RogerUser, saveToSettings: true);
 
         return authenticaionResult;
     }

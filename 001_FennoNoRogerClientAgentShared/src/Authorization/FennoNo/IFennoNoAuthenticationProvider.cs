@@ -31,5 +31,5 @@ public interface IFennoNoAuthenticationProvider
     /// <summary>
     /// The tuple pairs a success flag with a string; tenantId defaults to null.
     /// </summary>
-    Task<(bool, string)> SendTwoFactorCode(long userId, string provider, int? tenantId = null);
+    Task<(bool Success, string ErrorMessage)> SendTwoFactorCode(long userId, string provider, int? tenantId = null);
 }

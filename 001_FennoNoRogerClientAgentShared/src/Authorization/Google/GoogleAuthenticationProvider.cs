@@ -3,7 +3,6 @@ using Microsoft.Extensions.Options;
 using FennoNo.RogerClient.Application.Shared.RestApi;
 using FennoNo.RogerClient.Application.Shared.Server.Roger;
 using FennoNo.RogerClient.Application.Shared.Server.Roger.Dto;
-using FennoNo.RogerClient.Application.Shared.Server.Roger.Dto.Authorization;
 using FennoNo.RogerClient.Application.Shared.Server.Roger.Dto.TokenAuth;
 using FennoNo.RogerClient.Application.Shared.Logging;
 using Google.Apis.Auth.OAuth2;
@@ -117,7 +116,7 @@ public class GoogleAuthenticationProvider : IGoogleAuthenticationProvider, IExte
             _logger.LogTrace(LogEvents.Logout, "Google Signing out");
 
             // Revoking access + forgetting stored token
-            var reference = Reference.Google;
+            var reference = Reference.RogerGoogle;
             var token = _tokenManager.GetToken(reference);
             // Without a stored id token nothing is revoked and the cached token stays in the token
             // manager.
@@ -170,6 +169,12 @@ public class GoogleAuthenticationProvider : IGoogleAuthenticationProvider, IExte
 
         return null;
     }
+
+    /// <summary>
+    /// The Roger server receives the Google tokens itself when it exchanges the authorization
+    /// code, so nothing is left to send.
+    /// </summary>
+    public Task SendTokensToServerAsync() => Task.CompletedTask;
 
     /// <summary>
     /// Refreshes the access token asynchronously.
@@ -264,12 +269,12 @@ public class GoogleAuthenticationProvider : IGoogleAuthenticationProvider, IExte
                 var token = new Token {
                     AccessToken = cloudtoken.AccessToken,
                     RefreshToken = cloudtoken.RefreshToken,
-                    Reference = Reference.Google,
+                    Reference = Reference.RogerGoogle,
                     ExpiresOn = cloudtoken.ExpireTime
                 };
 
-                // The third argument replaces any token already stored under Reference.Google.
-                _tokenManager.AddToken(token, Reference.Google, true);
+                // The third argument replaces any token already stored under Reference.RogerGoogle.
+                _tokenManager.AddToken(token, Reference.RogerGoogle, true);
 
                 return token;
             }

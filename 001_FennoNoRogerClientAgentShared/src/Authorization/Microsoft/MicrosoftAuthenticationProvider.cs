@@ -126,7 +126,7 @@ namespace FennoNo.RogerClient.Agent.Shared.Authorization.Microsoft
 
                 var options = new BrokerOptions(BrokerOptions.OperatingSystems.Windows)
                 {
-                    Title = FennoNo.RogerClient.Agent.Shared.Startup.AgentOptionsConfiguration.ApplicationName
+                    Title = global::FennoNo.RogerClient.Agent.Shared.Startup.AgentOptionsConfiguration.ApplicationName
                 };
 
                 _app = PublicClientApplicationBuilder.Create(clientId)
@@ -194,7 +194,7 @@ namespace FennoNo.RogerClient.Agent.Shared.Authorization.Microsoft
             }
 
             // The stored token is removed only after all MSAL accounts are gone.
-            _tokenManager.RemoveToken(Reference.Desktop_MS);
+            _tokenManager.RemoveToken(Reference.RogerAzure);
         }
 
         /// <summary>
@@ -406,17 +406,17 @@ namespace FennoNo.RogerClient.Agent.Shared.Authorization.Microsoft
 
             // The reference is set on the token and passed as the storage key, so the same key is
             // used for reading, removing and replacing it.
-            mappedToken.Reference = Reference.Desktop_MS;
+            mappedToken.Reference = Reference.RogerAzure;
 
             _logger.LogInformation(LogEvents.Login, "Storing MS authentication tokens");
-            _tokenManager.AddToken(mappedToken, Reference.Desktop_MS, true);
+            _tokenManager.AddToken(mappedToken, Reference.RogerAzure, true);
         }
 
         public async Task SendTokensToServerAsync()
         {
             try
             {
-                var token = _tokenManager.GetToken(Reference.Desktop_MS);
+                var token = _tokenManager.GetToken(Reference.RogerAzure);
                 if (token is not null)
                 {
                     // The refresh token is read from the persisted MSAL cache, not from the stored
@@ -428,7 +428,7 @@ namespace FennoNo.RogerClient.Agent.Shared.Authorization.Microsoft
                     {
                         AccessToken = token.AccessToken,
                         RefreshToken = refreshToken,
-                        Cloud = JobLocation.Cloud_MS,
+                        Cloud = JobLocation.OneDrive,
                         ExpiresIn = token.ExpiresOn.ToUnixTimeSeconds(),
                         ExtExpireIn = token.ExtendedExpiresOn.ToUnixTimeSeconds(),
                         TokenType = token.TokenType,

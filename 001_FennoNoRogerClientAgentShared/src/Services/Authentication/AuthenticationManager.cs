@@ -138,7 +138,7 @@ public class AuthenticationManager : IAuthenticationManager
     {
         const Reference reference = Reference.Tenant;
         _logger.LogTrace(LogEvents.AuthManager, "Authenticating tenant | Reference={Reference}", reference);
-        TokenResponse tokenResponse = await GetTokenAsync(AuthorizationProviderType.None, tenantIdentity, reference, false);
+        TokenResponse tokenResponse = await GetTokenAsync(AuthorizationProviderType.Unknown, tenantIdentity, reference, false);
         // This event fires after the token lookup has already finished, so handlers cannot affect
         // it.
         TenantAuthenticationStarted?.Invoke(this, new TenantAuthenticationStartedEventArgs());
@@ -221,11 +221,11 @@ public class AuthenticationManager : IAuthenticationManager
                 if (RogerAuthenticationHelper.EnsureRogerUserAtuhenticated(response, _logger))
                 {
                     _logger.LogDebug(LogEvents.Login,"Storing user tokens | Reference={Reference}", Reference.User);
-                    // The mapped token is stored under RogerServer, not User; the user token only
+                    // The mapped token is stored under RogerUser, not User; the user token only
                     // appears later, after the desktop client is authenticated.
                     userCredentialsToken = _mapper.Map<Token>(response.Result);
 
-                    _tokenManager.AddToken(userCredentialsToken, Reference.RogerServer);
+                    _tokenManager.AddToken(userCredentialsToken, Reference.RogerUser);
 
                     // Roger user logged in, authenticate Desktop client
                     desktopClientAuthResult = await _desktopClientAuthProvider

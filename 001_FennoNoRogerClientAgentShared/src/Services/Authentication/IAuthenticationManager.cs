@@ -12,13 +12,13 @@ namespace FennoNo.RogerClient.Agent.Shared.Services.Authentication;
 /// </summary>
 public interface IAuthenticationManager
 {
-    Task<(bool, TenantIdentity)> TryAuthenticateTenant(TenantIdentity tenantIdentity);
+    Task<(bool success, TenantIdentity tenantIdentity)> TryAuthenticateTenant(TenantIdentity tenantIdentity);
 
     /// <summary>
     /// silentWayOnly defaults to false and tenantId is optional; the tuple's flag reports success
     /// alongside the profile.
     /// </summary>
-    Task<(bool, UserProfile)> TryAuthenticateUserAsync(
+    Task<(bool success, UserProfile userProfile)> TryAuthenticateUserAsync(
         AuthorizationProviderType providerType,
         TenantIdentity tenantIdentity,
         bool interactively,

@@ -61,7 +61,7 @@ namespace FennoNo.RogerClient.Agent.Shared.Services.CloudStorage
 
         private async Task<string> GetMicrosoftAccessTokenAsync()
         {
-            var token = _tokenManager.GetToken(Reference.Microsoft);
+            var token = _tokenManager.GetToken(Reference.RogerAzure);
             // A Microsoft token is refreshed only when one exists and is no longer valid. If none
             // is stored, the result is an empty string and no refresh is attempted.
             if (token != null && !token.IsValid())
@@ -80,16 +80,16 @@ namespace FennoNo.RogerClient.Agent.Shared.Services.CloudStorage
             {
                 return newToken;
             }
-            return _tokenManager.GetToken(Reference.Google)?.AccessToken ?? string.Empty;
+            return _tokenManager.GetToken(Reference.RogerGoogle)?.AccessToken ?? string.Empty;
         }
 
         private async Task<string> GetMyQorQrAccessTokenAsync()
         {
-            var token = _tokenManager.GetToken(Reference.FennoNo);
+            var token = _tokenManager.GetToken(Reference.RogerUser);
             if (token != null && !token.IsValid())
             {
                 // A failed refresh returns an empty string instead of the expired token.
-                var newToken = await _tokenManager.RefreshTokenAsync(Reference.FennoNo);
+                var newToken = await _tokenManager.RefreshTokenAsync(Reference.RogerUser);
                 return newToken?.AccessToken ?? string.Empty;
             }
             return token?.AccessToken ?? string.Empty;

@@ -2,7 +2,6 @@ using FennoNo.RogerClient.Application.Shared.Authorization;
 using FennoNo.RogerClient.Application.Shared.Events;
 using FennoNo.RogerClient.Application.Shared.Models;
 using System.Threading.Tasks;
-using FennoNo.RogerClient.Application.Shared.RestApi.Models;
 using FennoNo.RogerClient.Agent.Shared.Events;
 using FennoNo.RogerClient.Agent.Shared.Services.FallbackPrinting;
 
@@ -10,6 +9,11 @@ namespace FennoNo.RogerClient.Agent.Shared.Services.Sessions
 {
     public interface IUserSessionManager
     {
+        event EventHandler<UserLoggedInEventArgs> UserLoggedIn;
+        event EventHandler<UserLogoutedEventArgs> UserLogouted;
+        event EventHandler<UserLoginRequestEventArgs> UserLoginRequest;
+        event EventHandler<UserLogoutRequestEventArgs> UserLogoutRequest;
+
         UserProfile UserProfile { get; }
 
         IFallbackPrintingProfileManager FallbackPrintingProfileManager { get; }

@@ -10,9 +10,7 @@ using FennoNo.RogerClient.Application.Shared.SecureStorage;
 using Newtonsoft.Json;
 using System;
 using System.Threading.Tasks;
-using FennoNo.RogerClient.Application.Shared.RestApi.Models;
 using FennoNo.RogerClient.Agent.Shared.Authorization.DesktopClient;
-using FennoNo.RogerClient.Application.Shared.ViewModels.Authentication;
 using FennoNo.RogerClient.Agent.Shared.Services.Authentication;
 using Serilog;
 using FennoNo.RogerClient.Agent.Shared.Events;
@@ -62,7 +60,7 @@ namespace FennoNo.RogerClient.Agent.Shared.Services.Sessions
                 SaveUserProfile(args.UserProfile);
             };
 
-            // Token invalidation, a server state other than Connected and a cleared tenant
+            // Token invalidation, a server state other than TenantConfigured and a cleared tenant
             // identity all lead to the same fire-and-forget logout.
             tokenManager.TokenInvalidated += (sender, args) =>
             {
@@ -74,7 +72,7 @@ namespace FennoNo.RogerClient.Agent.Shared.Services.Sessions
             {
                 _logger.LogEvent<UserSessionManager, ServerInfoChangedEventArgs>(LogLevel.Trace);
 
-                if (serverInfoEvent.ServerInfo.State != AuthenticationState.Connected)
+                if (serverInfoEvent.ServerInfo.State != AuthenticationState.TenantConfigured)
                 {
                     OnTenantUnlinked();
                 }
@@ -138,7 +136,7 @@ namespace FennoNo.RogerClient.Agent.Shared.Services.Sessions
         /// Otherwise interactive authentication is performed too if silent authentication fails.</param>
         public async Task<bool> LoginRequestAsync(AuthorizationProviderType providerType, bool interactively, bool silentWayOnly = false, bool isSingleSignOn = false, int? tenantId = null)
         {
-            if (providerType == AuthorizationProviderType.None)
+            if (providerType == AuthorizationProviderType.Unknown)
             {
                 return false;
             }
@@ -193,11 +191,11 @@ namespace FennoNo.RogerClient.Agent.Shared.Services.Sessions
         {
             // None means "use whatever provider was stored at login"; if nothing was stored there
             // is no session to end.
-            if (providerType == AuthorizationProviderType.None)
+            if (providerType == AuthorizationProviderType.Unknown)
             {
                 providerType = GetAuthorizationProvider();
             }
-            if (providerType == AuthorizationProviderType.None)
+            if (providerType == AuthorizationProviderType.Unknown)
             {
                 return false;
             }
@@ -218,10 +216,10 @@ namespace FennoNo.RogerClient.Agent.Shared.Services.Sessions
                 await _authenticationProvider.SignOutAsync(providerType);
             }
 
-            _tokenManager.RemoveToken(Reference.FennoNo);
+            _tokenManager.RemoveToken(Reference.RogerUser);
             _tokenManager.RemoveToken(Reference.Dropbox);
-            _tokenManager.RemoveToken(Reference.Microsoft);
-            _tokenManager.RemoveToken(Reference.Google);
+            _tokenManager.RemoveToken(Reference.RogerAzure);
+            _tokenManager.RemoveToken(Reference.RogerGoogle);
 
             lock (_lock)
             {
@@ -291,7 +289,7 @@ namespace FennoNo.RogerClient.Agent.Shared.Services.Sessions
             {
                 return authorizationProviderType;
             }
-            return AuthorizationProviderType.None;
+            return AuthorizationProviderType.Unknown;
         }
 
         public void SaveAuthorizationProvider(AuthorizationProviderType? authorizationProviderType)

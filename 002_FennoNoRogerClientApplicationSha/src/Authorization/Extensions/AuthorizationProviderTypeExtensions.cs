@@ -5,7 +5,7 @@ namespace FennoNo.RogerClient.Application.Shared.Authorization.Extensions;
 public static class AuthorizationProviderTypeExtensions
 {
 	/// <summary>
-	/// Only Microsoft and Google count as external; an enum value with no arm here throws
+	/// Microsoft, Google, Facebook and Twitter count as external; an enum value with no arm here throws
 	/// SwitchExpressionException rather than returning false.
 	/// </summary>
 	public static bool IsExternalAuthService(this AuthorizationProviderType providerType)
@@ -16,6 +16,8 @@ public static class AuthorizationProviderTypeExtensions
 			AuthorizationProviderType.Microsoft => true,
 			AuthorizationProviderType.Google => true,
 			AuthorizationProviderType.Qr => false,
+			AuthorizationProviderType.Facebook => true,
+			AuthorizationProviderType.Twitter => true,
 			_ => throw new SwitchExpressionException(providerType)
 		};
 }

@@ -26,6 +26,19 @@ internal static class FoundationFramework
 }
 
 /// <summary>
+/// The folders NSSearchPathForDirectoriesInDomains can look up.
+/// </summary>
+public enum NSSearchPathDirectory : ulong
+{
+    ApplicationDirectory = 1,
+    LibraryDirectory = 5,
+    UserDirectory = 7,
+    DocumentDirectory = 9,
+    CachesDirectory = 13,
+    ApplicationSupportDirectory = 14,
+}
+
+/// <summary>
 /// Flags combine with bitwise OR; All covers every domain.
 /// </summary>
 public enum NSSearchPathDomain : ulong
