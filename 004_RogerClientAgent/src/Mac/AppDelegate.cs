@@ -45,10 +45,7 @@ namespace RogerClient.Agent.Mac
             {
                 // The logger is null if setup failed before it was created, so nothing is logged.
                 logger?.Fatal(e, "Agent program failed");
-            }
-            finally
-            {
-                // Runs whether or not startup succeeded, including while the agent keeps running.
+                // The log is closed only when startup failed; a running agent keeps logging.
                 SerilogConfiguration.CloseAndFlushLog();
                 if (logger is IDisposable disposable)
                 {

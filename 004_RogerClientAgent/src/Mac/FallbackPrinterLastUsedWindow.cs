@@ -166,7 +166,7 @@ namespace RogerClient.Agent.Mac
         private void OnCancelButtonClicked(NSButton sender)
         {
             // Cancel carries no printer.
-            Model.FallbackNotificationResult = new FallbackNotificationResult(FallbackWindowMessageResultCode.Cancel, null);
+            Model.FallbackNotificationResult = new FallbackNotificationResult(FallbackWindowMessageResultCode.Canceled, null);
             Close();
         }
 

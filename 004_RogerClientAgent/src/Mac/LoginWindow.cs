@@ -14,8 +14,6 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 
-using static FennoNo.RogerClient.Application.Shared.ApplicationConstants;
-
 using Task = System.Threading.Tasks.Task;
 
 namespace RogerClient.Agent.Mac

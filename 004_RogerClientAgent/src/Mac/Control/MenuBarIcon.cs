@@ -106,7 +106,7 @@ namespace RogerClient.Agent.Mac.Control
                 // task is not awaited.
                 if (_sessionManager.IsUserSigned())
                 {
-                    _sessionManager.LogoutAsync(FennoNo.RogerClient.Application.Shared.Authorization.AuthorizationProviderType.FennoNoCloud);
+                    _sessionManager.LogoutAsync(FennoNo.RogerClient.Application.Shared.Authorization.AuthorizationProviderType.FennoNo);
                 }
             });
 

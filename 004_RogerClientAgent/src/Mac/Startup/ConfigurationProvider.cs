@@ -15,7 +15,7 @@ namespace RogerClient.Agent.Mac.Startup
 
         static private IConfiguration GetConfigurationInternal()
         {
-            // Windows reads environment variables, then oem.ini; on macOS the bundled JSON is
+            // Windows reads environment variables, then oem.ini; on macOS and Linux the bundled JSON is
             // layered under the system preferences list, so plist keys override JSON keys.
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
@@ -24,7 +24,7 @@ namespace RogerClient.Agent.Mac.Startup
                     .AddIniFile("oem.ini")
                     .Build();
             }
-            else if(RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
+            else if(RuntimeInformation.IsOSPlatform(OSPlatform.OSX) || RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
             {
                 return new ConfigurationBuilder()
                     .AddJsonFile("Contents/Resources/appsettings.json", true, true)
@@ -33,7 +33,7 @@ namespace RogerClient.Agent.Mac.Startup
                     .Build();
             }
 
-            // Any platform other than Windows or macOS fails on the first access to Configuration.
+            // Any platform other than Windows, macOS or Linux fails on the first access to Configuration.
             throw new PlatformNotSupportedException();
         }
     }

@@ -10,14 +10,12 @@ using RogerClient.Agent.Mac.Models;
 using RogerClient.Agent.Services;
 using FennoNo.RogerClient.Agent.Shared.Authorization.DesktopClient;
 using FennoNo.RogerClient.Agent.Shared.Authorization.FennoNo;
-using FennoNo.RogerClient.Agent.Shared.Ext;
 using FennoNo.RogerClient.Agent.Shared.Localization;
 using FennoNo.RogerClient.Agent.Shared.Services;
 using FennoNo.RogerClient.Agent.Shared.Services.Authentication;
 using FennoNo.RogerClient.Agent.Shared.Services.Sessions;
 using FennoNo.RogerClient.Application.Shared.Authorization;
 using FennoNo.RogerClient.Application.Shared.Events;
-using FennoNo.RogerClient.Application.Shared.Localization;
 using FennoNo.RogerClient.Application.Shared.Logging;
 using FennoNo.RogerClient.Application.Shared.Models;
 using FennoNo.RogerClient.Application.Shared.Server.Roger;
@@ -330,7 +328,7 @@ namespace RogerClient.Agent.Mac.ViewModels
             {
                 // The session starts only after pairing succeeds. The window closes only if the
                 // session actually starts.
-                if (await _userSessionManager.LoginRequestAsync(AuthorizationProviderType.UserCredentials, false, false, false, tenantId))
+                if (await _userSessionManager.LoginRequestAsync(AuthorizationProviderType.FennoNo, false, false, false, tenantId))
                 {
                     _logger.LogTrace(LogEvents.Login, "Authentication was successful");
 					CloseWindow();

@@ -92,7 +92,7 @@ namespace RogerClient.Agent.Mac.ViewModels
             // With no printers, no checker is created and PrinterChecker keeps its previous value.
             if (initResult.Count == 0)
             {
-                FallbackNotificationResult = new FallbackNotificationResult(FallbackWindowMessageResultCode.EmptyPrinterListMessage, null);
+                FallbackNotificationResult = new FallbackNotificationResult(FallbackWindowMessageResultCode.NoPrintersAvailable, null);
 
                 return new List<PrinterView>();
             }

@@ -31,9 +31,10 @@ namespace RogerClient.Agent.Mac.ViewModels
         /// <param name="propertyName">The name of changed property</param>
         protected void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
-            // Nothing is raised when there are no subscribers. When called from a setter,
-            // CallerMemberName fills in that property's name.
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+            // Nothing is raised when there are no subscribers or while notifications are
+            // suspended. When called from a setter, CallerMemberName fills in that property's name.
+            if (_suspendedNotifications == 0)
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
         /// <summary>
@@ -44,7 +45,30 @@ namespace RogerClient.Agent.Mac.ViewModels
         {
             // This is raised before the backing field changes, so handlers still read the old
             // value.
-            PropertyChanging?.Invoke(this, new PropertyChangingEventArgs(propertyName));
+            if (_suspendedNotifications == 0)
+                PropertyChanging?.Invoke(this, new PropertyChangingEventArgs(propertyName));
+        }
+
+        private int _suspendedNotifications;
+
+        /// <summary>
+        /// Property notifications stop until the returned handle is disposed; handles nest.
+        /// </summary>
+        public IDisposable SuspendNotifications()
+        {
+            Interlocked.Increment(ref _suspendedNotifications);
+            return new NotificationsResumer(this);
+        }
+
+        private sealed class NotificationsResumer(NotifyPropertyModel model) : IDisposable
+        {
+            private int _disposed;
+
+            public void Dispose()
+            {
+                if (Interlocked.Exchange(ref _disposed, 1) == 0)
+                    Interlocked.Decrement(ref model._suspendedNotifications);
+            }
         }
 
         /// <summary>

@@ -70,11 +70,11 @@ namespace RogerClient.Agent.Mac.ViewModels
             // (180,180,180) when it is not.
             if (_dataSource.Data[(int)row].IsActive)
             {
-                view.Layer = GraphicUtils.CirleCAShapeLayer(new CoreGraphics.CGRect(15, 15, 10, 10), 102, 230, 0);
+                view.Layer = GraphicUtils.CirleCAShapeLayer(new CoreGraphics.CGRect(15, 15, 10, 10), 102, 230, 0, 100);
             }
             else
             {
-                view.Layer = GraphicUtils.CirleCAShapeLayer(new CoreGraphics.CGRect(15, 15, 10, 10), 180, 180, 180);
+                view.Layer = GraphicUtils.CirleCAShapeLayer(new CoreGraphics.CGRect(15, 15, 10, 10), 180, 180, 180, 100);
             }
             return view;
         }

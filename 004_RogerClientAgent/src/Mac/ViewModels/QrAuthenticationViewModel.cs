@@ -10,7 +10,6 @@ using FennoNo.RogerClient.Agent.Models;
 using FennoNo.RogerClient.Agent.Shared.Events;
 using FennoNo.RogerClient.Agent.Shared.Services;
 using FennoNo.RogerClient.Agent.Shared.Services.Authentication;
-using FennoNo.RogerClient.Agent.Shared.Services.Device;
 using FennoNo.RogerClient.Agent.Shared.Services.Sessions;
 using FennoNo.RogerClient.Application.Shared.Authorization;
 using FennoNo.RogerClient.Application.Shared.Configuration;
@@ -19,7 +18,6 @@ using FennoNo.RogerClient.Application.Shared.Logging;
 using FennoNo.RogerClient.Application.Shared.Models;
 using FennoNo.RogerClient.Application.Shared.RestApi;
 using FennoNo.RogerClient.Application.Shared.RestApi.Authentication;
-using FennoNo.RogerClient.Application.Shared.RestApi.HomeClient;
 using FennoNo.RogerClient.Application.Shared.Server.Roger;
 using FennoNo.RogerClient.Application.Shared.Services;
 using RogerClient.Agent.Mac.Authorization.QRCode;
@@ -253,9 +251,9 @@ namespace RogerClient.Agent.Mac.ViewModels
             {
                 var tokenResponse = await _qrCodePendingBehavior.StartPollingAsync(response.DeviceCode, reference, response.Interval, _cancellationTimeout!.Token);
                 var token = tokenResponse?.Token;
-                // Tokens are stored only when polling ended with state OK and a token is present.
+                // Tokens are stored only when polling ended with state Success and a token is present.
                 // Denied, expired or cancelled polls leave everything unchanged.
-                if (tokenResponse is not null && tokenResponse.State == TokenResponseState.OK && token is not null)
+                if (tokenResponse is not null && tokenResponse.State == TokenResponseState.Success && token is not null)
                 {
                     _tokenManager.AddToken(token, reference);
                     if (reference == Reference.Tenant)
@@ -291,7 +289,7 @@ namespace RogerClient.Agent.Mac.ViewModels
                     if(userProfile is not null)
                     {
                         _sessionManager.SaveUserProfile(userProfile);
-                        _sessionManager.SaveAuthorizationProvider(AuthorizationProviderType.QRCode);
+                        _sessionManager.SaveAuthorizationProvider(AuthorizationProviderType.Qr);
 
                         // Leaves 5 seconds on the close timer so the welcome text is visible
                         // before the window closes.

@@ -2,7 +2,6 @@ using AppKit;
 using Foundation;
 using RogerClient.Agent.Mac.ViewModels;
 using FennoNo.RogerClient.Agent.Shared.Helpers;
-using FennoNo.RogerClient.Agent.Shared.Tools;
 using FennoNo.RogerClient.Application.Shared.Logging;
 using FennoNo.RogerClient.Application.Shared.RestApi;
 using FennoNo.RogerClient.Application.Shared.RestApi.Authentication;

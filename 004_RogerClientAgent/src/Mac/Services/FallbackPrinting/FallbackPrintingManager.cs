@@ -26,22 +26,22 @@ namespace RogerClient.Agent.Mac.Services.FallbackPrinting
 
         public FallbackNotificationResult GetFbReleasePrinter(Job job)
         {
-            // With failover disabled no window is shown and the result is NOT_ENABLED.
+            // With failover disabled no window is shown and the result is FeatureDisabled.
             if (!_generalOptions.Value.FailOverEnabled)
             {
-                return new FallbackNotificationResult(FallbackWindowMessageResultCode.NOT_ENABLED);
+                return new FallbackNotificationResult(FallbackWindowMessageResultCode.FeatureDisabled);
             }
 
             var profiles = _userSessionManager.FallbackPrintingProfileManager.GetFbPrintersProfiles();
 
-            // With null or empty profiles the result stays CANCELLED and no window opens.
-            FallbackNotificationResult reuslt = new FallbackNotificationResult(FallbackWindowMessageResultCode.CANCELLED);
+            // With null or empty profiles the result stays Canceled and no window opens.
+            FallbackNotificationResult reuslt = new FallbackNotificationResult(FallbackWindowMessageResultCode.Canceled);
             if (profiles?.Count > 0)
             {
                 _fallbackPrinterLastUsedWindow.Model.JobToDisplay = job.Name;
                 // The result is read from the model right after this call, so the window is
                 // expected to run as a dialog and block until it is closed.
-                WindowHelper.BringWindowToFront(_fallbackPrinterLastUsedWindow, workaround: true, dialog: true);
+                WindowHelper.BringWindowToFront(_fallbackPrinterLastUsedWindow, center: true, runAsModal: true);
                 reuslt = _fallbackPrinterLastUsedWindow.Model.FallbackNotificationResult;
             }
 
