@@ -772,13 +772,15 @@ public class AgentJobManager : IAgentJobManager, IInteractiveActionRequired
         if (fbJobResult.Result == FallbackWindowMessageResultCode.Ok)
         {
             var magFbEvent = new FbJobReleaseEventData(fbJob, fbJobResult.FbPrinter, _sessionManager.UserProfile);
-            await _eventManager.PublishAsync(magFbEvent);
 
+            // Subscribed before publishing, so a quick answer from the service is not missed.
             _eventManager.Subscribe<FbJobReleasedResultEventData>(e =>
             {
                 fbJobStatusReleased = e.IsReleased;
                 fbAutoResetEvent.Set();
             });
+
+            await _eventManager.PublishAsync(magFbEvent);
 
             fbAutoResetEvent.WaitOne();
         }

@@ -30,7 +30,7 @@ internal sealed class IpcServer : IDisposable
         On<UnlinkTenantEventData>(_ => _state.SetTenant(null));
         On<UserLoggedInRogerEventData>(e => Log.Info($"user signed in to Roger (event {e?.Guid})"));
         On<UserLoggedOutFromRogerEventData>(e => Log.Info($"user signed out from Roger (event {e?.Guid})"));
-        On<FbJobReleaseEventData>(e => Task.Run(() => ReleaseToFallbackPrinterAsync(e)));
+        On<FbJobReleaseEventData>(ReleaseToFallbackPrinter);
         On<FbJobDeleteEventData>(e => _state.RemoveJob(e?.Job?.Id, "fallback job deleted by the agent"));
         On<DeleteAzureBlobDiscardedJobEventData>(e => _state.RemoveJob(e?.Job?.Id, $"discarded by the agent: {e?.Message}"));
         On<UploadJobToAzureBlobCloudEventData>(e => Task.Run(() => UploadToBlobAsync(e)));
@@ -137,15 +137,13 @@ internal sealed class IpcServer : IDisposable
     }
 
     /// <summary>
-    /// "Prints" the job on the fallback printer, then reports. The agent subscribes to the result only
-    /// after publishing the release, so the result is sent after a short pause.
+    /// "Prints" the job on the fallback printer, then reports.
     /// </summary>
-    private async Task ReleaseToFallbackPrinterAsync(FbJobReleaseEventData e)
+    private void ReleaseToFallbackPrinter(FbJobReleaseEventData e)
     {
         var job = _state.FindJob(e?.Job?.Id);
         var printer = e?.FbPrinter;
         var released = job != null && File.Exists(job.FilePath);
-        await Task.Delay(300);
         if (released)
         {
             var address = printer?.IpAddresses?.FirstOrDefault() ?? printer?.Hosts?.FirstOrDefault();

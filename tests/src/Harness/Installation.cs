@@ -1,0 +1,174 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Security;
+using System.Text.Json.Nodes;
+
+namespace RogerClient.Tests.Harness;
+
+/// <summary>
+/// One installation of the product in a fresh folder: the plist, the cloud server stand-in, the
+/// background service stand-in and the agent, all started as processes the way stubs/start does.
+/// </summary>
+public sealed class Installation : IDisposable
+{
+    public const string PlistPath = "/Library/Preferences/cz.fennono.mrc.plist";
+
+    public string Dir { get; } = Path.Combine(Path.GetTempPath(), "roger-tests", Guid.NewGuid().ToString("N"));
+    public int ServerPort { get; } = FreePort();
+    public string ServerUrl => $"http://127.0.0.1:{ServerPort}";
+    public StandInProcess Server { get; private set; }
+    public StandInProcess Service { get; private set; }
+    public StandInProcess Agent { get; private set; }
+    public HttpClient Http { get; } = new();
+    public Dictionary<string, string> General { get; } = new();
+
+    public string UserDataDir => Path.Combine(Dir, "home");
+    public string AgentLogFolder => Path.Combine(UserDataDir, "FennoNo", "FennoNo Roger Client", "Logs");
+    public string DataDir => Path.Combine(Dir, "Data");
+    public string JobsDir => Path.Combine(DataDir, "Jobs");
+
+    public Installation(Action<Installation> configure = null)
+    {
+        Directory.CreateDirectory(Path.Combine(Dir, "Contents", "Resources"));
+        File.Copy(Repo.Output("004_RogerClientAgent", "Contents/Resources/appsettings.json"), Path.Combine(Dir, "Contents", "Resources", "appsettings.json"));
+        Directory.CreateDirectory(Path.Combine(Dir, "server"));
+        File.Copy(Repo.Output("stubs/RogerServer", "data.json"), Path.Combine(Dir, "server", "data.json"));
+
+        General["RegionId"] = "local";
+        General["RegionService"] = $"{ServerUrl}/api/regions";
+        configure?.Invoke(this);
+        WritePlist();
+
+        Server = StandInProcess.Start(Repo.Output("stubs/RogerServer", "RogerServer.dll"),
+            $"--urls {ServerUrl} --data \"{Path.Combine(Dir, "server", "data.json")}\"", Dir);
+        WaitUntil(() => Http.GetAsync($"{ServerUrl}/api/regions").Result.IsSuccessStatusCode, "server");
+
+        StartService();
+    }
+
+    public void StartService()
+    {
+        File.Delete(Path.Combine(DataDir, "services.ini"));
+        Service = StandInProcess.Start(Repo.Output("stubs/RogerService", "RogerService.dll"), "", Dir);
+        WaitUntil(() => File.Exists(Path.Combine(DataDir, "services.ini")), "service");
+    }
+
+    /// <summary>
+    /// Starts the agent as a user would and waits until it is connected to the service.
+    /// </summary>
+    public StandInProcess StartAgent(bool waitForConnection = true)
+    {
+        Agent = StartAgentProcess();
+        Agent.WaitFor("MDC Agent started");
+        if (waitForConnection)
+        {
+            Agent.WaitFor("IPC connected");
+        }
+
+        return Agent;
+    }
+
+    public StandInProcess StartAgentProcess()
+    {
+        return StandInProcess.Start(Repo.Output("004_RogerClientAgent", "RogerClient.Agent.dll"), "", Dir, new Dictionary<string, string>
+        {
+            ["XDG_DATA_HOME"] = UserDataDir,
+            ["PATH"] = Path.Combine(Repo.Root, "stubs", "browser") + ":" + Environment.GetEnvironmentVariable("PATH")
+        });
+    }
+
+    public void StopAgent()
+    {
+        Agent?.Dispose();
+        Agent = null;
+    }
+
+    /// <summary>
+    /// Writes the installation's plist from General; the agent reloads it when it changes.
+    /// </summary>
+    public void WritePlist()
+    {
+        var entries = string.Concat(General.Select(e => $"<key>{SecurityElement.Escape(e.Key)}</key><string>{SecurityElement.Escape(e.Value)}</string>"));
+        Directory.CreateDirectory(Path.GetDirectoryName(PlistPath));
+        File.WriteAllText(PlistPath, $"<?xml version=\"1.0\" encoding=\"UTF-8\"?><plist version=\"1.0\"><dict><key>General</key><dict>{entries}</dict></dict></plist>");
+    }
+
+    public JsonNode ServerState() => JsonNode.Parse(Http.GetStringAsync($"{ServerUrl}/control/state").Result);
+
+    public void SetTenant(string tenancyName, object flags)
+    {
+        Http.PostAsJsonAsync($"{ServerUrl}/control/tenants/{tenancyName}", flags).Result.EnsureSuccessStatusCode();
+    }
+
+    /// <summary>
+    /// Signs in through the login window with tenant, user name and password.
+    /// </summary>
+    public void SignInWithCredentials(string tenancyName = "acme", string userName = "alice", string password = "Secret123!")
+    {
+        Agent.Command("click UserInfoViewController LoginButtonClicked:");
+        Agent.Command("click LoginWindow FennoNoLogin_Clicked:");
+        Agent.Command($"type LoginCredentialsWindow TenantTextField {tenancyName}");
+        Agent.Command($"type LoginCredentialsWindow UsernameTextField {userName}");
+        Agent.Command($"type LoginCredentialsWindow PasswordTextField {password}");
+        var mark = Agent.Mark;
+        Agent.Command("click LoginCredentialsWindow LoginButton_Cliecked:");
+        Agent.WaitFor("window closed LoginCredentialsWindow", mark);
+    }
+
+    public string AgentLog()
+    {
+        var file = Path.Combine(AgentLogFolder, "agent.log");
+        using var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        return new StreamReader(stream).ReadToEnd();
+    }
+
+    public static void WaitUntil(Func<bool> condition, string what, int timeoutMs = 30000)
+    {
+        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (true)
+        {
+            try
+            {
+                if (condition())
+                {
+                    return;
+                }
+            }
+            catch (Exception) when (DateTime.UtcNow < deadline)
+            {
+            }
+
+            if (DateTime.UtcNow > deadline)
+            {
+                throw new TimeoutException($"Waiting for {what} timed out");
+            }
+
+            Thread.Sleep(100);
+        }
+    }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    public void Dispose()
+    {
+        Agent?.Dispose();
+        Service?.Dispose();
+        Server?.Dispose();
+        Http.Dispose();
+        try
+        {
+            Directory.Delete(Dir, true);
+        }
+        catch (IOException)
+        {
+        }
+    }
+}
