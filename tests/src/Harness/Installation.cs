@@ -49,7 +49,8 @@ public sealed class Installation : IDisposable
 
     public void StartService()
     {
-        File.Delete(Path.Combine(DataDir, "services.ini"));
+        if (File.Exists(Path.Combine(DataDir, "services.ini")))
+            File.Delete(Path.Combine(DataDir, "services.ini"));
         Service = StandInProcess.Start(Repo.Output("stubs/RogerService", "RogerService.dll"), "", Dir);
         WaitUntil(() => File.Exists(Path.Combine(DataDir, "services.ini")), "service");
     }
@@ -107,7 +108,7 @@ public sealed class Installation : IDisposable
     public void SignInWithCredentials(string tenancyName = "acme", string userName = "alice", string password = "Secret123!")
     {
         Agent.Command("click UserInfoViewController LoginButtonClicked:");
-        Agent.Command("click LoginWindow FennoNoLogin_Clicked:");
+        Agent.OpenModal("click LoginWindow FennoNoLogin_Clicked:", "LoginCredentialsWindow");
         Agent.Command($"type LoginCredentialsWindow TenantTextField {tenancyName}");
         Agent.Command($"type LoginCredentialsWindow UsernameTextField {userName}");
         Agent.Command($"type LoginCredentialsWindow PasswordTextField {password}");

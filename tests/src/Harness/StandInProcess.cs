@@ -128,6 +128,17 @@ public sealed class StandInProcess : IDisposable
         lock (_lines) return string.Join(Environment.NewLine, _lines.Skip(mark));
     }
 
+    /// <summary>
+    /// Sends a command that runs a window modally (its done line comes only when the window
+    /// closes) and waits until the window is open.
+    /// </summary>
+    public string OpenModal(string line, string window)
+    {
+        var mark = Mark;
+        Send(line);
+        return WaitFor($"^appkit: window opened {window} ", mark);
+    }
+
     public bool WaitForExit(int timeoutMs) => _process.WaitForExit(timeoutMs);
 
     private void Add(string line)
