@@ -500,6 +500,10 @@ internal static class Host
             case "panel":
                 AnswerSavePanel(rest.Trim());
                 break;
+            case "close":
+                var owner = Find(NextWord(ref rest, "controller class")) as NSWindowController ?? throw new InvalidOperationException("only a window controller's window can be closed");
+                owner.Window.Close();
+                break;
             default:
                 throw new InvalidOperationException($"unknown command: {line}");
         }

@@ -21,7 +21,9 @@ public sealed class Installation : IDisposable
     public StandInProcess Service { get; private set; }
     public StandInProcess Agent { get; private set; }
     public HttpClient Http { get; } = new();
-    public Dictionary<string, string> General { get; } = new();
+    public Dictionary<string, string> General => Plist["General"];
+    public Dictionary<string, Dictionary<string, string>> Plist { get; } = new() { ["General"] = new() };
+    public JsonNode ServerData { get; }
 
     public string UserDataDir => Path.Combine(Dir, "home");
     public string AgentLogFolder => Path.Combine(UserDataDir, "FennoNo", "FennoNo Roger Client", "Logs");
@@ -33,12 +35,13 @@ public sealed class Installation : IDisposable
         Directory.CreateDirectory(Path.Combine(Dir, "Contents", "Resources"));
         File.Copy(Repo.Output("004_RogerClientAgent", "Contents/Resources/appsettings.json"), Path.Combine(Dir, "Contents", "Resources", "appsettings.json"));
         Directory.CreateDirectory(Path.Combine(Dir, "server"));
-        File.Copy(Repo.Output("stubs/RogerServer", "data.json"), Path.Combine(Dir, "server", "data.json"));
+        ServerData = JsonNode.Parse(File.ReadAllText(Repo.Output("stubs/RogerServer", "data.json")));
 
         General["RegionId"] = "local";
         General["RegionService"] = $"{ServerUrl}/api/regions";
         configure?.Invoke(this);
         WritePlist();
+        File.WriteAllText(Path.Combine(Dir, "server", "data.json"), ServerData.ToJsonString());
 
         Server = StandInProcess.Start(Repo.Output("stubs/RogerServer", "RogerServer.dll"),
             $"--urls {ServerUrl} --data \"{Path.Combine(Dir, "server", "data.json")}\"", Dir);
@@ -86,13 +89,16 @@ public sealed class Installation : IDisposable
     }
 
     /// <summary>
-    /// Writes the installation's plist from General; the agent reloads it when it changes.
+    /// Writes the installation's plist from Plist (one dictionary per section); the agent reloads
+    /// it when it changes.
     /// </summary>
     public void WritePlist()
     {
-        var entries = string.Concat(General.Select(e => $"<key>{SecurityElement.Escape(e.Key)}</key><string>{SecurityElement.Escape(e.Value)}</string>"));
+        static string Key(string key) => $"<key>{SecurityElement.Escape(key)}</key>";
+        var sections = string.Concat(Plist.Select(section => Key(section.Key) + "<dict>" +
+            string.Concat(section.Value.Select(e => $"{Key(e.Key)}<string>{SecurityElement.Escape(e.Value)}</string>")) + "</dict>"));
         Directory.CreateDirectory(Path.GetDirectoryName(PlistPath));
-        File.WriteAllText(PlistPath, $"<?xml version=\"1.0\" encoding=\"UTF-8\"?><plist version=\"1.0\"><dict><key>General</key><dict>{entries}</dict></dict></plist>");
+        File.WriteAllText(PlistPath, $"<?xml version=\"1.0\" encoding=\"UTF-8\"?><plist version=\"1.0\"><dict>{sections}</dict></plist>");
     }
 
     public JsonNode ServerState() => JsonNode.Parse(Http.GetStringAsync($"{ServerUrl}/control/state").Result);
@@ -115,6 +121,18 @@ public sealed class Installation : IDisposable
         var mark = Agent.Mark;
         Agent.Command("click LoginCredentialsWindow LoginButton_Cliecked:");
         Agent.WaitFor("window closed LoginCredentialsWindow", mark);
+    }
+
+    /// <summary>
+    /// Asks the UI host for its windows until one line matches, e.g. after work done in the
+    /// background.
+    /// </summary>
+    public string WaitForWindow(string pattern, int timeoutMs = 30000)
+    {
+        string match = null;
+        WaitUntil(() => (match = Agent.Command("windows").Split('\n').FirstOrDefault(l => System.Text.RegularExpressions.Regex.IsMatch(l, pattern))) != null,
+            $"a window matching '{pattern}'", timeoutMs);
+        return match;
     }
 
     public string AgentLog()
