@@ -67,7 +67,9 @@ public sealed class Installation : IDisposable
         Agent.WaitFor("MDC Agent started");
         if (waitForConnection)
         {
+            // The agent has taken the service's state and tried the stored sign-in.
             Agent.WaitFor("IPC connected");
+            Agent.WaitFor(@"Tenant Authentication finished \| Reference=Tenant");
         }
 
         return Agent;
