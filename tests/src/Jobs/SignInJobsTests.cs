@@ -122,11 +122,12 @@ public class SignInJobsTests
         agent.OpenModal("click LoginWindow QRLogin_Clicked:", "LoginQrCodeWindow");
         var tenantLink = installation.WaitForWindow("VerificationUri=\"http[^\"]+\"");
         Assert.Contains("Model.Model.IsTenantAuthorizationStep=true", tenantLink);
+        var tenantCode = Regex.Match(tenantLink, "user_code=(\\w+)").Groups[1].Value;
         var mark = agent.Mark;
         agent.Command("click LoginQrCodeWindow LinkLabel");
         Assert.Contains("Approved", agent.WaitFor("browser: page", mark), StringComparison.OrdinalIgnoreCase);
 
-        installation.WaitForWindow("Model.Model.IsUserAuthorizationStep=true .*VerificationUri=\"http[^\"]+\"");
+        installation.WaitForWindow($"Model.Model.IsUserAuthorizationStep=true .*VerificationUri=\"http[^\"]+user_code=(?!{tenantCode})");
         installation.Service.WaitFor("tenant set to 5 'acme'");
         agent.Command("click LoginQrCodeWindow LinkLabel");
         installation.WaitForWindow("Model.Model.WelcomeText=\"Welcome Alice Smith\"");
