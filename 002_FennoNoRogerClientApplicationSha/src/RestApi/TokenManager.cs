@@ -8,6 +8,7 @@ using FennoNo.RogerClient.Application.Shared.Logging;
 using FennoNo.RogerClient.Application.Shared.Models;
 using FennoNo.RogerClient.Application.Shared.SecureStorage;
 using FennoNo.RogerClient.Application.Shared.Server.Roger;
+using FennoNo.RogerClient.Application.Shared.Server.Roger.Dto;
 using FennoNo.RogerClient.Application.Shared.Server.Roger.Dto.DesktopClient;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
@@ -100,23 +101,9 @@ public class TokenManager : ITokenManager
         }
 
         var input = new RogerDesktopClientRefreshTokenInput { RefreshToken = token.RefreshToken };
-        Token refreshed = null;
-        if (reference == Reference.RogerUser)
-        {
-            var response = await _noAuthRogerClient.TokenAuth_RefreshToken(input);
-            if (response?.Success == true && response.Result != null)
-            {
-                refreshed = _mapper.Map<Token>(response.Result);
-            }
-        }
-        else
-        {
-            var response = await _noAuthRogerClient.DesktopClient_RefreshToken(input);
-            if (response?.Success == true && response.Result != null)
-            {
-                refreshed = _mapper.Map<Token>(response.Result);
-            }
-        }
+        var refreshed = reference == Reference.RogerUser
+            ? MapResult(await _noAuthRogerClient.TokenAuth_RefreshToken(input))
+            : MapResult(await _noAuthRogerClient.DesktopClient_RefreshToken(input));
 
         if (refreshed == null)
         {
@@ -127,6 +114,9 @@ public class TokenManager : ITokenManager
         AddToken(refreshed, reference);
         return refreshed;
     }
+
+    private Token MapResult<TResult>(RogerResponseBase<TResult> response)
+        => response?.Success == true && response.Result != null ? _mapper.Map<Token>(response.Result) : null;
 
     public Task<bool> InvalidateTokenAsync(Reference reference, Guid? guid = null)
     {

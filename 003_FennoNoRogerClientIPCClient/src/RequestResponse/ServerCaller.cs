@@ -30,8 +30,9 @@ internal class ServerCaller : Caller, IServerCaller
         // callers cannot tell an unreachable server from a real default.
         try
         {
-            // No arguments are needed, so an empty string is sent as the payload.
-            return Call<ServerInfoEventData>("server/getStatus", string.Empty);
+            // No arguments are needed, so an empty string is sent as the payload. A request that
+            // got no reply comes back empty, which reads as null.
+            return Call<ServerInfoEventData>("server/getStatus", string.Empty) ?? ServerInfoEventData.Default();
         }
         catch (TimeoutException)
         {

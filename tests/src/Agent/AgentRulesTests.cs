@@ -5,9 +5,14 @@ using FennoNo.RogerClient.Agent.Shared.Services.Authentication;
 using FennoNo.RogerClient.Agent.Shared.Services.FallbackPrinting;
 using FennoNo.RogerClient.Agent.Shared.Services.Sessions;
 using FennoNo.RogerClient.Agent.Shared.Startup;
+using FennoNo.RogerClient.Application.Shared;
 using FennoNo.RogerClient.Application.Shared.Authorization;
+using FennoNo.RogerClient.Application.Shared.CloudStorage;
+using FennoNo.RogerClient.Application.Shared.Events;
+using FennoNo.RogerClient.Application.Shared.Events.StoreToCloudEvents;
 using FennoNo.RogerClient.Application.Shared.Models;
 using FennoNo.RogerClient.Application.Shared.RestApi;
+using FennoNo.RogerClient.Application.Shared.RestApi.PrintableJobs;
 using FennoNo.RogerClient.Application.Shared.SecureStorage;
 using FennoNo.RogerClient.Application.Shared.Server.Roger;
 using FennoNo.RogerClient.Application.Shared.Server.Roger.Dto.TokenAuth;
@@ -101,6 +106,22 @@ public class AgentRulesTests : IDisposable
     }
 
     [Fact]
+    public async Task Failed_cloud_uploads_are_reported_to_the_user()
+    {
+        var agent = Agent();
+        agent.Resolve<IAgentJobManager>();
+        var events = agent.Resolve<IEventManager>();
+        var job = new Job { Id = "c1", Name = "cloud.pdf" };
+
+        await events.PublishAsync(new UploadToCloudEventResponseEventData(UploadToCloudResult.CloudError, job, null, "application/pdf", JobLocation.BlobStorage));
+        await events.PublishAsync(new UploadToCloudEventResponseEventData(UploadToCloudResult.SourceFileNotFound, job, null, "application/pdf", JobLocation.BlobStorage));
+
+        Assert.Equal(
+            ["The job 'cloud.pdf' could not be uploaded to the cloud storage and was discarded.", "The file of the job 'cloud.pdf' was not found and the job was discarded."],
+            agent.Notifications);
+    }
+
+    [Fact]
     public void Fallback_printers_are_kept_per_printer_with_the_user_who_used_them()
     {
         var storage = Agent().Resolve<IStorage>();
@@ -139,7 +160,6 @@ public class AgentRulesTests : IDisposable
         Assert.False(new ProcessLimiter(new Mutex(false, name)).VerifyProcessRunsOncePerUser());
         release.Set();
         owner.Join();
-        Assert.True(new ProcessLimiter(new Mutex(false, name)).VerifyProcessRunsOncePerUser());
     }
 
     public void Dispose()

@@ -28,6 +28,7 @@ public class IpcClientTests : IDisposable
     private readonly BlockingCollection<(string Endpoint, string Payload)> _requests = new();
     private readonly BlockingCollection<string> _events = new();
     private WatsonTcpServer _server;
+    private bool _answerStatus = true;
     private readonly IContainer _container;
 
     public IpcClientTests()
@@ -54,8 +55,9 @@ public class IpcClientTests : IDisposable
             return new SyncResponse(request, endpoint switch
             {
                 "job/getJobs" => JsonConvert.SerializeObject(new[] { new Job { Id = "j1", Name = "a.pdf", UserName = "alice" } }),
-                "server/getStatus" => JsonConvert.SerializeObject(new ServerInfoEventData(true, AuthenticationState.TenantConfigured,
+                "server/getStatus" when _answerStatus => JsonConvert.SerializeObject(new ServerInfoEventData(true, AuthenticationState.TenantConfigured,
                     new TenantIdentity { TenantProfile = new TenantProfile { Id = 5, TenancyName = "acme" } })),
+                "server/getStatus" => null,
                 _ => "{}"
             });
         };
@@ -93,6 +95,11 @@ public class IpcClientTests : IDisposable
 
         _container.Resolve<IServerCaller>().ConfigureTenant(null);
         Assert.Contains(("server/configureTenant", "null"), _requests);
+
+        _answerStatus = false;
+        var fallback = _container.Resolve<IServerCaller>().GetServerInfo();
+        Assert.Equal(AuthenticationState.NotConfigured, fallback.State);
+        Assert.False(fallback.Online);
     }
 
     [Fact]
