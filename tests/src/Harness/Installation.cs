@@ -1,8 +1,7 @@
-using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Security;
 using System.Text.Json.Nodes;
+using FennoNo.RogerClient.Application.Shared.Network;
 
 namespace RogerClient.Tests.Harness;
 
@@ -15,7 +14,7 @@ public sealed class Installation : IDisposable
     public const string PlistPath = "/Library/Preferences/cz.fennono.mrc.plist";
 
     public string Dir { get; } = Path.Combine(Path.GetTempPath(), "roger-tests", Guid.NewGuid().ToString("N"));
-    public int ServerPort { get; } = FreePort();
+    public int ServerPort { get; } = NetworkHelper.FindFreeLocalhostPort();
     public string ServerUrl => $"http://127.0.0.1:{ServerPort}";
     public StandInProcess Server { get; private set; }
     public StandInProcess Service { get; private set; }
@@ -167,15 +166,6 @@ public sealed class Installation : IDisposable
 
             Thread.Sleep(100);
         }
-    }
-
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     public void Dispose()
