@@ -757,7 +757,7 @@ public class AgentJobManager : IAgentJobManager, IInteractiveActionRequired
 
     /// <summary>
     /// Blocks the calling thread on fbAutoResetEvent until a FbJobReleasedResultEventData handler
-    /// signals it. The result is false unless the user chose Release and the release reported
+    /// signals it. The result is false unless the user chose a printer (Ok) and the release reported
     /// success.
     /// </summary>
     private async Task<bool> TryReleaseToFallbackPrinterAsync(Job fbJob)

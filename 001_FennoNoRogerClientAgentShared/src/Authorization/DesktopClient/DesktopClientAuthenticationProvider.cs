@@ -63,7 +63,7 @@ namespace FennoNo.RogerClient.Agent.Shared.Authorization.DesktopClient
 
             _logger.LogDebug(LogEvents.Authentication, "Desktop Client successfuly paired");
 
-            // The tenant token must be stored under Main before the login, because the first login
+            // The tenant token must be stored under Tenant before the login, because the first login
             // request is sent with that reference.
             _tokenManager.AddToken(desktopClientTenantToken, Reference.Tenant);
             TokenChanged?.Invoke(this, new TokenChangedEventArgs(desktopClientTenantToken, Reference.Tenant));
@@ -165,7 +165,7 @@ namespace FennoNo.RogerClient.Agent.Shared.Authorization.DesktopClient
             var userCode = desktopClientUserAuthResponse.Result.UserCode;
             var deviceCode = desktopClientUserAuthResponse.Result.DeviceCode;
 
-            // The login call below is sent with DesktopAnonymous, so the user's token is stored
+            // The login call below is sent with RogerUser, so the user's token is stored
             // under that reference first.
             _tokenManager.AddToken(rogerUserToken, Reference.RogerUser);
 
@@ -190,7 +190,7 @@ namespace FennoNo.RogerClient.Agent.Shared.Authorization.DesktopClient
 
             _logger.LogDebug(LogEvents.Authentication, "Acquiring User-DesktopClient tokens with tenant token | DeviceCode={DeviceCode}", deviceCode);
 
-            // Main is set again before the token request because the exchange must use the tenant
+            // Tenant is set again before the token request because the exchange must use the tenant
             // token; the false flag is passed on to the token manager unchanged.
             _tokenManager.AddToken(tenantToken, Reference.Tenant, false);
             var desktopClientUserTokenRequest = new RogerDesktopClientTokenInput
