@@ -127,11 +127,24 @@ public class SignInJobsTests
         agent.Command("click LoginQrCodeWindow LinkLabel");
         Assert.Contains("Approved", agent.WaitFor("browser: page", mark), StringComparison.OrdinalIgnoreCase);
 
-        installation.WaitForWindow($"Model.Model.IsUserAuthorizationStep=true .*VerificationUri=\"http[^\"]+user_code=(?!{tenantCode})");
+        var userLink = installation.WaitForWindow($"Model.Model.IsUserAuthorizationStep=true .*VerificationUri=\"http[^\"]+user_code=(?!{tenantCode})");
         installation.Service.WaitFor("tenant set to 5 'acme'");
         agent.Command("click LoginQrCodeWindow LinkLabel");
         installation.WaitForWindow("Model.Model.WelcomeText=\"Welcome Alice Smith\"");
         agent.WaitFor("window closed LoginQrCodeWindow", timeoutMs: 20000);
+        Assert.Matches("IsUserSigned=true .*UserName=\"alice\"", agent.Command("statusitem"));
+
+        // With the tenant linked, the window opens on the user step, with a fresh code.
+        var userCode = Regex.Match(userLink, "user_code=(\\w+)").Groups[1].Value;
+        agent.Command("click UserInfoViewController LogoutButton_Clicked:");
+        installation.WaitForWindow("popover UserInfoViewController IsUserSigned=false");
+        agent.Command("click UserInfoViewController LoginButtonClicked:");
+        agent.OpenModal("click LoginWindow QRLogin_Clicked:", "LoginQrCodeWindow");
+        installation.WaitForWindow($"Model.Model.IsUserAuthorizationStep=true .*VerificationUri=\"http[^\"]+user_code=(?!{userCode})");
+        mark = agent.Mark;
+        agent.Command("click LoginQrCodeWindow LinkLabel");
+        Assert.Contains("signed in as alice", agent.WaitFor("browser: page", mark));
+        agent.WaitFor("window closed LoginQrCodeWindow", mark, 20000);
         Assert.Matches("IsUserSigned=true .*UserName=\"alice\"", agent.Command("statusitem"));
     }
 

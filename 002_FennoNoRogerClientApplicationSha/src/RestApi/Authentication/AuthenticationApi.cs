@@ -30,7 +30,7 @@ public class AuthenticationApi : RogerApiClient
 
         Logger.LogTrace(LogEvents.QrCode, "Requesting device code | Reference={Reference}, PairLogin={PairLogin}", reference, requestPairLogin);
         return SendAsync<AuthenticateResponse>(HttpMethod.Post, WellKnownRogerEndpoints.DesktopClientAuthenticate, input,
-            requestPairLogin ? Reference.Tenant : null, tenantId, cancellationToken);
+            reference == Reference.User ? Reference.Tenant : null, tenantId, cancellationToken);
     }
 
     /// <summary>
