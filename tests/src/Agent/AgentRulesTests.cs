@@ -72,6 +72,7 @@ public class AgentRulesTests : IDisposable
         Assert.True(await session.LogoutAsync(AuthorizationProviderType.Unknown));
         Assert.Equal("alice", loggedOut.UserProfile.UserName);
         Assert.Null(agent.Resolve<ITokenManager>().GetToken(Reference.RogerUser));
+        Assert.False(await session.LoginRequestAsync(AuthorizationProviderType.Facebook, false, false, false, 5));
         var afterLogout = Agent().Resolve<IUserSessionManager>();
         Assert.False(afterLogout.IsUserSigned());
         Assert.Equal(AuthorizationProviderType.Unknown, afterLogout.GetAuthorizationProvider());

@@ -209,13 +209,14 @@ namespace FennoNo.RogerClient.Agent.Shared.Services.Sessions
 
             UserLogoutRequest?.Invoke(this, new UserLogoutRequestEventArgs(true));
 
-            // Only Microsoft and Google get an external sign-out; every provider has all four
-            // cached tokens removed.
+            // Only Microsoft and Google get an external sign-out; every provider has all five
+            // cached user tokens removed.
             if (providerType == AuthorizationProviderType.Microsoft || providerType == AuthorizationProviderType.Google)
             {
                 await _authenticationProvider.SignOutAsync(providerType);
             }
 
+            _tokenManager.RemoveToken(Reference.User);
             _tokenManager.RemoveToken(Reference.RogerUser);
             _tokenManager.RemoveToken(Reference.Dropbox);
             _tokenManager.RemoveToken(Reference.RogerAzure);
