@@ -78,12 +78,14 @@ public class ConnectionManager : IDisposable
     public Task StartAsync()
     {
         _logger.LogTrace(LogEvents.Ipc, "Starting IPC service");
+        _stopping = false;
         return ConnectAsync();
     }
 
     public void Stop()
     {
         _logger.LogTrace(LogEvents.Ipc, "Stopping IPC service");
+        _stopping = true;
         try
         {
             _tcpClient.Disconnect();
@@ -107,7 +109,7 @@ public class ConnectionManager : IDisposable
         try
         {
             _logger.LogTrace(LogEvents.Ipc, "IPC connecting");
-            while (!TryConnect() && !_stopping) await Task.Delay(100);
+            while (!_stopping && !TryConnect()) await Task.Delay(100);
         }
         finally
         {

@@ -85,7 +85,7 @@ public class TcpClient : IDisposable
     /// <summary>
     /// Returns the reply decoded as UTF-8. On failure the client is rebuilt and the request is sent
     /// once more, so with the default 10000 ms timeout the call can block for about 20 seconds. If
-    /// both attempts fail it returns an empty string.
+    /// both attempts fail the second failure is thrown.
     /// </summary>
     public string SendAndWait(string message, Dictionary<object, object> metadata, int timeoutMs = 10000)
     {
@@ -109,9 +109,9 @@ public class TcpClient : IDisposable
             catch (Exception exx)
             {
                 _logger.LogError(LogEvents.Ipc, exx, "IPC TCP resend the request has failed | Port={Port} | Error={Error}", _port, exx.Message);
+                throw;
             }
         }
-        return string.Empty;
     }
 
 

@@ -5,16 +5,19 @@ using FennoNo.RogerClient.Agent.Shared.Services.FallbackPrinting;
 using FennoNo.RogerClient.Agent.Shared.Services.Notifications;
 using FennoNo.RogerClient.Agent.Shared.Startup;
 using FennoNo.RogerClient.Application.Shared;
+using FennoNo.RogerClient.Application.Shared.Events;
+using FennoNo.RogerClient.IPCClient;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
+using Xunit;
 
 namespace RogerClient.Tests.Harness;
 
 /// <summary>
 /// The agent's container as Startup joins it, in the test process, without the macOS windows:
 /// notifications are collected and the fallback printer choice is given by the test. It uses the
-/// installation's server and service and a user folder of its own.
+/// installation's server and service, linked as the agent links them, and a user folder of its own.
 /// </summary>
 public sealed class AgentContainer : IDisposable
 {
@@ -46,6 +49,14 @@ public sealed class AgentContainer : IDisposable
         Startup.ConfigureContainer(builder);
         builder.Populate(services);
         Container = builder.Build();
+
+        // The link to the service, as AgentStartupService starts it.
+        var connected = new ManualResetEventSlim();
+        using (Resolve<IEventManager>().Subscribe<IpcConnectedEventData>(_ => connected.Set()))
+        {
+            Resolve<IIpcClientService>().Start();
+            Assert.True(connected.Wait(15000), "the service did not connect");
+        }
     }
 
     public T Resolve<T>() => Container.Resolve<T>();

@@ -13,6 +13,7 @@ using FennoNo.RogerClient.IPCClient;
 using FennoNo.RogerClient.IPCClient.RequestResponse;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
+using RogerClient.Tests.Harness;
 using WatsonTcp;
 using Xunit;
 
@@ -126,12 +127,25 @@ public class IpcClientTests : IDisposable
     {
         var events = Connect();
         var port = _server.Port;
-        WaitFor<IpcConnectedEventData>(events, () =>
-        {
-            _server.Dispose();
-            StartServer(port);
-        });
+        _server.Dispose();
+        // A request the service can't answer fails; it is not taken as done.
+        Assert.ThrowsAny<Exception>(() => _container.Resolve<IJobCaller>().UpdateJobs([new Job { Id = "j3" }]));
+        WaitFor<IpcConnectedEventData>(events, () => StartServer(port));
         Assert.Equal(AuthenticationState.TenantConfigured, _container.Resolve<IServerCaller>().GetServerInfo().State);
+    }
+
+    [Fact]
+    public void A_stopped_link_stays_down_until_started_again()
+    {
+        Connect();
+        var client = _container.Resolve<IIpcClientService>();
+        client.Stop();
+        Installation.WaitUntil(() => _server.ListClients().Count() == 0, "the client to leave");
+        Thread.Sleep(1000);
+        Assert.Empty(_server.ListClients());
+
+        Connect();
+        Assert.Single(_server.ListClients());
     }
 
     public void Dispose()
