@@ -61,11 +61,10 @@ namespace FennoNo.RogerClient.Application.Shared
         {
             try
             {
-                // Enum.GetName returns null, not an exception, for undefined values, so such
-                // values yield null here.
+                // Enum.GetName returns null, not an exception, for undefined values.
                 return Paper == null || Paper == 7 || Paper == 12
                     ? "Other"
-                    : Enum.GetName(typeof(Paper), Paper);
+                    : Enum.GetName(typeof(Paper), Paper) ?? "Other";
             }
             catch
             {

@@ -176,25 +176,26 @@ namespace FennoNo.RogerClient.Application.Shared.Configuration
         /// </summary>
         public PrinterProfile GetPrinterProfile(int? printerProfileId, string hash)
         {
+            PrinterProfile printerProfile = null;
             if (_desktopClientOptions.CurrentValue.PrinterProfiles is not null)
             {
                 lock (_lock)
                 {
-                    _currentPrinterProfile = _desktopClientOptions.CurrentValue.PrinterProfiles.Find(ps => ps.PrinterProfileId == printerProfileId && ps.Hash == hash);
+                    _currentPrinterProfile = printerProfile = _desktopClientOptions.CurrentValue.PrinterProfiles.Find(ps => ps.PrinterProfileId == printerProfileId && ps.Hash == hash);
                 }
             }
 
-            if (_currentPrinterProfile is null)
+            if (printerProfile is null)
             {
                 // After the fetch only the id is matched, so a profile whose hash still differs is
                 // accepted.
                 LoadSettingsByDesktopClient(printerProfileId);
                 lock (_lock)
                 {
-                    _currentPrinterProfile = _desktopClientOptions.CurrentValue.PrinterProfiles?.Find(ps => ps.PrinterProfileId == printerProfileId);
+                    _currentPrinterProfile = printerProfile = _desktopClientOptions.CurrentValue.PrinterProfiles?.Find(ps => ps.PrinterProfileId == printerProfileId);
                 }
             }
-            return _currentPrinterProfile;
+            return printerProfile;
         }
 
         /// <summary>

@@ -140,8 +140,8 @@ namespace FennoNo.RogerClient.Application.Shared.Configuration
         }
 
         /// <summary>
-        /// Errors inside the delegate, including a non-success status, are caught below and fall
-        /// back to the file cache.
+        /// Errors inside the delegate, including a non-success status, fall back to the file cache;
+        /// when it holds no regions they are retried, and the last one is thrown.
         /// </summary>
         private void FetchRegions()
         {
@@ -182,6 +182,8 @@ namespace FennoNo.RogerClient.Application.Shared.Configuration
                     {
                         _logger.LogWarning(LogEvents.Startup, ex, "Fetching region data from URL fail. Trying to load from the cache. | Error={Error}", ex.Message);
                         LoadCache();  // Load from cache on error
+                        // With nothing cached the error goes on to the retry policy.
+                        if (_regionsCache == null || _regionsCache.Count == 0) throw;
                         return Task.CompletedTask;
                     }
                     finally

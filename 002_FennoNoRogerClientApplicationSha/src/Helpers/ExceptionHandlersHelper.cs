@@ -56,9 +56,10 @@ public static class ExceptionHandlersHelper
             .Fallback(false, context => { logger.LogInvalidPath(eventId, filePath); });
 
         // In Policy.Wrap the first policy is the outermost and the last is the innermost. A thrown
-        // exception reaches genericHandler first.
-        return Policy.Wrap(unauthorizedAccessHandler, securityExceptionHandler, fileNotFoundHandler,
-            directoryNotFoundHandler, pathToLongHandler, notSupportedHandler, iOExceptionHandler, genericHandler)
+        // exception reaches the specific handlers first, IOException after its subtypes and
+        // genericHandler last.
+        return Policy.Wrap(genericHandler, iOExceptionHandler, unauthorizedAccessHandler, securityExceptionHandler, fileNotFoundHandler,
+            directoryNotFoundHandler, pathToLongHandler, notSupportedHandler)
             .Execute(() =>
             {
                 // An exception thrown here is never rethrown, because every path through the wrap
@@ -90,12 +91,12 @@ public static class ExceptionHandlersHelper
         var policiesArray = GetFileHandlePolicies(filePath, logger, eventId, defaultResult);
 
         // resultHandler is innermost, so it checks the raw result before any exception fallback
-        // sees the call. genericHandler sits just outside it, ahead of the file-specific policies.
+        // sees the call. genericHandler is outermost, behind the file-specific policies.
         ISyncPolicy<(bool Success, TResult Result)>
             [] allPolicies =
             [
-                ..policiesArray,
                 genericHandler,
+                ..policiesArray,
                 resultHandler
             ];
 
@@ -217,7 +218,7 @@ public static class ExceptionHandlersHelper
     /// <summary>
     /// Returns a new array of fallback policies, one per file exception type. Each one logs the
     /// file path and yields (false, defaultResult). Callers can splice the array into their own
-    /// wrap.
+    /// wrap; IOException comes first, outside its subtypes.
     /// </summary>
     public static ISyncPolicy<(bool Success, TResult Result)>[] GetFileHandlePolicies<TResult>(string filePath,
         ILogger logger,
@@ -226,6 +227,10 @@ public static class ExceptionHandlersHelper
     {
         return
         [
+            Policy<(bool Success, TResult Result)>
+                .HandleInner<IOException>()
+                .Fallback((false, defaultResult),
+                    context => { logger.LogIOException(eventId, filePath, context.Exception as IOException); }),
             Policy<(bool Success, TResult Result)>
                 .HandleInner<UnauthorizedAccessException>()
                 .Fallback((false, defaultResult), context => { logger.LogUnauthorizedAccess(eventId, filePath); }),
@@ -238,10 +243,6 @@ public static class ExceptionHandlersHelper
             Policy<(bool Success, TResult Result)>
                 .HandleInner<DirectoryNotFoundException>()
                 .Fallback((false, defaultResult), context => { logger.LogDirectoryNotFound(eventId, filePath); }),
-            Policy<(bool Success, TResult Result)>
-                .HandleInner<IOException>()
-                .Fallback((false, defaultResult),
-                    context => { logger.LogIOException(eventId, filePath, context.Exception as IOException); }),
             Policy<(bool Success, TResult Result)>
                 .HandleInner<PathTooLongException>()
                 .Fallback((false, defaultResult), context => { logger.LogLongPath(eventId, filePath); }),

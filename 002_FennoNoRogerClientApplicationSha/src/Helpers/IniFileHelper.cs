@@ -46,7 +46,7 @@ public static class IniFileHelper
             logger.LogTrace(eventId, "Reading file | File={File}", path);
             return iniParser.ReadFile(path);
         }
-        catch (ParsingException pEx)
+        catch (ParsingException pEx) when (!canBeDeleted)
         {
             HandleParsingException(pEx, logger, eventId, path);
             return new IniData();

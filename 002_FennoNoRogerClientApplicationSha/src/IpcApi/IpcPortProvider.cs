@@ -222,8 +222,8 @@ namespace FennoNo.RogerClient.Application.Shared.IpcApi
         }
         private IniData ReadFileRetry(string path)
         {
-            // FileNotFoundException derives from IOException, so a missing file is retried too: 30
-            // retries 500 ms apart, about 15 s of waiting, before it throws.
+            // A missing file gives null at once; other read and parse errors are retried 30 times
+            // 500 ms apart, about 15 s of waiting, before they are thrown.
             var retryPolicy = Policy
                 .Handle<IOException>()
                 .Or<ParsingException>()
@@ -236,7 +236,7 @@ namespace FennoNo.RogerClient.Application.Shared.IpcApi
             {
                 if (!File.Exists(path))
                 {
-                    throw new FileNotFoundException();
+                    return null;
                 }
                 return iniParser.ReadFile(path);
             });

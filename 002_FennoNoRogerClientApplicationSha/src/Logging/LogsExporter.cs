@@ -73,11 +73,11 @@ namespace FennoNo.RogerClient.Application.Shared.Logging
         private static void AddFileToZip(ZipArchive zip, string filePath, string zipDirectory)
         {
             // Copy to a temp file first so a log file that is still open for writing can be read;
-            // the temp copy is deleted even if adding the entry fails.
+            // the temp copy is deleted even if copying or adding the entry fails.
             var tmpFile = Path.GetTempFileName();
-            File.Copy(filePath, tmpFile, true);
             try
             {
+                File.Copy(filePath, tmpFile, true);
                 zip.CreateEntryFromFile(tmpFile, Path.Combine(zipDirectory, Path.GetFileName(filePath)));
             }
             finally

@@ -12,6 +12,7 @@ using FennoNo.RogerClient.Application.Shared.Server.Roger;
 using FennoNo.RogerClient.Application.Shared.Server.Roger.Dto.Account;
 using FennoNo.RogerClient.Agent.Shared.Services;
 using Microsoft.AspNetCore.DataProtection;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
@@ -62,8 +63,25 @@ public class SharedRulesTests : IDisposable
         Assert.False(refused.Success);
         Assert.Equal("Login failed!", refused.Error.Message);
 
-        Assert.Null(await client.TokenAuth_SendTwoFactorAuthCode(new(), 5));
-        Assert.Null(await client.DesktopClient_RefreshToken(new()));
+        // A reply with no envelope gives the error of its status.
+        var unauthorized = await client.TokenAuth_SendTwoFactorAuthCode(new(), 5);
+        Assert.False(unauthorized.Success);
+        Assert.True(unauthorized.UnAuthorizedRequest);
+        var failed = await client.DesktopClient_RefreshToken(new());
+        Assert.False(failed.Success);
+        Assert.False(failed.UnAuthorizedRequest);
+    }
+
+    [Fact]
+    public void Regions_are_fetched_again_after_a_passing_failure()
+    {
+        var replies = new Queue<HttpResponseMessage>([Reply(HttpStatusCode.InternalServerError, ""),
+            Reply(HttpStatusCode.OK, "[{\"id\":\"local\",\"endpoint\":\"http://127.0.0.1:1/\",\"amqp\":\"\"}]")]);
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string> { ["General:RegionService"] = "http://roger.test/api/regions" }).Build();
+        var regions = new RegionProvider(new HttpClient(new FakeHttpClientFactory.Handler(_ => replies.Dequeue())), NullLogger<RegionProvider>.Instance,
+            configuration, null, Options(_dir));
+
+        Assert.Equal("http://127.0.0.1:1/", regions.GetRegionItem("local").endpoint);
     }
 
     [Fact]
@@ -88,8 +106,8 @@ public class SharedRulesTests : IDisposable
     [Fact]
     public void Services_ini_holds_the_port_and_a_lasting_application_id()
     {
-        var options = new OptionsManager<StorageOptions>(new OptionsFactory<StorageOptions>(
-            new[] { new ConfigureOptions<StorageOptions>(o => o.DataApplicationFolder = _dir) }, Array.Empty<IPostConfigureOptions<StorageOptions>>()));
+        var options = Options(_dir);
+        Assert.Null(new IpcPortProvider(NullLogger<IpcPortProvider>.Instance, options, new AgentDistribution()).GetPort());
         var service = new IpcPortProvider(NullLogger<IpcPortProvider>.Instance, options, new AgentDistribution());
         service.UpdatePort(41234);
 
@@ -126,6 +144,9 @@ public class SharedRulesTests : IDisposable
         Assert.False(File.Exists(file.FullFilePath));
     }
 
+    private static OptionsManager<StorageOptions> Options(string dir) => new(new OptionsFactory<StorageOptions>(
+        new[] { new ConfigureOptions<StorageOptions>(o => o.DataApplicationFolder = dir) }, Array.Empty<IPostConfigureOptions<StorageOptions>>()));
+
     private static HttpResponseMessage Reply(HttpStatusCode status, string body) => new(status) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
 
     private sealed class StorageFile(string dir) : IStorageFileProvider
@@ -139,7 +160,7 @@ public class SharedRulesTests : IDisposable
     {
         public HttpClient CreateClient(string name) => new(new Handler(reply)) { BaseAddress = new Uri("http://roger.test") };
 
-        private sealed class Handler(Func<HttpRequestMessage, HttpResponseMessage> reply) : HttpMessageHandler
+        public sealed class Handler(Func<HttpRequestMessage, HttpResponseMessage> reply) : HttpMessageHandler
         {
             protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) => Task.FromResult(reply(request));
         }

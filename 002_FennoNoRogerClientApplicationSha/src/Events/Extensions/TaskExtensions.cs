@@ -3,6 +3,7 @@ using FennoNo.RogerClient.Application.Shared.Network.Extensions;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Net.Sockets;
+using System.Runtime.ExceptionServices;
 
 namespace FennoNo.RogerClient.Application.Shared.Events.Extensions;
 
@@ -23,6 +24,10 @@ public static class TaskExtensions
                     if (ex is SocketException sEx)
                     {
                         sEx.HandleException(logger, eventId);
+                    }
+                    else
+                    {
+                        ExceptionDispatchInfo.Throw(ex);
                     }
                 }
             }

@@ -48,12 +48,12 @@ namespace FennoNo.RogerClient.Application.Shared.Server.Roger
 
         /// <summary>
         /// No exception wrapper here, so network errors reach the caller; returns null on an
-        /// unsuccessful response. The response is not disposed.
+        /// unsuccessful response.
         /// </summary>
         public async Task<RogerResponseBase<TenantProfile>> Profile_GetCurrentTenantInfoForDesktopClientAsync()
         {
             const string address = "/api/services/app/Profile/GetCurrentTenantInfoByDesktopClient";
-            var response = await GetInstallationHttpClient().GetAsync(address).ConfigureAwait(false);
+            using var response = await GetInstallationHttpClient().GetAsync(address).ConfigureAwait(false);
             var (success, responseBase) = await TryGetRogerDto<TenantProfile>(response, address)
                 .ConfigureAwait(false);
             return success ? responseBase : null;

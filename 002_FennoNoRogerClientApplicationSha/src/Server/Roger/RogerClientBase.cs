@@ -92,14 +92,14 @@ public abstract class RogerClientBase
         if (!ValidateResponse<TResponse>(response, requestPath, out var error))
         {
             // A server-supplied error envelope takes priority over the canned error from
-            // ValidateResponse. The canned error is used only when no content was read.
+            // ValidateResponse. The canned error is used when the body holds no envelope.
             var (success, errorResponse) = await TryDeserializeRogerContentAsync<TResponse>(response);
             return (false, success ? errorResponse : error);
         }
 
         var (successResponse, responseValue) = await TryDeserializeRogerContentAsync<TResponse>(response);
 
-        // The flag mirrors whether content was read. When it is false, the shared EmptySuccess
+        // The flag mirrors whether an envelope was read. When it is false, the shared EmptySuccess
         // instance stands in for the missing body.
         return (successResponse, successResponse ? responseValue : RogerResponseBase<TResponse>.EmptySuccess);
     }
@@ -107,10 +107,18 @@ public abstract class RogerClientBase
     protected async Task<(bool Success, RogerResponseBase<TResponse> response)> TryDeserializeRogerContentAsync<TResponse>(HttpResponseMessage response)
     {
         var content = await response.Content.ReadAsStringAsync();
-        var result = JsonConvert.DeserializeObject<RogerResponseBase<TResponse>>(content);
+        try
+        {
+            var result = JsonConvert.DeserializeObject<RogerResponseBase<TResponse>>(content);
 
-        // The flag means only that body text was read, not that it parsed into a non-null result.
-        return (content != null, result);
+            // The flag means that the body parsed into an envelope; an empty body gives none.
+            return (result != null, result);
+        }
+        catch (JsonException)
+        {
+            // An error page in HTML or plain text holds no envelope either.
+            return (false, null);
+        }
     }
 
     /// <summary>

@@ -33,8 +33,9 @@ namespace FennoNo.RogerClient.Shared
             Brand = generalSettings["Brand"];
             ShortBrand = generalSettings["ShortBrand"];
             ApplicationName = generalSettings["ApplicationName"];
+            // The same key as GeneralOptions.Server.
+            ServerAddress = generalSettings["Server"];
 
-            // ServerAddress is never assigned here, so it stays null.
             var servicesSettings = _configuration.GetSection("Services");
             IpcServerPort = servicesSettings["ipc.port"];
         }
