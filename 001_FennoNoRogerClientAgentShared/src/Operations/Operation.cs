@@ -102,7 +102,7 @@ namespace FennoNo.RogerClient.Agent.Shared.Operations
             }
             // A positive timeout cancels the token after that many milliseconds, so the default
             // 10000 is 10 s. Zero or a negative value means the token is never cancelled by time.
-            var cancel =
+            using var cancel =
                 _operationTimeoutInMiliseconds > 0 ?
                     new CancellationTokenSource(_operationTimeoutInMiliseconds) :
                     new CancellationTokenSource();

@@ -57,6 +57,7 @@ public class AgentJobManager : IAgentJobManager, IInteractiveActionRequired
     private bool _isBlobStorageCloudSpoolingEnabled;
     private int _blobStorageJobMaxSizeMb = 0;
     AutoResetEvent fbAutoResetEvent = new AutoResetEvent(false);
+    private readonly SemaphoreSlim _fbReleaseLock = new(1, 1);
 
     public event EventHandler<PendingActionRequiredEventArgs> PendingActionRequired;
     public event EventHandler<InteractiveActionFinishedEventArgs> InteractiveActionFinished;
@@ -76,6 +77,7 @@ public class AgentJobManager : IAgentJobManager, IInteractiveActionRequired
         AgentCloudStorageCredentialsManager agentCloudStorageCredentialsManager,
         IAgentTenantManager agentTenantManager)
     {
+        _logger = logger;
         _fallbackPrinterManager = fallbackPrinterManager;
         _notificationManager = notificationManager;
         _healthCheckService = healthCheckService;
@@ -112,8 +114,6 @@ public class AgentJobManager : IAgentJobManager, IInteractiveActionRequired
         _healthCheckService.ServerInfoChanged += OnServerStateChanged;
 
         _agentTenantManager.TenantIdentityChanged += _agentTenantManager_TenantIdentityChanged;
-
-        _logger = logger;
 
         var generalSection = configuration.GetSection("General");
 
@@ -397,7 +397,9 @@ public class AgentJobManager : IAgentJobManager, IInteractiveActionRequired
                 return;
             }
 
-            while (_jobsNotOnServerYet.Reader.TryRead(out var job))
+            // Only the jobs queued now are taken, so a job put back meanwhile waits for the next
+            // drain.
+            for (var queued = _jobsNotOnServerYet.Reader.Count; queued > 0 && _jobsNotOnServerYet.Reader.TryRead(out var job); queued--)
             {
                 _logger.LogInformation(LogEvents.JobsManager, "Processing job | JobId={JobId}, JobType={JobType}", job.Id, job.JobType);
                 // The signed-in profile name takes precedence over the Windows account name.
@@ -650,13 +652,14 @@ public class AgentJobManager : IAgentJobManager, IInteractiveActionRequired
     }
 
     /// <summary>
-    /// While a retry is scheduled this returns at once; _canTryCreateJobsOnServer becomes true
-    /// again on the timer tick or after a successful send.
+    /// While a retry is scheduled the job goes back to the queue, which the timer tick drains;
+    /// _canTryCreateJobsOnServer becomes true again on the timer tick or after a successful send.
     /// </summary>
     private void TryCreateClientSpoolingJobsOnServer(Job job)
     {
         if (!_canTryCreateJobsOnServer)
         {
+            _jobsNotOnServerYet.Writer.TryWrite(job);
             return;
         }
 
@@ -762,9 +765,6 @@ public class AgentJobManager : IAgentJobManager, IInteractiveActionRequired
     /// </summary>
     private async Task<bool> TryReleaseToFallbackPrinterAsync(Job fbJob)
     {
-        // Clears any signal left from an earlier job before waiting again.
-        fbAutoResetEvent.Reset();
-
         var fbJobResult = _fallbackPrinterManager.GetFbReleasePrinter(fbJob);
         bool fbJobStatusReleased = false;
 
@@ -773,16 +773,29 @@ public class AgentJobManager : IAgentJobManager, IInteractiveActionRequired
         {
             var magFbEvent = new FbJobReleaseEventData(fbJob, fbJobResult.FbPrinter, _sessionManager.UserProfile);
 
-            // Subscribed before publishing, so a quick answer from the service is not missed.
-            _eventManager.Subscribe<FbJobReleasedResultEventData>(e =>
+            // The result does not name its job, so one release at a time waits for it.
+            await _fbReleaseLock.WaitAsync();
+            try
             {
-                fbJobStatusReleased = e.IsReleased;
-                fbAutoResetEvent.Set();
-            });
+                // Clears any signal left from an earlier job before waiting again.
+                fbAutoResetEvent.Reset();
 
-            await _eventManager.PublishAsync(magFbEvent);
+                // Subscribed before publishing, so a quick answer from the service is not missed,
+                // and unsubscribed once it came.
+                using var released = _eventManager.Subscribe<FbJobReleasedResultEventData>(e =>
+                {
+                    fbJobStatusReleased = e.IsReleased;
+                    fbAutoResetEvent.Set();
+                });
 
-            fbAutoResetEvent.WaitOne();
+                await _eventManager.PublishAsync(magFbEvent);
+
+                fbAutoResetEvent.WaitOne();
+            }
+            finally
+            {
+                _fbReleaseLock.Release();
+            }
         }
         else
         {

@@ -49,11 +49,19 @@ namespace FennoNo.RogerClient.Agent.Shared.Services
         {
             _logger.LogEvent<AgentStartupService, IpcConnectedEventData>(LogLevel.Trace);
             // Work runs off the event thread so publishing the connect event does not wait for it.
-            // Jobs refresh before the session connect request, and exceptions inside this task are
-            // not observed.
+            // Jobs refresh before the session connect request, which also runs when the refresh
+            // fails.
             Task.Run(async () =>
             {
-                await _jobManager.RefreshLocalJobsList();
+                try
+                {
+                    await _jobManager.RefreshLocalJobsList();
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(LogEvents.Startup, ex, "Refreshing the local jobs list failed");
+                }
+
                 await _userSessionManager.ConnectRequestAsync(_userSessionManager.GetAuthorizationProvider());
             });
         }

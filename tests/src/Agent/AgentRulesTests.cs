@@ -77,6 +77,10 @@ public class AgentRulesTests : IDisposable
         Assert.False(afterLogout.IsUserSigned());
         Assert.Equal(AuthorizationProviderType.Unknown, afterLogout.GetAuthorizationProvider());
         Assert.False(await afterLogout.LogoutAsync(AuthorizationProviderType.Unknown));
+
+        // A Microsoft session ends even when this agent never built its Microsoft client.
+        afterLogout.SaveAuthorizationProvider(AuthorizationProviderType.Microsoft);
+        Assert.True(await afterLogout.LogoutAsync(AuthorizationProviderType.Unknown));
     }
 
     [Fact]
@@ -104,6 +108,12 @@ public class AgentRulesTests : IDisposable
         Assert.True(success);
         Assert.NotEqual(stored.AccessToken, tokens.GetToken(Reference.User).AccessToken);
         Assert.Contains("POST /api/DesktopClient/RefreshToken -> 200", _installation.Server.Output);
+
+        // A valid token whose profile can't be read is a failed sign-in.
+        _installation.SetTenant("acme", new { isActive = false });
+        (success, profile) = await authentication.TryAuthenticateUserAsync(AuthorizationProviderType.FennoNo, null, false, tenantId: 5);
+        Assert.False(success);
+        Assert.Null(profile);
     }
 
     [Fact]

@@ -49,6 +49,23 @@ public class PrintJobsTests
         Installation.WaitUntil(() => ServerJobs(installation).Any(j => (string)j!["displayName"] == "later.pdf"), "the job on the server after sign-in");
     }
 
+    [Fact]
+    public void J11_a_job_read_while_a_refused_send_waits_for_its_retry_is_sent_with_the_retry()
+    {
+        using var installation = new Installation(i => i.General["FailOverEnabled"] = "false");
+        var agent = installation.StartAgent();
+        installation.SignInWithCredentials();
+        installation.SetTenant("acme", new { acceptJobs = false });
+
+        Drop(installation, "", "refused.pdf");
+        agent.WaitFor("Creating jobs on server failed. Scheduling retry");
+        var mark = agent.Mark;
+        Drop(installation, "", "waiting.pdf");
+        agent.WaitFor("Processing job", mark);
+        installation.SetTenant("acme", new { acceptJobs = true });
+        Installation.WaitUntil(() => ServerJobs(installation).Any(j => (string)j!["displayName"] == "waiting.pdf"), "the waiting job on the server");
+    }
+
     private static Installation FallbackInstallation(bool failOver = true)
     {
         var installation = new Installation(i => i.General["FailOverEnabled"] = failOver.ToString());

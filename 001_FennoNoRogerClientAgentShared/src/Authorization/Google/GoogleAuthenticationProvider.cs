@@ -118,9 +118,9 @@ public class GoogleAuthenticationProvider : IGoogleAuthenticationProvider, IExte
             // Revoking access + forgetting stored token
             var reference = Reference.RogerGoogle;
             var token = _tokenManager.GetToken(reference);
-            // Without a stored id token nothing is revoked and the cached token stays in the token
-            // manager.
-            if (string.IsNullOrEmpty(token?.IdToken)) {
+            // Without a stored refresh token nothing is revoked and the cached token stays in the
+            // token manager.
+            if (string.IsNullOrEmpty(token?.RefreshToken)) {
                 return;
             }
 
@@ -142,9 +142,9 @@ public class GoogleAuthenticationProvider : IGoogleAuthenticationProvider, IExte
 
             _logger.LogTrace(LogEvents.Logout, "Google tokens revoked + deleted");
         } catch (Exception ex) {
-            // Every sign-out failure is swallowed and logged only at trace level, so the caller
-            // cannot tell a failed revoke from a successful one.
-            _logger.LogTrace(LogEvents.Logout, ex, "Error while trying to log out the user | Error={Error}", ex.Message);
+            // Every sign-out failure is swallowed and logged, so the caller cannot tell a failed
+            // revoke from a successful one.
+            _logger.LogWarning(LogEvents.Logout, ex, "Error while trying to log out the user | Error={Error}", ex.Message);
         }
     }
 
@@ -154,7 +154,7 @@ public class GoogleAuthenticationProvider : IGoogleAuthenticationProvider, IExte
     /// </summary>
     public async Task<RogerResponseBase<RogerAuthenticationTokensResponse>?> GetAuthorizationResult(bool forcePromptAccount = false, bool silentWayOnly = false, int? tenantId = default, string? username = null, string? passsword = null) {
         // setting a time limit on managing logins
-        var timelimit = new CancellationTokenSource();
+        using var timelimit = new CancellationTokenSource();
         // The timeout is set in seconds in the options; for example, 120 becomes a 120000 ms
         // cancellation.
         timelimit.CancelAfter((_googleOptions.Value.AuthorizationTimeoutInSeconds) * 1000);
@@ -309,7 +309,7 @@ public class GoogleAuthenticationProvider : IGoogleAuthenticationProvider, IExte
             // Using the PKCE structure FLOW instead of passing the Client ID SECRET
             var authUri = OAuthPKCE.BuildAuthUrl(clientId, redirectUri, scopes);
 
-            var authorizationCode = await _codeReceiver.CaptureAuthorizationCode(authUri);
+            var authorizationCode = await _codeReceiver.CaptureAuthorizationCode(authUri, cancellation);
 
             // no authorization code retrieved
             if (string.IsNullOrEmpty(authorizationCode)) {

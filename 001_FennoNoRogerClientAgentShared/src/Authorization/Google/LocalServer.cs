@@ -14,9 +14,10 @@ public class LocalServer
     public string redirectUri;
 
     /// <summary>
-    /// Returns null when the redirect carries no code (e.g. the user declined).
+    /// Returns null when the redirect carries no code (e.g. the user declined); the wait ends with
+    /// an OperationCanceledException when the cancellation comes first.
     /// </summary>
-    public async Task<string> CaptureAuthorizationCode(string authUri)
+    public async Task<string> CaptureAuthorizationCode(string authUri, CancellationToken cancellation)
     {
         using var listener = new HttpListener();
         listener.Prefixes.Add(redirectUri);
@@ -24,7 +25,7 @@ public class LocalServer
 
         Process.Start(new ProcessStartInfo { FileName = authUri, UseShellExecute = true });
 
-        var context = await listener.GetContextAsync().ConfigureAwait(false);
+        var context = await listener.GetContextAsync().WaitAsync(cancellation).ConfigureAwait(false);
         var code = context.Request.QueryString["code"];
 
         var page = Encoding.UTF8.GetBytes(code == null

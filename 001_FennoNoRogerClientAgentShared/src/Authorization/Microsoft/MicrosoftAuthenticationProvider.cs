@@ -2,6 +2,7 @@ using AutoMapper;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Microsoft.Identity.Client;
+using Microsoft.Identity.Client.Broker;
 using Microsoft.Identity.Client.Extensions.Msal;
 using FennoNo.RogerClient.Agent.Shared.Services;
 using FennoNo.RogerClient.Application.Shared.Authorization;
@@ -132,6 +133,7 @@ namespace FennoNo.RogerClient.Agent.Shared.Authorization.Microsoft
                 _app = PublicClientApplicationBuilder.Create(clientId)
                             .WithAuthority(_options.Value.GetAuthority(isSingleSignOn), true)
                             .WithDefaultRedirectUri()
+                            .WithBroker(options)
                         .WithLogging(loggingCallback, global::Microsoft.Identity.Client.LogLevel.Verbose, enablePiiLogging: true, enableDefaultPlatformLogging: true)
                         .Build();
             }
@@ -178,7 +180,7 @@ namespace FennoNo.RogerClient.Agent.Shared.Authorization.Microsoft
 
         public async Task SignOut()
         {
-            if (_app.GetAccountsAsync() is null)
+            if (_app is null)
             {
                 return;
             }
@@ -380,7 +382,7 @@ namespace FennoNo.RogerClient.Agent.Shared.Authorization.Microsoft
                     result.WithPrompt(Prompt.SelectAccount);
                 }
 
-                var ctsLogin = new CancellationTokenSource();
+                using var ctsLogin = new CancellationTokenSource();
                 // The interactive sign-in is cancelled after 90 seconds. Cancellation surfaces as
                 // an exception, is caught below and yields null.
                 ctsLogin.CancelAfter(TimeSpan.FromMinutes(1.5));
@@ -394,7 +396,7 @@ namespace FennoNo.RogerClient.Agent.Shared.Authorization.Microsoft
             catch (Exception ex)
             {
                 // Non-MSAL failures are swallowed here and also return null.
-                _logger.LogInformation(ex.Message, "Error while trying to authenticate the user with interaction");
+                _logger.LogInformation(LogEvents.Login, ex, "Error while trying to authenticate the user with interaction");
             }
 
             return authResult;

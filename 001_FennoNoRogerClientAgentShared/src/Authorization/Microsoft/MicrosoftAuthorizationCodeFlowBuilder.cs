@@ -49,9 +49,8 @@ namespace FennoNo.RogerClient.Agent.Shared.Authorization.Microsoft {
                     url = authority + "/";
                 }
 
-                // An authority already ending in "authorize" is left as is; one ending in
-                // "authorize/" does not match this check and gets a second "authorize/" appended.
-                if (!url.EndsWith("authorize", StringComparison.OrdinalIgnoreCase)) {
+                // An authority already ending in "authorize" or "authorize/" is left as is.
+                if (!url.EndsWith("authorize/", StringComparison.OrdinalIgnoreCase)) {
                     url += "authorize/";
                 }
 

@@ -81,7 +81,10 @@ public class AuthenticationManager : IAuthenticationManager
         {
             userProfile = await SetUserTokensAsync(tokenResponse.Token);
             // A token with no UserId gives a UserId of 0 on the profile.
-            userProfile.UserId = tokenResponse.Token.UserId ?? 0;
+            if (userProfile != null)
+            {
+                userProfile.UserId = tokenResponse.Token.UserId ?? 0;
+            }
         }
         else
         {

@@ -65,13 +65,16 @@ namespace FennoNo.RogerClient.Agent.Shared.Services.FallbackPrinting
 
         public void SaveFbPrinterProfiles(UserPrinterCache fbPrinterProfile)
         {
-            AddFbPrinterProfile(fbPrinterProfile);
+            lock (_lock)
+            {
+                AddFbPrinterProfile(fbPrinterProfile);
 
-            _logger.LogTrace(LogEvents.JobsReleaser, "Saving printer profile for failover printing| UserName={UserName} | PrinterSn={SerialNumber}", fbPrinterProfile.Profile?.UserName, fbPrinterProfile.PrinterData.SerialNumber);
+                _logger.LogTrace(LogEvents.JobsReleaser, "Saving printer profile for failover printing| UserName={UserName} | PrinterSn={SerialNumber}", fbPrinterProfile.Profile?.UserName, fbPrinterProfile.PrinterData.SerialNumber);
 
-            // The whole list is rewritten on every save; with the replacement above, each serial
-            // number appears at most once.
-            _secureStorage.Save("FbPrintersProfiles", JsonConvert.SerializeObject(FbPrinterProfiles));
+                // The whole list is rewritten on every save; with the replacement above, each serial
+                // number appears at most once.
+                _secureStorage.Save("FbPrintersProfiles", JsonConvert.SerializeObject(FbPrinterProfiles));
+            }
         }
 
         public void LoadFbPrinterProfiles()

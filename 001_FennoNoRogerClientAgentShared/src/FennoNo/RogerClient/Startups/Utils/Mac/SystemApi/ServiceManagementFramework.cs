@@ -10,7 +10,7 @@ internal static class ServiceManagementFramework
     /// <summary>
     /// identifier is a CFString bundle identifier; the result is false when the change fails.
     /// </summary>
-    [DllImport(@"System/Library/Frameworks/ServiceManagement.framework/ServiceManagement", EntryPoint = "SMLoginItemSetEnabled")]
+    [DllImport(@"/System/Library/Frameworks/ServiceManagement.framework/ServiceManagement", EntryPoint = "SMLoginItemSetEnabled")]
     public static extern bool SMLoginItemSetEnabled(IntPtr identifier, bool enabled);
 
     #endregion
