@@ -122,7 +122,9 @@ namespace RogerClient.Agent.Mac
         {
             base.ShowWindow(sender);
 
-            // Window_WillClose detaches itself, so each show attaches the handler once.
+            // Window_WillClose detaches itself, and a show while open replaces the handler, so
+            // each show attaches it once.
+            Window.WillClose -= Window_WillClose;
             Window.WillClose += Window_WillClose;
 
             // Will/Did bracket the change to _allowChangeTenant, so the TenantFieldIsVisible

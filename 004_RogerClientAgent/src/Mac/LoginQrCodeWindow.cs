@@ -97,8 +97,9 @@ namespace RogerClient.Agent.Mac
 		{
 			base.ShowWindow(sender);
 
-			// Added on every show and removed in Window_WillClose, so repeated showings keep a
-			// single handler.
+			// Added on every show, after any earlier one is removed, and removed in
+			// Window_WillClose, so repeated showings keep a single handler.
+			Window.WillClose -= Window_WillClose;
 			Window.WillClose += Window_WillClose;
 			Model.ShowWindow(this, _agentTenantManager.TenantIdentity, _currentTenantProvider.GetTenantId());
 		}

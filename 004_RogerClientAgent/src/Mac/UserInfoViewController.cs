@@ -288,11 +288,19 @@ namespace RogerClient.Agent.Mac
 		[Action("OpenDaemonLogMenuItem_Clicked:")]
 		void OpenDaemonLogMenuItem_Clicked(NSMenuItem sender)
 		{
-			// Looks only at files whose names contain "service" in the shared data log folder, and
-			// opens the newest.
-			var lastWrittenInfo = new DirectoryInfo(Path.Combine(_storageOptions.Value.DataApplicationLogFolder)).GetFiles("*service*").OrderByDescending(x => x.LastWriteTime).First();
+			try
+			{
+				// Looks only at files whose names contain "service" in the shared data log folder,
+				// and opens the newest.
+				var lastWrittenInfo = new DirectoryInfo(Path.Combine(_storageOptions.Value.DataApplicationLogFolder)).GetFiles("*service*").OrderByDescending(x => x.LastWriteTime).First();
 
-			NSWorkspace.SharedWorkspace.OpenFile(lastWrittenInfo.FullName);
+				NSWorkspace.SharedWorkspace.OpenFile(lastWrittenInfo.FullName);
+			}
+			catch (Exception exception)
+			{
+				// No service log yet, or no log folder.
+				_logger.LogError("Error while opening the service log. | Error={Message}", exception.Message);
+			}
 		}
 
 		[Action("QuitMenuItem_Clicked:")]

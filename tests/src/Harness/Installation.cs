@@ -58,11 +58,13 @@ public sealed class Installation : IDisposable
     }
 
     /// <summary>
-    /// Starts the agent as a user would and waits until it is connected to the service.
+    /// Starts the agent as a user would, from the installation's folder, and waits until it is
+    /// connected to the service. The browser is the stand-in unless a folder with another
+    /// xdg-open is given.
     /// </summary>
-    public StandInProcess StartAgent(bool waitForConnection = true)
+    public StandInProcess StartAgent(bool waitForConnection = true, string browser = null)
     {
-        Agent = StartAgentProcess();
+        Agent = StartAgentProcess(browser);
         Agent.WaitFor("MDC Agent started");
         if (waitForConnection)
         {
@@ -74,12 +76,12 @@ public sealed class Installation : IDisposable
         return Agent;
     }
 
-    public StandInProcess StartAgentProcess()
+    public StandInProcess StartAgentProcess(string browser = null)
     {
         return StandInProcess.Start(Repo.Output("004_RogerClientAgent", "RogerClient.Agent.dll"), "", Dir, new Dictionary<string, string>
         {
             ["XDG_DATA_HOME"] = UserDataDir,
-            ["PATH"] = Path.Combine(Repo.Root, "stubs", "browser") + ":" + Environment.GetEnvironmentVariable("PATH")
+            ["PATH"] = (browser ?? Path.Combine(Repo.Root, "stubs", "browser")) + ":" + Environment.GetEnvironmentVariable("PATH")
         });
     }
 
@@ -91,15 +93,16 @@ public sealed class Installation : IDisposable
 
     /// <summary>
     /// Writes the installation's plist from Plist (one dictionary per section); the agent reloads
-    /// it when it changes.
+    /// it when it changes. Halfway writes only its first half, as a save caught halfway.
     /// </summary>
-    public void WritePlist()
+    public void WritePlist(bool halfway = false)
     {
         static string Key(string key) => $"<key>{SecurityElement.Escape(key)}</key>";
         var sections = string.Concat(Plist.Select(section => Key(section.Key) + "<dict>" +
             string.Concat(section.Value.Select(e => $"{Key(e.Key)}<string>{SecurityElement.Escape(e.Value)}</string>")) + "</dict>"));
         Directory.CreateDirectory(Path.GetDirectoryName(PlistPath));
-        File.WriteAllText(PlistPath, $"<?xml version=\"1.0\" encoding=\"UTF-8\"?><plist version=\"1.0\"><dict>{sections}</dict></plist>");
+        var plist = $"<?xml version=\"1.0\" encoding=\"UTF-8\"?><plist version=\"1.0\"><dict>{sections}</dict></plist>";
+        File.WriteAllText(PlistPath, halfway ? plist[..(plist.Length / 2)] : plist);
     }
 
     public JsonNode ServerState() => JsonNode.Parse(Http.GetStringAsync($"{ServerUrl}/control/state").Result);

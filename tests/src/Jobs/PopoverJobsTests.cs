@@ -50,6 +50,9 @@ public class PopoverJobsTests
 
         Assert.Contains($"appkit: open {Path.Combine(installation.AgentLogFolder, "agent.log")}", agent.Command("click UserInfoViewController OpenAgentLogMenuItem_Clicked:"));
         Assert.Contains($"appkit: open {Path.Combine(installation.DataDir, "Logs", "service.log")}", agent.Command("click UserInfoViewController OpenDaemonLogMenuItem_Clicked:"));
+
+        File.Delete(Path.Combine(installation.DataDir, "Logs", "service.log"));
+        Assert.DoesNotContain("appkit: error", agent.Command("click UserInfoViewController OpenDaemonLogMenuItem_Clicked:"));
     }
 
     [Fact]
@@ -60,6 +63,9 @@ public class PopoverJobsTests
         installation.SignInWithCredentials();
 
         installation.General["RegionId"] = "mars";
+        // A save caught halfway is read once the rest is written.
+        installation.WritePlist(halfway: true);
+        Thread.Sleep(1500);
         installation.WritePlist();
         Thread.Sleep(1500);
         File.WriteAllBytes(Path.Combine(installation.JobsDir, "after-change.pdf"), new byte[100]);

@@ -83,7 +83,7 @@ public class SignInJobsTests
     [Fact]
     public void J5_an_empty_code_signs_nobody_in()
     {
-        using var installation = new Installation();
+        using var installation = new Installation(i => i.ServerData["twoFactorCodeLifetimeSeconds"] = 5);
         var agent = installation.StartAgent();
 
         TypeCredentials(agent, "acme", "bob", "Secret123!");
@@ -95,6 +95,10 @@ public class SignInJobsTests
         agent.WaitFor("window closed TwoFactorAuthenticationWindow", mark);
         installation.WaitForWindow("window LoginCredentialsWindow StatusMessage=\"You must use 2 factor authentication\"");
         Assert.Empty(installation.ServerState()["desktopClients"]!.AsArray());
+
+        // The countdown of the closed window has ended with it.
+        Thread.Sleep(8000);
+        Assert.Contains("StatusMessage=\"You must use 2 factor authentication\"", agent.Command("windows"));
     }
 
     [Fact]
@@ -179,6 +183,28 @@ public class SignInJobsTests
         agent.WaitFor("window closed LoginWindow");
         Assert.Matches("IsUserSigned=true .*UserName=\"alice\"", agent.Command("statusitem"));
         installation.Server.WaitFor("POST /api/TokenAuth/ExternalAuthenticateByAuthorizationCode -> 200");
+    }
+
+    [Fact]
+    public void J7_a_Google_sign_in_left_unfinished_ends_at_the_time_limit()
+    {
+        using var installation = new Installation(i =>
+        {
+            PreconfiguredTenant(i);
+            i.Plist["GoogleAuthentication"] = new() { ["AuthorizationTimeoutInSeconds"] = "2" };
+        });
+        // A browser where the user never signs in.
+        var browser = Directory.CreateDirectory(Path.Combine(installation.Dir, "idle-browser")).FullName;
+        File.WriteAllText(Path.Combine(browser, "xdg-open"), "#!/bin/sh\necho \"browser: $1\"\n");
+        File.SetUnixFileMode(Path.Combine(browser, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var agent = installation.StartAgent(browser: browser);
+
+        agent.Command("click UserInfoViewController LoginButtonClicked:");
+        installation.WaitForWindow("window LoginWindow .*CanLoginViaGoogle=true");
+        agent.Command("click LoginWindow GoogleLogin_Clicked:");
+        agent.WaitFor("browser: http");
+        agent.WaitFor("The user has not logged in within the time limit", timeoutMs: 15000);
+        Assert.Matches("IsUserSigned=false", agent.Command("statusitem"));
     }
 
     [Fact]

@@ -19,6 +19,13 @@ public class StartupJobsTests
         var log = installation.AgentLog();
         Assert.Contains("MDC Agent started.", log);
         Assert.Contains("IPC connected", log);
+
+        // The agent reads the settings beside its program, whatever its working folder, and
+        // starts without the installation's plist too.
+        installation.StopAgent();
+        File.Delete(Path.Combine(installation.Dir, "Contents", "Resources", "appsettings.json"));
+        File.Delete(Installation.PlistPath);
+        installation.StartAgent();
     }
 
     [Fact]

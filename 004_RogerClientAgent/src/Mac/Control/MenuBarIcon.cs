@@ -192,13 +192,13 @@ namespace RogerClient.Agent.Mac.Control
         }
 
         /// <summary>
-        /// Disposes the current controller after hiding it, so the next ShowPopover starts with no
-        /// previous view and calls no ViewWillDisappear.
+        /// Tells the current controller it disappears after hiding it; the controller is kept for the
+        /// next ShowPopover, which then starts with no previous view and calls no ViewWillDisappear.
         /// </summary>
         public void RemovePopover()
         {
             HidePopover();
-            currentPopoverView?.Dispose();
+            currentPopoverView?.ViewWillDisappear();
             this.currentPopoverView = null;
         }
 

@@ -15,8 +15,9 @@ namespace RogerClient.Agent.Mac.Startup
 
         static private IConfiguration GetConfigurationInternal()
         {
-            // Windows reads environment variables, then oem.ini; on macOS and Linux the bundled JSON is
-            // layered under the system preferences list, so plist keys override JSON keys.
+            // Windows reads environment variables, then oem.ini; on macOS and Linux the bundled JSON,
+            // found beside the program whatever the working directory, is layered under the system
+            // preferences list, so plist keys override JSON keys.
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
                 return new ConfigurationBuilder()
@@ -29,7 +30,7 @@ namespace RogerClient.Agent.Mac.Startup
                 return new ConfigurationBuilder()
                     .AddJsonFile("Contents/Resources/appsettings.json", true, true)
                     .Add(new SettingsConfigurationSourceMac())
-                    .SetBasePath(Directory.GetCurrentDirectory())
+                    .SetBasePath(AppContext.BaseDirectory)
                     .Build();
             }
 

@@ -43,6 +43,13 @@ namespace RogerClient.Agent.Mac.Startup
 
         public override void Load()
         {
+            // Like the optional JSON file, a missing preferences file gives no keys.
+            if (!File.Exists(PreferenceFile))
+            {
+                Data = new Dictionary<string, string>();
+                return;
+            }
+
             // The cast assumes the plist root is a dictionary; any other root type throws here.
             var parsedData = (NSDictionary)PropertyListParser.Parse(PreferenceFile);
 
@@ -84,7 +91,16 @@ namespace RogerClient.Agent.Mac.Startup
 
             // The short wait gives the writer time to finish before the file is parsed again.
             Thread.Sleep(200);
-            Load();
+            try
+            {
+                Load();
+            }
+            catch (Exception)
+            {
+                // A file still being written, or one that can't be flattened, keeps the values
+                // read last; the next change reads it again.
+                return;
+            }
             // OnReload signals change tokens, so bound options see the new values.
             OnReload();
         }

@@ -313,7 +313,7 @@ namespace RogerClient.Agent.Mac.ViewModels
         {
             // An unsuccessful authorization skips pairing and session start, and falls through to
             // the failure branch.
-            var success = authorizationResult.Success;
+            var success = authorizationResult?.Success ?? false;
             string errorMessage = "";
 
             if (success)

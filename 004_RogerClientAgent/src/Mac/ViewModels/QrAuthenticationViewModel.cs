@@ -331,7 +331,9 @@ namespace RogerClient.Agent.Mac.ViewModels
             _isPollingRunning = false;
             _isAuthenticated = false;
             // HideWindowInSeconds is converted to milliseconds, so 60 becomes a 60000 ms timeout.
-            // This replaces the previous source without disposing it.
+            // The previous source, whose poll has ended or is replaced, is cancelled and disposed.
+            _cancellationTimeout?.Cancel();
+            _cancellationTimeout?.Dispose();
             _cancellationTimeout = new CancellationTokenSource(_qrCodeOptions.Value.HideWindowInSeconds * 1000);
         }
 

@@ -59,8 +59,9 @@ namespace RogerClient.Agent.Mac.ViewModels
         }
 
         /// <summary>
-        /// Runs on a thread-pool thread every second. After reaching zero it shows the expiry
-        /// message, waits 2 seconds, raises the expiry event, and then closes the window.
+        /// Runs on a thread-pool thread every second and sets the model on the main thread. After
+        /// reaching zero it shows the expiry message, waits 2 seconds, raises the expiry event, and
+        /// then closes the window.
         /// </summary>
         private async void OnCountDownTimerTick(object? sender, ElapsedEventArgs e)
         {
@@ -68,7 +69,7 @@ namespace RogerClient.Agent.Mac.ViewModels
             {
                 _timerCountDown.Stop();
 
-                Model.StatusMessage = "Code is expired, try again to request it!";
+                InvokeOnMainThread(() => Model.StatusMessage = "Code is expired, try again to request it!");
                 await Task.Delay(2000);
                 CodedExiredEvent?.Invoke(this, new CodeExpiredEventArgs());
                 InvokeOnMainThread(() => CloseWindow());
@@ -78,7 +79,7 @@ namespace RogerClient.Agent.Mac.ViewModels
                 // Decrements before displaying, so a 120-second countdown shows 119 on the first
                 // tick.
                 _countDown--;
-                Model.StatusMessage = $"Remaining time: {_countDown}s";
+                InvokeOnMainThread(() => Model.StatusMessage = $"Remaining time: {_countDown}s");
             }
         }
 
@@ -136,7 +137,8 @@ namespace RogerClient.Agent.Mac.ViewModels
         public void ShowWindow(NSObject parent, ICredentialsAuthenticationViewModel tenantAdminViewModel, long userId, IList<string> providers, int tenantId, int twoFactorAuthTimeOut)
 		{
             // The countdown is set before the UI work is queued, so it is already in place when
-            // the main thread runs.
+            // the main thread runs; a countdown still running from an earlier show is stopped.
+            _timerCountDown.Stop();
             _countDown = twoFactorAuthTimeOut > 0 ? twoFactorAuthTimeOut : CountDownDefault;
             InvokeOnMainThread(new Action(() =>
                 {
@@ -170,12 +172,13 @@ namespace RogerClient.Agent.Mac.ViewModels
 
         public void CloseWindow()
         {
+            // The countdown ends with the window, so no expiry follows a submitted or closed dialog.
+            _timerCountDown.Stop();
             // Prevent Thread exception when setting ViewModels Model properties in code
             InvokeOnMainThread(() =>
             {
                 _window?.Close();
-                // Nulling the window forces the next ShowWindow to create a new window. The
-                // countdown timer is not stopped here.
+                // Nulling the window forces the next ShowWindow to create a new window.
                 _window = null;
             });
         }

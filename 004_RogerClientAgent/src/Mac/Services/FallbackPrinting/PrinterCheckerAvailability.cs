@@ -61,7 +61,7 @@ namespace RogerClient.Agent.Mac.Services.FallbackPrinting
                 {
                     try
                     {
-                        var ping = new Ping();
+                        using var ping = new Ping();
                         // Addresses are tried in order, and the first reply stops the loop. A
                         // printer with no addresses keeps its previous status.
                         foreach (var ipAddress in printer.IpAddresses)
