@@ -155,6 +155,8 @@ public class NSBundle : NSObject
 
     /// <summary>Empty: there is no Info.plist here.</summary>
     public NSDictionary InfoDictionary { get; } = new();
+    /// <summary>The program's folder, which holds Contents/ as a bundle does.</summary>
+    public string BundlePath => AppContext.BaseDirectory;
     public string ResourcePath => System.IO.Path.Combine(AppContext.BaseDirectory, "Contents", "Resources");
 }
 

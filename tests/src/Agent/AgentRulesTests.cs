@@ -64,10 +64,14 @@ public class AgentRulesTests : IDisposable
         Assert.True(await session.LoginRequestAsync(AuthorizationProviderType.FennoNo, false, false, false, 5));
         Assert.Equal("alice", loggedIn.UserProfile.UserName);
 
-        var restarted = Agent().Resolve<IUserSessionManager>();
-        Assert.True(restarted.IsUserSigned());
-        Assert.Equal("Alice", restarted.UserProfile.Name);
-        Assert.Equal(AuthorizationProviderType.FennoNo, restarted.GetAuthorizationProvider());
+        // The restarted agent ends before the first one goes on, so it saves nothing over it.
+        using (var restartedAgent = new AgentContainer(_installation))
+        {
+            var restarted = restartedAgent.Resolve<IUserSessionManager>();
+            Assert.True(restarted.IsUserSigned());
+            Assert.Equal("Alice", restarted.UserProfile.Name);
+            Assert.Equal(AuthorizationProviderType.FennoNo, restarted.GetAuthorizationProvider());
+        }
 
         Assert.True(await session.LogoutAsync(AuthorizationProviderType.Unknown));
         Assert.Equal("alice", loggedOut.UserProfile.UserName);

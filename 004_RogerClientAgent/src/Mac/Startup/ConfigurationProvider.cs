@@ -1,3 +1,4 @@
+using Foundation;
 using Microsoft.Extensions.Configuration;
 using System.Runtime.InteropServices;
 
@@ -16,7 +17,7 @@ namespace RogerClient.Agent.Mac.Startup
         static private IConfiguration GetConfigurationInternal()
         {
             // Windows reads environment variables, then oem.ini; on macOS and Linux the bundled JSON,
-            // found beside the program whatever the working directory, is layered under the system
+            // found in the bundle whatever the working directory, is layered under the system
             // preferences list, so plist keys override JSON keys.
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
@@ -30,7 +31,7 @@ namespace RogerClient.Agent.Mac.Startup
                 return new ConfigurationBuilder()
                     .AddJsonFile("Contents/Resources/appsettings.json", true, true)
                     .Add(new SettingsConfigurationSourceMac())
-                    .SetBasePath(AppContext.BaseDirectory)
+                    .SetBasePath(NSBundle.MainBundle.BundlePath)
                     .Build();
             }
 
