@@ -127,7 +127,7 @@ public class IpcClientTests : IDisposable
     {
         var events = Connect();
         var port = _server.Port;
-        _server.Dispose();
+        WaitFor<IpcDisconnected>(events, () => _server.Dispose());
         // A request the service can't answer fails; it is not taken as done.
         Assert.ThrowsAny<Exception>(() => _container.Resolve<IJobCaller>().UpdateJobs([new Job { Id = "j3" }]));
         WaitFor<IpcConnectedEventData>(events, () => StartServer(port));
