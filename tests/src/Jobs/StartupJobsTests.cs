@@ -20,7 +20,7 @@ public class StartupJobsTests
         Assert.Contains("MDC Agent started.", log);
         Assert.Contains("IPC connected", log);
 
-        // The agent reads the settings beside its program, whatever its working folder, and
+        // The agent reads the settings in its bundle, whatever its working folder, and
         // starts without the installation's plist too.
         installation.StopAgent();
         File.Delete(Path.Combine(installation.Dir, "Contents", "Resources", "appsettings.json"));

@@ -44,7 +44,7 @@ public class SharedRulesTests : IDisposable
     }
 
     [Fact]
-    public async Task Server_envelope_gives_the_result_the_server_error_or_null()
+    public async Task Server_envelope_gives_the_result_the_server_error_or_the_status_error()
     {
         var client = new NoAuthRogerClient(NullLogger<NoAuthRogerClient>.Instance, new FakeHttpClientFactory(request => request.RequestUri!.AbsolutePath switch
         {
