@@ -157,7 +157,7 @@ public class NSBundle : NSObject
     public NSDictionary InfoDictionary { get; } = new();
     /// <summary>The program's folder, which holds Contents/ as a bundle does.</summary>
     public string BundlePath => AppContext.BaseDirectory;
-    public string ResourcePath => System.IO.Path.Combine(AppContext.BaseDirectory, "Contents", "Resources");
+    public string ResourcePath => System.IO.Path.Combine(BundlePath, "Contents", "Resources");
 }
 
 public class NSRunLoop : NSObject
