@@ -158,7 +158,7 @@ public class ConnectionManager : IDisposable
     /// </summary>
     public Guid Subscribe<T>(Action<T> action) => _localMessageHub.Subscribe(action);
 
-    public void Unsubcribe(Guid guid) => _localMessageHub.Unsubscribe(guid);
+    public void Unsubscribe(Guid guid) => _localMessageHub.Unsubscribe(guid);
 
     /// <summary>
     /// The TcpClient is supplied by the caller, so it is only unhooked here, not disposed.

@@ -93,8 +93,7 @@ public class TcpClient : IDisposable
         {
             EnsureIsConnectedAndNotDisposed();
             var response = _tcpClient.SendAndWait(timeoutMs, message, metadata);
-            var data = response.Data;
-            return Encoding.UTF8.GetString(data);
+            return Encoding.UTF8.GetString(response.Data);
         }
         catch (Exception ex)
         {
@@ -103,8 +102,7 @@ public class TcpClient : IDisposable
             {
                 CreateClient(true);
                 var response = _tcpClient.SendAndWait(timeoutMs, message, metadata);
-                var data = response?.Data;
-                return Encoding.UTF8.GetString(data);
+                return Encoding.UTF8.GetString(response?.Data);
             }
             catch (Exception exx)
             {

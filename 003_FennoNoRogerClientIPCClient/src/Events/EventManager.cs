@@ -41,7 +41,7 @@ public class EventManager : IEventManager
         return _localMessageHub.Subscribe(action);
     }
 
-    public void Unsubcribe(Guid guid)
+    public void Unsubscribe(Guid guid)
     {
         _localMessageHub.Unsubscribe(guid);
     }

@@ -12,8 +12,7 @@ internal class JobCaller : Caller, IJobCaller
     public List<Job> GetJobs(string sender)
     {
         // The sender string is sent as the whole JSON payload.
-        var result = Call<List<Job>>("job/getJobs", sender);
-        return result;
+        return Call<List<Job>>("job/getJobs", sender);
     }
 
     public void UpdateJobs(IEnumerable<Job> updatedJobs)
