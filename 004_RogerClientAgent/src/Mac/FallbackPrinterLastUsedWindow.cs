@@ -66,17 +66,17 @@ namespace RogerClient.Agent.Mac
         private readonly ILogger _logger;
         private bool _printerIsSelected;
         
-        private readonly IDialogBoxProvider _dialogoxProvider;
+        private readonly IDialogBoxProvider _dialogBoxProvider;
         
         private readonly IAgentTenantManager _agentTenantManager;
         private readonly ICurrentTenantProvider _currentTenantProvider;
         private readonly IOptionsSnapshot<RogerInstallationOptions> _rogerOptions;
         
-        public FallbackPrinterLastUsedWindow(ILogger<FallbackPrinterLastUsedWindow> logger, CredentialsAuthenticationViewModel credentialsAuth, IDialogBoxProvider dialogoxProvider, IOptionsSnapshot<RogerInstallationOptions> rogerOptions, IAgentTenantManager agentTenantManager, FallbackPrinterLastUsedViewModel fallbackPrinterLastUsedViewModel) : base("FallbackPrinterLastUsedWindow")
+        public FallbackPrinterLastUsedWindow(ILogger<FallbackPrinterLastUsedWindow> logger, CredentialsAuthenticationViewModel credentialsAuth, IDialogBoxProvider dialogBoxProvider, IOptionsSnapshot<RogerInstallationOptions> rogerOptions, IAgentTenantManager agentTenantManager, FallbackPrinterLastUsedViewModel fallbackPrinterLastUsedViewModel) : base("FallbackPrinterLastUsedWindow")
         {
             _logger = logger;
             Model = fallbackPrinterLastUsedViewModel;
-            _dialogoxProvider = dialogoxProvider;
+            _dialogBoxProvider = dialogBoxProvider;
             _rogerOptions = rogerOptions;
             _agentTenantManager = agentTenantManager;
         }
@@ -158,7 +158,7 @@ namespace RogerClient.Agent.Mac
         }
         #endregion
 
-        #region UI Acctions
+        #region UI Actions
 
         [Outlet] private NSTableView PrintersTableView { get; set; }
 

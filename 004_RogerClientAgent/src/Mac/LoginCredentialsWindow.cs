@@ -38,7 +38,7 @@ namespace RogerClient.Agent.Mac
         #endregion
 
         private int? _predefinedTenantId;
-        private readonly IDialogBoxProvider _dialogoxProvider;
+        private readonly IDialogBoxProvider _dialogBoxProvider;
         private bool _allowChangeTenant = true;
         private readonly IAgentTenantManager _agentTenantManager;
         private readonly ICurrentTenantProvider _currentTenantProvider;
@@ -48,10 +48,10 @@ namespace RogerClient.Agent.Mac
 
         #region Constructors
 
-        public LoginCredentialsWindow(CredentialsAuthenticationViewModel credentialsAuth, IDialogBoxProvider dialogoxProvider, IOptionsSnapshot<RogerInstallationOptions> rogerOptions, IAgentTenantManager agentTenantManager, ICurrentTenantProvider currentTenantProvider, IOptionsSnapshot<GeneralOptions> generalOptions, IRegionProvider regionProvider) : base("LoginCredentialsWindow")
+        public LoginCredentialsWindow(CredentialsAuthenticationViewModel credentialsAuth, IDialogBoxProvider dialogBoxProvider, IOptionsSnapshot<RogerInstallationOptions> rogerOptions, IAgentTenantManager agentTenantManager, ICurrentTenantProvider currentTenantProvider, IOptionsSnapshot<GeneralOptions> generalOptions, IRegionProvider regionProvider) : base("LoginCredentialsWindow")
         {
             Model = credentialsAuth;
-            _dialogoxProvider = dialogoxProvider;
+            _dialogBoxProvider = dialogBoxProvider;
             _rogerOptions = rogerOptions;
             _agentTenantManager = agentTenantManager;
             _currentTenantProvider = currentTenantProvider;

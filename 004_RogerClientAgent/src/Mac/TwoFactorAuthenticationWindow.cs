@@ -13,7 +13,7 @@ namespace RogerClient.Agent.Mac
 	[Register("TwoFactorAuthenticationWindow")]
 	public class TwoFactorAuthenticationWindow : NSPopoverWindowController<TwoFactorAuthenticationViewModel>
 	{
-		readonly CustomComboBoxDataSource _veryficationTypeDataSource;
+		readonly CustomComboBoxDataSource _verificationTypeDataSource;
 
 		[Export(nameof(StatusMessage))]
 		public string StatusMessage => Model.Model.StatusMessage;
@@ -36,7 +36,7 @@ namespace RogerClient.Agent.Mac
 			Model = twoFactorAuthenticationViewModel;
 			// The combo box data source is built from the model's provider list, so that list must
 			// exist before this constructor runs.
-			_veryficationTypeDataSource = new CustomComboBoxDataSource(Model.Model.Providers);
+			_verificationTypeDataSource = new CustomComboBoxDataSource(Model.Model.Providers);
 		}
 
 		public override void AwakeFromNib()
@@ -54,7 +54,7 @@ namespace RogerClient.Agent.Mac
 			// NSComboBox reads its DataSource only when UsesDataSource is true. It is not
 			// editable, so only listed providers can be picked.
 			VerificationTypeCmb.UsesDataSource = true;
-			VerificationTypeCmb.DataSource = _veryficationTypeDataSource;
+			VerificationTypeCmb.DataSource = _verificationTypeDataSource;
 			VerificationTypeCmb.Editable = false;
 			if (Model.Model.Providers.Count > 0)
 				VerificationTypeCmb.SelectItem(0);

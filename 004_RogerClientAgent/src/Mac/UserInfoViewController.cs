@@ -94,7 +94,7 @@ namespace RogerClient.Agent.Mac
 		{
 			// Recomputed whenever the tenant provider changes, so the unlink option follows the
 			// current tenant.
-			Model.Model.AllowUnlinkTenant = GetCanUnklinkTenant();
+			Model.Model.AllowUnlinkTenant = GetCanUnlinkTenant();
 		}
 
 		public UserInfoViewController() : base("UserInfoViewController", null)
@@ -128,7 +128,7 @@ namespace RogerClient.Agent.Mac
 			Model.PropertyChanging += Model_PropertyChanging;
 		}
 
-		bool GetCanUnklinkTenant()
+		bool GetCanUnlinkTenant()
 		{
 			// Unlink is offered only when the options allow it, the tenancy name is not
 			// preconfigured, and a tenant id is present and above zero. A null or 0 id gives
@@ -227,15 +227,15 @@ namespace RogerClient.Agent.Mac
 					NameFieldStringValue = $"FennoNo Roger Client_{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.zip"
 				};
 
-				savePanel.Begin(new NSSavePanelComplete((nint onCompleted) =>
+				savePanel.Begin(result =>
 				{
 					// 1 is the OK response. Cancel or any other value writes nothing.
-					if (onCompleted != 1)
+					if (result != 1)
 						return;
 
 					// Zips the per-user log folder into the file the user chose.
 					_logsExporter.ZipTo(savePanel.Url.Path, _storageOptions.Value.UserApplicationLogFolder);
-				}));
+				});
 
 				savePanel.MakeKeyAndOrderFront(NSRunningApplication.CurrentApplication);
 				NSApplication.SharedApplication.ActivateIgnoringOtherApps(true);

@@ -9,7 +9,7 @@ namespace RogerClient.Agent.Startup
         /// <summary>
         /// Always returns IntPtr.Zero and never null; no native handle is supplied.
         /// </summary>
-        public Nullable<IntPtr> GetWindowHandle()
+        public IntPtr? GetWindowHandle()
         {
             return IntPtr.Zero;
         }

@@ -51,7 +51,7 @@ namespace RogerClient.Agent.Mac.Control
         {
         }
 
-        private protected NSPopoverViewController(nint handle) : base((NativeHandle)handle)
+        private protected NSPopoverViewController(nint handle) : base(handle)
         {
         }
 

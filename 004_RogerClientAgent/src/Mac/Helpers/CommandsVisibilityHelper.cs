@@ -22,9 +22,7 @@ namespace RogerClient.Agent.Mac.Helpers
         public static bool IsTenantKnown(ICurrentTenantProvider currentTenantProvider)
         {
             // A missing tenant id and a tenant id of zero or less both count as unknown.
-            bool result = currentTenantProvider.GetTenantId().HasValue && currentTenantProvider.GetTenantId().Value > 0;
-
-            return result;
+            return currentTenantProvider.GetTenantId().HasValue && currentTenantProvider.GetTenantId().Value > 0;
         }
     }
 }

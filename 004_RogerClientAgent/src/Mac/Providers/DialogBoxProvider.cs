@@ -57,7 +57,7 @@ namespace RogerClient.Agent.Mac.Providers
             var response = await alert.BeginSheetAsync(senderWindow.Window);
 
             // Any response other than the first button, including No, counts as false.
-            return (int)response == FirstButton;
+            return response == FirstButton;
         }
 
         /// <summary>

@@ -47,7 +47,7 @@ namespace RogerClient.Agent.Mac.ViewModels
 		private readonly IMapper _mapper;
 		private LoginCredentialsWindow _loginCredentialsWindow;
 
-        private const string LogingInMessage = "Logging in";
+        private const string LoggingInMessage = "Logging in";
         private int? _predefinedTenantId = null;
 
 		[Export("Model")]
@@ -91,11 +91,11 @@ namespace RogerClient.Agent.Mac.ViewModels
             _desktopClientAuthenticationProvider = desktopClientAuthenticationProvider;
             _mapper = mapper;
             // A failure raised by the provider replaces the status text with the provider's
-            // message. Line 302 relies on this to keep that message.
-            _fennoNoAuthenticationProvider.AuthenticationFailed += FennoNoAuthenticationProvider_AuthorizationErrorEvent;
+            // message. AuthorizeDesktopClient relies on this to keep that message.
+            _fennoNoAuthenticationProvider.AuthenticationFailed += FennoNoAuthenticationProvider_AuthenticationFailed;
             // When the two-factor code expires, the dialog leaves its busy state so the user can
             // try again.
-            _twoFactorAuthenticationViewModel.CodedExiredEvent += _twoFactorAuthenticationViewModel_CodedExiredEvent;
+            _twoFactorAuthenticationViewModel.CodeExpiredEvent += _twoFactorAuthenticationViewModel_CodeExpiredEvent;
             Model = new CredentialsAuthenticationModel
             {
                 IsAccountTypeStep = true,
@@ -107,13 +107,13 @@ namespace RogerClient.Agent.Mac.ViewModels
         /// <summary>
         /// Clears the progress flag and the status text. The entered credentials stay in the model.
         /// </summary>
-        private void _twoFactorAuthenticationViewModel_CodedExiredEvent(object sender, CodeExpiredEventArgs e)
+        private void _twoFactorAuthenticationViewModel_CodeExpiredEvent(object sender, CodeExpiredEventArgs e)
         {
             Model.IsInProgress = false;
             Model.StatusMessage = string.Empty;
         }
 
-        private void FennoNoAuthenticationProvider_AuthorizationErrorEvent(object sender, FennoNo.RogerClient.Agent.Shared.Events.AuthenticationFailedEventArgs e)
+        private void FennoNoAuthenticationProvider_AuthenticationFailed(object sender, FennoNo.RogerClient.Agent.Shared.Events.AuthenticationFailedEventArgs e)
 		{
             Model.StatusMessage = e.Message;
         }
@@ -195,7 +195,7 @@ namespace RogerClient.Agent.Mac.ViewModels
             _logger.LogInformation(LogEvents.Login, "User Sign in");
             Model.IsInProgress = true;
             Model.CanEditTenantName = false;
-            Model.StatusMessage = LogingInMessage;
+            Model.StatusMessage = LoggingInMessage;
             Model.TenancyName = tenancyName;
             Model.Username = userName;
 			// Keeps the password in the model as a SecureString rather than a plain string.
@@ -209,7 +209,7 @@ namespace RogerClient.Agent.Mac.ViewModels
 			_logger.LogInformation(LogEvents.Login, "User Sign in");
             Model.IsInProgress = true;
             Model.CanEditTenantName = false;
-            Model.StatusMessage = LogingInMessage;
+            Model.StatusMessage = LoggingInMessage;
             var loginTask = Task.Run(() => LoginInternalHandled());
         }
 
@@ -282,9 +282,9 @@ namespace RogerClient.Agent.Mac.ViewModels
             }
         }
 
-        private async Task<int?> GetTenantIdFromServerAsync(string tenantcyName)
+        private async Task<int?> GetTenantIdFromServerAsync(string tenancyName)
         {
-            var result = await _noAuthRogerClient.Account_IsTenantAvailable(new IsTenantAvailableInput() { TenancyName = tenantcyName });
+            var result = await _noAuthRogerClient.Account_IsTenantAvailable(new IsTenantAvailableInput() { TenancyName = tenancyName });
 
             if (result == null)
             {
@@ -344,7 +344,7 @@ namespace RogerClient.Agent.Mac.ViewModels
                 _logger.LogTrace(LogEvents.Login, "Login failed [LoginErrorMessage={LoginErrorMessage}]", errorMessage);
                 // Only the default "Logging in" text is replaced. A more specific message, such as
                 // one from the failure event, is kept.
-                Model.StatusMessage = Model.StatusMessage == LogingInMessage ? "Login failed" : Model.StatusMessage;
+                Model.StatusMessage = Model.StatusMessage == LoggingInMessage ? "Login failed" : Model.StatusMessage;
             }
 
             // Runs whatever the outcome, so the app is told which tenant is linked even after a

@@ -12,7 +12,7 @@ namespace RogerClient.Agent.Mac.ViewModels
         /// a 0–255 scale, and alpha is a percentage from 0 to 100. For example, 255, 128, 0, 50
         /// gives an sRGB color of 1.0, about 0.50, 0.0 at 0.5 opacity.
         /// </summary>
-        internal static CAShapeLayer CirleCAShapeLayer(CGRect cgRect, int red, int green, int blue, int alpha)
+        internal static CAShapeLayer CircleCAShapeLayer(CGRect cgRect, int red, int green, int blue, int alpha)
         {
             var backgroundPath = NSBezierPath.FromRoundedRect(cgRect, 5, 5);
             CGPath backgroundCGPath = ToCGPath(backgroundPath);

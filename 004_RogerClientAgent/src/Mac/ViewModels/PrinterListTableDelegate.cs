@@ -52,12 +52,12 @@ namespace RogerClient.Agent.Mac.ViewModels
             tableView.AllowsColumnSelection = false;
             if (tableColumn.Identifier == "ActiveColumn")
             {
-                return UpadteActiveColumn(tableView, row);
+                return UpdateActiveColumn(tableView, row);
             }
             return UpdatePrinterDescriptionCell(tableView, row);
         }
 
-        private NSView UpadteActiveColumn(NSTableView tableView, nint row)
+        private NSView UpdateActiveColumn(NSTableView tableView, nint row)
         {
             // A reused cell keeps its old layer, so the layer is always replaced below to match
             // the row's current state.
@@ -70,11 +70,11 @@ namespace RogerClient.Agent.Mac.ViewModels
             // (180,180,180) when it is not.
             if (_dataSource.Data[(int)row].IsActive)
             {
-                view.Layer = GraphicUtils.CirleCAShapeLayer(new CoreGraphics.CGRect(15, 15, 10, 10), 102, 230, 0, 100);
+                view.Layer = GraphicUtils.CircleCAShapeLayer(new CoreGraphics.CGRect(15, 15, 10, 10), 102, 230, 0, 100);
             }
             else
             {
-                view.Layer = GraphicUtils.CirleCAShapeLayer(new CoreGraphics.CGRect(15, 15, 10, 10), 180, 180, 180, 100);
+                view.Layer = GraphicUtils.CircleCAShapeLayer(new CoreGraphics.CGRect(15, 15, 10, 10), 180, 180, 180, 100);
             }
             return view;
         }
@@ -127,7 +127,7 @@ namespace RogerClient.Agent.Mac.ViewModels
             else
             {
                 // A reused stack must hold the name field at index 0 and the info field at index
-                // 1, in the order they were added below.
+                // 1, in the order they were added above.
                 nameTextField = (NSTextField)descriptionStackView.Subviews[0];
                 infoTextField = (NSTextField)descriptionStackView.Subviews[1];
             }

@@ -66,7 +66,7 @@ namespace RogerClient.Agent.Mac.ViewModels
             set => _model = value;
         }
 
-        private readonly int timerIntervalInMiliSeconds = 1000;
+        private readonly int timerIntervalInMilliseconds = 1000;
         private Task? _polling;
 
         public QrAuthenticationViewModel(
@@ -98,7 +98,7 @@ namespace RogerClient.Agent.Mac.ViewModels
             _qrCodePendingBehavior = QRCodePendingBehavior.Attach(this, logger, authenticationApi);
             _timer = new System.Timers.Timer
             {
-                Interval = timerIntervalInMiliSeconds
+                Interval = timerIntervalInMilliseconds
             };
         }
 
@@ -185,11 +185,11 @@ namespace RogerClient.Agent.Mac.ViewModels
 
         private void CloseWindowIfTimeoutExpired()
         {
-            const int secondInMiliSeconds = 1000;
+            const int secondInMilliseconds = 1000;
             // With a 1000 ms interval this adds 1 second per tick. An interval below 1000 would
             // add 0 and the window would never close.
-            int internalInSeconds = timerIntervalInMiliSeconds / secondInMiliSeconds;
-            _timerCloseWindowRunningInSeconds += internalInSeconds;
+            int intervalInSeconds = timerIntervalInMilliseconds / secondInMilliseconds;
+            _timerCloseWindowRunningInSeconds += intervalInSeconds;
             // For example, HideWindowInSeconds 60 after 15 ticks shows 45. The value can go
             // negative if the close is delayed.
             int secondsRemains = _qrCodeOptions.Value.HideWindowInSeconds - _timerCloseWindowRunningInSeconds;

@@ -30,7 +30,7 @@ namespace RogerClient.Agent.Mac.ViewModels
 
         private TwoFactorAuthenticationModel _model;
 
-        public event EventHandler<CodeExpiredEventArgs> CodedExiredEvent;
+        public event EventHandler<CodeExpiredEventArgs> CodeExpiredEvent;
 
         public TwoFactorAuthenticationModel Model
         {
@@ -43,7 +43,7 @@ namespace RogerClient.Agent.Mac.ViewModels
         private long _userId;
         private IList<string> _providers;
         private int _tenantId;
-        private ICredentialsAuthenticationViewModel _tenantAdminViewModel;
+        private ICredentialsAuthenticationViewModel _credentialsAuthenticationViewModel;
 
         public TwoFactorAuthenticationViewModel(
             ILogger<TwoFactorAuthenticationViewModel> logger,
@@ -71,7 +71,7 @@ namespace RogerClient.Agent.Mac.ViewModels
 
                 InvokeOnMainThread(() => Model.StatusMessage = "Code is expired, try again to request it!");
                 await Task.Delay(2000);
-                CodedExiredEvent?.Invoke(this, new CodeExpiredEventArgs());
+                CodeExpiredEvent?.Invoke(this, new CodeExpiredEventArgs());
                 InvokeOnMainThread(() => CloseWindow());
             }
             else
@@ -105,7 +105,7 @@ namespace RogerClient.Agent.Mac.ViewModels
             if (Model.IsWaitingForCode)
             {
                 CloseWindow();
-                await _tenantAdminViewModel.SetVerificationCodeAndAuthorizeAsync(Model.VerificationCode, _tenantId);
+                await _credentialsAuthenticationViewModel.SetVerificationCodeAndAuthorizeAsync(Model.VerificationCode, _tenantId);
             }
             else
             {
@@ -134,20 +134,20 @@ namespace RogerClient.Agent.Mac.ViewModels
             _timerCountDown.Start();
         }
 
-        public void ShowWindow(NSObject parent, ICredentialsAuthenticationViewModel tenantAdminViewModel, long userId, IList<string> providers, int tenantId, int twoFactorAuthTimeOut)
+        public void ShowWindow(NSObject parent, ICredentialsAuthenticationViewModel credentialsAuthenticationViewModel, long userId, IList<string> providers, int tenantId, int twoFactorAuthTimeOut)
 		{
             // The countdown is set before the UI work is queued, so it is already in place when
             // the main thread runs; a countdown still running from an earlier show is stopped.
             _timerCountDown.Stop();
             _countDown = twoFactorAuthTimeOut > 0 ? twoFactorAuthTimeOut : CountDownDefault;
-            InvokeOnMainThread(new Action(() =>
+            InvokeOnMainThread(() =>
                 {
                     ResetView();
 
                     _userId = userId;
                     _providers = providers;
                     _tenantId = tenantId;
-                    _tenantAdminViewModel = tenantAdminViewModel;
+                    _credentialsAuthenticationViewModel = credentialsAuthenticationViewModel;
 
                     Model.Providers = _providers.ToList();
                     // With an empty provider list the selection is null.
@@ -162,7 +162,7 @@ namespace RogerClient.Agent.Mac.ViewModels
                     }
                     WindowHelper.BringWindowToFront(_window, true, true);
                 }
-            ));
+            );
         }
 
         private void _window_WindowControllerClosed(object? sender, EventArgs e)

@@ -35,17 +35,17 @@ namespace RogerClient.Agent.Mac.Services.FallbackPrinting
             var profiles = _userSessionManager.FallbackPrintingProfileManager.GetFbPrintersProfiles();
 
             // With null or empty profiles the result stays Canceled and no window opens.
-            FallbackNotificationResult reuslt = new FallbackNotificationResult(FallbackWindowMessageResultCode.Canceled);
+            FallbackNotificationResult result = new FallbackNotificationResult(FallbackWindowMessageResultCode.Canceled);
             if (profiles?.Count > 0)
             {
                 _fallbackPrinterLastUsedWindow.Model.JobToDisplay = job.Name;
                 // The result is read from the model right after this call, so the window is
                 // expected to run as a dialog and block until it is closed.
                 WindowHelper.BringWindowToFront(_fallbackPrinterLastUsedWindow, center: true, runAsModal: true);
-                reuslt = _fallbackPrinterLastUsedWindow.Model.FallbackNotificationResult;
+                result = _fallbackPrinterLastUsedWindow.Model.FallbackNotificationResult;
             }
 
-            return reuslt;
+            return result;
         }
     }
 }

@@ -18,11 +18,11 @@ namespace RogerClient.Agent.Mac.Services.FallbackPrinting
 
         private const int pingTimeOut = 1000;
         private System.Timers.Timer _timer;
-        private string _unvailableTranslation;
+        private string _unavailableTranslation;
         private string _availableTranslation;
         private object _lock = new object();
 
-        public PrinterCheckerAvailability(List<PrinterView> printers, int intervalMs, string unvailableTranslation, string availableTranslation)
+        public PrinterCheckerAvailability(List<PrinterView> printers, int intervalMs, string unavailableTranslation, string availableTranslation)
         {
             _printers = printers;
 
@@ -30,7 +30,7 @@ namespace RogerClient.Agent.Mac.Services.FallbackPrinting
             _timer.Elapsed += OnTimerElapsed;
             _timer.Interval = intervalMs;
 
-            _unvailableTranslation = unvailableTranslation;
+            _unavailableTranslation = unavailableTranslation;
             _availableTranslation = availableTranslation;
         }
 
@@ -80,13 +80,13 @@ namespace RogerClient.Agent.Mac.Services.FallbackPrinting
                             else
                             {
                                 printer.IsActive = false;
-                                printer.Status = _unvailableTranslation;
+                                printer.Status = _unavailableTranslation;
                             }
                         }
                     }
                     catch
                     {
-                        printer.Status = _unvailableTranslation;
+                        printer.Status = _unavailableTranslation;
                         printer.IsActive = false;
                     }
                 }

@@ -57,7 +57,7 @@ namespace RogerClient.Agent.Mac.Services.Notifications
                         _windowController = new NotificationWindowController(message);
                         _windowController.WindowClosed += WindowController_WindowClosed;
                         _windowController.ShowWindow(null);
-                        _windowController.Window.SetToLeftUpperCorner();
+                        _windowController.Window.SetToRightUpperCorner();
                     });
                 }
             }

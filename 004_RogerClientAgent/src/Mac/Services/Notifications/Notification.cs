@@ -56,11 +56,11 @@ namespace RogerClient.Agent.Mac.Services.Notifications
         }
 
         /// <summary>
-        /// Despite the name, the window goes to the top-right of the main screen: x = screenWidth -
+        /// The window goes to the top-right of the main screen: x = screenWidth -
         /// windowWidth - 15, y = screenHeight - windowHeight - 35, plus the screen origin. On a
         /// 1440x900 screen with a 300x100 window the origin is (1125, 765).
         /// </summary>
-        public void SetToLeftUpperCorner()
+        public void SetToRightUpperCorner()
         {
             SetFrameOrigin(new CGPoint((NSScreen.MainScreen.Frame.Width - Frame.Width) - Padding + NSScreen.MainScreen.Frame.X,
                                        (NSScreen.MainScreen.Frame.Height - Frame.Height) - 20 - Padding + NSScreen.MainScreen.Frame.Y));
