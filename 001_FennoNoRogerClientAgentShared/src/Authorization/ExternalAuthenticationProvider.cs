@@ -59,7 +59,7 @@ public class ExternalAuthenticationProvider : IAuthenticationProvider
     }
 
     /// <summary>
-    /// Returns null when the chosen provider returns null or when the type is None, Facebook or
+    /// Returns null when the chosen provider returns null or when the type is Unknown, Facebook or
     /// Twitter, so callers must null-check rather than expect an exception for those types.
     /// </summary>
     public async Task<RogerResponseBase<RogerAuthenticationTokensResponse>?> GetAuthorizationResultAsync(

@@ -12,7 +12,7 @@ internal static class RogerAuthenticationHelper
     /// Treats a null response, a null Result or Success == false as failure; only then is Result
     /// known to be non-null below.
     /// </summary>
-    public static bool EnsureRogerUserAtuhenticated(this RogerResponseBase<RogerAuthenticationTokensResponse>? response, ILogger logger)
+    public static bool EnsureRogerUserAuthenticated(this RogerResponseBase<RogerAuthenticationTokensResponse>? response, ILogger logger)
     {
         if (response?.Result == null || response.Success == false)
         {

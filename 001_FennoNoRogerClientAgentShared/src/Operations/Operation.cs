@@ -13,7 +13,7 @@ namespace FennoNo.RogerClient.Agent.Shared.Operations
     {
         private readonly object _lock = new object();
         private readonly ILogger _logger;
-        private readonly int _operationTimeoutInMiliseconds;
+        private readonly int _operationTimeoutInMilliseconds;
 
         public string Name { get; }
 
@@ -24,12 +24,12 @@ namespace FennoNo.RogerClient.Agent.Shared.Operations
         /// </summary>
         /// <param name="name">The name of this operation. Should be unique within the controller service this operation belongs to</param>
         /// <param name="logger"></param>
-        /// <param name="operationTimeoutInMiliseconds">The timeout of this operation in miliseconds. If timeout is reached, the operation is cancelled. The default would be 10 seconds from the intialization. If 0, no timeout is used.</param>
-        protected Operation(string name, ILogger logger, int operationTimeoutInMiliseconds=10000)
+        /// <param name="operationTimeoutInMilliseconds">The timeout of this operation in miliseconds. If timeout is reached, the operation is cancelled. The default would be 10 seconds from the intialization. If 0, no timeout is used.</param>
+        protected Operation(string name, ILogger logger, int operationTimeoutInMilliseconds=10000)
         {
             Name = name;
             _logger = logger;
-            _operationTimeoutInMiliseconds = operationTimeoutInMiliseconds;
+            _operationTimeoutInMilliseconds = operationTimeoutInMilliseconds;
         }
         private string _operationDescriptionToStatusInfoAfterStarted;
         private string _operationDescriptionToStatusInfoDuringInProgress;
@@ -103,8 +103,8 @@ namespace FennoNo.RogerClient.Agent.Shared.Operations
             // A positive timeout cancels the token after that many milliseconds, so the default
             // 10000 is 10 s. Zero or a negative value means the token is never cancelled by time.
             using var cancel =
-                _operationTimeoutInMiliseconds > 0 ?
-                    new CancellationTokenSource(_operationTimeoutInMiliseconds) :
+                _operationTimeoutInMilliseconds > 0 ?
+                    new CancellationTokenSource(_operationTimeoutInMilliseconds) :
                     new CancellationTokenSource();
 
             // If OperationStarted or the processing throws, the message is replaced by the failed

@@ -771,7 +771,7 @@ public class AgentJobManager : IAgentJobManager, IInteractiveActionRequired
 
         if (fbJobResult.Result == FallbackWindowMessageResultCode.Ok)
         {
-            var magFbEvent = new FbJobReleaseEventData(fbJob, fbJobResult.FbPrinter, _sessionManager.UserProfile);
+            var fbReleaseEvent = new FbJobReleaseEventData(fbJob, fbJobResult.FbPrinter, _sessionManager.UserProfile);
 
             // The result does not name its job, so one release at a time waits for it.
             await _fbReleaseLock.WaitAsync();
@@ -788,7 +788,7 @@ public class AgentJobManager : IAgentJobManager, IInteractiveActionRequired
                     fbAutoResetEvent.Set();
                 });
 
-                await _eventManager.PublishAsync(magFbEvent);
+                await _eventManager.PublishAsync(fbReleaseEvent);
 
                 fbAutoResetEvent.WaitOne();
             }

@@ -75,7 +75,7 @@ public class AgentTenantManager : IAgentTenantManager, IInteractiveActionRequire
             _logger.LogEvent<AgentTenantManager, TenantIdentityChangedEventArgs>(LogLevel.Trace);
             SetTenantIdentity(e.TenantIdentity);
         };
-        // Only default-client tokens replace the token in the current identity; tokens for other
+        // Only tenant tokens replace the token in the current identity; tokens for other
         // references are ignored here.
         desktopClientAuthenticationProvider.TokenChanged += (sender, e) =>
         {

@@ -60,7 +60,7 @@ namespace FennoNo.RogerClient.Agent.Shared.Services
         {
             lock (_lock)
             {
-                // None returns an empty string without searching.
+                // Unknown returns an empty string without searching.
                 if (providerType == AuthorizationProviderType.Unknown)
                 {
                     _logger.LogWarning("Attempted to get client ID for an unknown provider type.");

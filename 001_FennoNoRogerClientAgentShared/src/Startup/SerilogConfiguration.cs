@@ -51,7 +51,7 @@ public static class SerilogConfiguration
         // Settings read from configuration come first, then the console sink and an async file
         // sink are added on top. The file rolls at 5,000,000 bytes and keeps two files, so disk
         // use stays near 10 MB.
-        var logger = new LoggerConfiguration()
+        return new LoggerConfiguration()
             .ReadFrom.Configuration(configuration)
             .WriteTo.Console(outputTemplate: "[{Timestamp} {ThreadId}] [{Level:u3}] {Message:lj}{NewLine}{Exception}")
             .WriteTo.Async(o =>
@@ -66,8 +66,6 @@ public static class SerilogConfiguration
             .Enrich.FromLogContext()
             .Enrich.WithThreadId()
             .CreateLogger();
-
-        return logger;
     }
 
     /// <summary>

@@ -82,11 +82,10 @@ public class Startup
     /// </summary>
     private static DirectoryInfo GetDataProtectionKeysDirectoryInfo(string userAppDirectory)
     {
-        var directoryForKeys = userAppDirectory.EnsureDirectoryExists(
+        return userAppDirectory.EnsureDirectoryExists(
             "Keys",
             NullLogger.Instance,
             LogEvents.Startup);
-        return directoryForKeys;
     }
 
     /// <summary>
@@ -123,8 +122,7 @@ public class Startup
         // touches the service connection.
         var processLimiter = services.GetRequiredService<ProcessLimiter>();
 
-        var runOnce = processLimiter.VerifyProcessRunsOncePerUser();
-        if (!runOnce)
+        if (!processLimiter.VerifyProcessRunsOncePerUser())
         {
             if (!System.Diagnostics.Debugger.IsAttached)
             {

@@ -33,12 +33,12 @@ public class FennoNoAuthenticationProvider : IFennoNoAuthenticationProvider
     public async Task<RogerResponseBase<RogerAuthenticationTokensResponse>?> GetAuthorizationResult(
         int? tenantId,
         string username,
-        string passsword,
+        string password,
         string? verificationCode = null)
     {
         // Missing tenant or blank credentials return null without calling the server or raising
         // AuthenticationFailed.
-        if (tenantId == null || string.IsNullOrWhiteSpace(username) || string.IsNullOrWhiteSpace(passsword))
+        if (tenantId == null || string.IsNullOrWhiteSpace(username) || string.IsNullOrWhiteSpace(password))
         {
             return null;
         }
@@ -46,20 +46,20 @@ public class FennoNoAuthenticationProvider : IFennoNoAuthenticationProvider
         RogerAuthenticateInput authenticateInput = new RogerAuthenticateInput
         {
             UserNameOrEmailAddress = username,
-            Password = passsword,
+            Password = password,
             TwoFactorVerificationCode = verificationCode
         };
-        RogerResponseBase<RogerAuthenticationTokensResponse> authenticaionResult = await _noAuthRogerClient.TokenAuth_Authenticate(authenticateInput, tenantId);
+        RogerResponseBase<RogerAuthenticationTokensResponse> authenticationResult = await _noAuthRogerClient.TokenAuth_Authenticate(authenticateInput, tenantId);
 
-        if (false == authenticaionResult.Success)
+        if (false == authenticationResult.Success)
         {
             // With both parts null this is ". ", which the trims below reduce to an empty message;
             // a message "Bad login" with details "Locked." becomes "Bad login. Locked".
-            var errorMessage = authenticaionResult.Error?.Message + ". " + authenticaionResult.Error?.Details;
+            var errorMessage = authenticationResult.Error?.Message + ". " + authenticationResult.Error?.Details;
             // Subscribers are notified before the warning is logged and before null is returned.
             AuthenticationFailed?.Invoke(this, new AuthenticationFailedEventArgs(errorMessage.Trim().Trim('.')));
 
-            _logger.LogWarning(LogEvents.Login, "Authentication failed [Message={Message}, Detail={Detail}]", authenticaionResult.Error?.Message, authenticaionResult.Error?.Details);
+            _logger.LogWarning(LogEvents.Login, "Authentication failed [Message={Message}, Detail={Detail}]", authenticationResult.Error?.Message, authenticationResult.Error?.Details);
 
             return null;
         }
@@ -67,11 +67,11 @@ public class FennoNoAuthenticationProvider : IFennoNoAuthenticationProvider
         // Result is assumed non-null whenever Success is true. When a second factor is required
         // the response is returned without storing tokens, so the caller must call again with a
         // verification code.
-        if (authenticaionResult.Result!.RequiresTwoFactorVerification)
+        if (authenticationResult.Result!.RequiresTwoFactorVerification)
         {
             _logger.LogTrace(LogEvents.Login, "Two factor authentication is required");
 
-            return authenticaionResult;
+            return authenticationResult;
         }
 
         _logger.LogTrace(LogEvents.Login, "Authentication was successfull");
@@ -80,14 +80,14 @@ public class FennoNoAuthenticationProvider : IFennoNoAuthenticationProvider
         // above has already passed.
         var token = new Token
         {
-            AccessToken = authenticaionResult.Result!.AccessToken!,
-            RefreshToken = authenticaionResult.Result.RefreshToken!,
-            ExpiresIn = authenticaionResult.Result.ExpireInSeconds,
-            RefreshTokenExpireIn = authenticaionResult.Result.RefreshTokenExpireInSeconds
+            AccessToken = authenticationResult.Result!.AccessToken!,
+            RefreshToken = authenticationResult.Result.RefreshToken!,
+            ExpiresIn = authenticationResult.Result.ExpireInSeconds,
+            RefreshTokenExpireIn = authenticationResult.Result.RefreshTokenExpireInSeconds
         };
         _tokenManager.AddToken(token, Reference.RogerUser, saveToSettings: true);
 
-        return authenticaionResult;
+        return authenticationResult;
     }
 
     /// <summary>

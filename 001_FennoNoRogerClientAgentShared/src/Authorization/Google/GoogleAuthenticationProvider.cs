@@ -98,14 +98,12 @@ public class GoogleAuthenticationProvider : IGoogleAuthenticationProvider, IExte
         // Files are kept under the broker's shared folder name; the false argument means that name
         // is treated as relative rather than a full path.
         var dataStore = new FileDataStore(GoogleWebAuthorizationBroker.Folder, false);
-        var initializer = new GoogleAuthorizationCodeFlow.Initializer {
+        return new GoogleAuthorizationCodeFlow.Initializer {
             ClientSecrets = secrets,
             Scopes = scopes,
             DataStore = dataStore,
             Prompt = "select_account",
         };
-
-        return initializer;
     }
 
     /// <summary>
@@ -152,7 +150,7 @@ public class GoogleAuthenticationProvider : IGoogleAuthenticationProvider, IExte
     /// Username and password are ignored; only tenantId matters, and it must have a value or .Value
     /// throws InvalidOperationException.
     /// </summary>
-    public async Task<RogerResponseBase<RogerAuthenticationTokensResponse>?> GetAuthorizationResult(bool forcePromptAccount = false, bool silentWayOnly = false, int? tenantId = default, string? username = null, string? passsword = null) {
+    public async Task<RogerResponseBase<RogerAuthenticationTokensResponse>?> GetAuthorizationResult(bool forcePromptAccount = false, bool silentWayOnly = false, int? tenantId = default, string? username = null, string? password = null) {
         // setting a time limit on managing logins
         using var timelimit = new CancellationTokenSource();
         // The timeout is set in seconds in the options; for example, 120 becomes a 120000 ms

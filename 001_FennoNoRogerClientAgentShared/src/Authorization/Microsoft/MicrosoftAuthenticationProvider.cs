@@ -203,7 +203,7 @@ namespace FennoNo.RogerClient.Agent.Shared.Authorization.Microsoft
         /// Returns null for cancellation, any MSAL client error or any other failure. Exceptions
         /// never reach the caller from here.
         /// </summary>
-        public async Task<RogerResponseBase<RogerAuthenticationTokensResponse>> GetAuthorizationResult(bool forcePromptAccount = false, bool silentWayOnly = false, int? tenantId = null, string username = null, string passsword = null)
+        public async Task<RogerResponseBase<RogerAuthenticationTokensResponse>> GetAuthorizationResult(bool forcePromptAccount = false, bool silentWayOnly = false, int? tenantId = null, string username = null, string password = null)
         {
             try
             {

@@ -24,13 +24,13 @@ internal static class MsalHelper {
     /// and loading the internal Cache as a Json document.
     /// </summary>
     /// <param name="logger">The logger.</param>
-    /// <param name="_msalCacheHelper">The msal cache helper.</param>
+    /// <param name="msalCacheHelper">The msal cache helper.</param>
     /// <returns>Returns the refresh token if found, otherwise string empty</returns>
-    public static string GetRefreshToken(ILogger logger, MsalCacheHelper? _msalCacheHelper) {
+    public static string GetRefreshToken(ILogger logger, MsalCacheHelper? msalCacheHelper) {
         string refreshToken = string.Empty;
         try {
-            if (_msalCacheHelper != null) {
-                byte[] data = _msalCacheHelper.LoadUnencryptedTokenCache();
+            if (msalCacheHelper != null) {
+                byte[] data = msalCacheHelper.LoadUnencryptedTokenCache();
                 string json = Encoding.UTF8.GetString(data);
 
                 logger.LogInformation(LogEvents.Login, "Loading cache details");
@@ -43,9 +43,9 @@ internal static class MsalHelper {
                     if (root.TryGetProperty("RefreshToken", out var refreshTokensElement)) {
                         // When the cache holds several refresh tokens, the last entry with a
                         // "secret" wins, so the result depends on the cache's key order.
-                        foreach (var product in refreshTokensElement.EnumerateObject()) {
+                        foreach (var refreshTokenEntry in refreshTokensElement.EnumerateObject()) {
                             // 2️⃣ each node keyed by the cached account, client and authority
-                            var tokenGroup = product.Value;
+                            var tokenGroup = refreshTokenEntry.Value;
 
                             if (tokenGroup.TryGetProperty("secret", out var secretProp)) {
                                 logger.LogTrace(LogEvents.Login, "Refresh token found!");

@@ -108,8 +108,8 @@ public class AuthenticationManager : IAuthenticationManager
         _tokenManager.AddToken(token, reference);
         UserProfile userProfile = await _desktopClientAuthProvider.GetAndUpdateUserProfileAsync();
         var success = userProfile != null;
-        var loginFinieshedArg = new AuthenticationFinishedEventArgs(success, reference,token);
-        AuthenticationFinished?.Invoke(this, loginFinieshedArg);
+        var loginFinishedArgs = new AuthenticationFinishedEventArgs(success, reference,token);
+        AuthenticationFinished?.Invoke(this, loginFinishedArgs);
         _logger.LogTrace(LogEvents.AuthManager,"Acquiring user profile finished | Success={Success}", success);
         return userProfile;
 
@@ -126,8 +126,8 @@ public class AuthenticationManager : IAuthenticationManager
         TenantProfile tenantProfile = await _profileApi.GetTenantProfileAsync();
 
         var success = tenantProfile != null;
-        var loginFinieshedArg = new AuthenticationFinishedEventArgs(success, reference, token);
-        AuthenticationFinished?.Invoke(this, loginFinieshedArg);
+        var loginFinishedArgs = new AuthenticationFinishedEventArgs(success, reference, token);
+        AuthenticationFinished?.Invoke(this, loginFinishedArgs);
         _logger.LogTrace(LogEvents.AuthManager, "Acquiring tenant profile finished | Success={Success}", success);
         return tenantProfile;
 
@@ -163,12 +163,12 @@ public class AuthenticationManager : IAuthenticationManager
                 OnAuthenticationError?.Invoke(this, new AuthenticationFailedEventArgs(ex.Message));
             }
         }
-        var loginFinieshedArg = new AuthenticationFinishedEventArgs(success, reference, tokenResponse?.Token);
-        AuthenticationFinished?.Invoke(this, loginFinieshedArg);
+        var loginFinishedArgs = new AuthenticationFinishedEventArgs(success, reference, tokenResponse?.Token);
+        AuthenticationFinished?.Invoke(this, loginFinishedArgs);
         TenantAuthenticationFinished?.Invoke(this, new TenantAuthenticationFinishedEventArgs(tenantIdentity));
         _logger.LogInformation(LogEvents.AuthManager, "Tenant Authentication finished | Reference={Reference}, State={State}", reference, tokenResponse.State);
         // Both the finished event and the return value carry the same success flag.
-        return (loginFinieshedArg.Success, tenantIdentity);
+        return (loginFinishedArgs.Success, tenantIdentity);
     }
 
     /// <summary>
@@ -221,7 +221,7 @@ public class AuthenticationManager : IAuthenticationManager
                 var desktopClientAuthResult = false;
 
                 // If successful, register new Roger server access tokens
-                if (RogerAuthenticationHelper.EnsureRogerUserAtuhenticated(response, _logger))
+                if (RogerAuthenticationHelper.EnsureRogerUserAuthenticated(response, _logger))
                 {
                     _logger.LogDebug(LogEvents.Login,"Storing user tokens | Reference={Reference}", Reference.User);
                     // The mapped token is stored under RogerUser, not User; the user token only

@@ -43,11 +43,11 @@ namespace FennoNo.RogerClient.Agent.Shared.Services.CloudStorage
                         return await GetMicrosoftAccessTokenAsync();
                     case AuthorizationProviderType.Google:
                         return await GetGoogleAccessTokenAsync();
-                    // FennoNo and Qr sessions share the FennoNo token.
+                    // FennoNo and Qr sessions share the RogerUser token.
                     case AuthorizationProviderType.FennoNo:
                     case AuthorizationProviderType.Qr:
                         return await GetMyQorQrAccessTokenAsync();
-                    // Unknown providers and None have no cloud token and return an empty string.
+                    // Other providers and Unknown have no cloud token and return an empty string.
                     default:
                         return string.Empty;
                 }

@@ -43,7 +43,7 @@ namespace FennoNo.RogerClient.Agent.Shared.Services.Sessions
         Task<bool> LoginRequestAsync(AuthorizationProviderType providerType, bool interactively, bool silentWayOnly = false, bool isSingleSignOn = false, int? tenantId = null);
 
         /// <summary>
-        /// Passing None makes the implementation use the stored provider, and it returns false when
+        /// Passing Unknown makes the implementation use the stored provider, and it returns false when
         /// none is stored.
         /// </summary>
         Task<bool> LogoutAsync(AuthorizationProviderType providerType);
@@ -55,7 +55,7 @@ namespace FennoNo.RogerClient.Agent.Shared.Services.Sessions
         AuthorizationProviderType GetAuthorizationProvider();
         
         /// <summary>
-        /// Passing null stores a null value, and GetAuthorizationProvider then reports None.
+        /// Passing null stores a null value, and GetAuthorizationProvider then reports Unknown.
         /// </summary>
         void SaveAuthorizationProvider(AuthorizationProviderType? authorizationProviderType);
         

@@ -189,7 +189,7 @@ namespace FennoNo.RogerClient.Agent.Shared.Services.Sessions
 
         private async Task<bool> LogoutInternalAsync(AuthorizationProviderType providerType)
         {
-            // None means "use whatever provider was stored at login"; if nothing was stored there
+            // Unknown means "use whatever provider was stored at login"; if nothing was stored there
             // is no session to end.
             if (providerType == AuthorizationProviderType.Unknown)
             {
@@ -284,7 +284,7 @@ namespace FennoNo.RogerClient.Agent.Shared.Services.Sessions
             var authorizationProviderTypeString = string.Empty;
 
             // Anything stored that is not a valid enum name, including a null value saved on
-            // logout, gives None.
+            // logout, gives Unknown.
             if (_secureUserStorage.TryGetValue(AuthorizationProviderKey, out authorizationProviderTypeString) &&
                 Enum.TryParse(authorizationProviderTypeString, out AuthorizationProviderType authorizationProviderType))
             {

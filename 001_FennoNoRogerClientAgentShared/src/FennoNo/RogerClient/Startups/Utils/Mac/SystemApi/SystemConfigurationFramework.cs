@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace FennoNo.RogerClient.Startups.Utils.Mac.SystemApi;
 
-public static class SystemConfigurationFramewok
+public static class SystemConfigurationFramework
 {
     #region Constants
 
