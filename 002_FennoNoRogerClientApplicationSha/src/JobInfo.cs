@@ -54,7 +54,7 @@ namespace FennoNo.RogerClient.Application.Shared
         public bool? EcoMode;
 
         /// <summary>
-        /// Returns the Paper enum name, or "Other" when Paper is null, 7 or 12, or has no matching
+        /// Returns the Paper enum name, or "Other" when Paper is null, otherSize or OtherSize2, or has no matching
         /// name.
         /// </summary>
         public string GetPaperName()
@@ -62,7 +62,7 @@ namespace FennoNo.RogerClient.Application.Shared
             try
             {
                 // Enum.GetName returns null, not an exception, for undefined values.
-                return Paper == null || Paper == 7 || Paper == 12
+                return Paper == null || Paper == (int)RestApi.PrintableJobs.Paper.otherSize || Paper == (int)RestApi.PrintableJobs.Paper.OtherSize2
                     ? "Other"
                     : Enum.GetName(typeof(Paper), Paper) ?? "Other";
             }

@@ -17,7 +17,7 @@ public static class ConfigurationHelper
         return regionProvider.GetRegionItem(regionId);
     }
 
-    public static IConfigurationRoot CreateConfiguration(string workDir, Assembly devUserSecretsAssembly, string environemntName)
+    public static IConfigurationRoot CreateConfiguration(string workDir, Assembly devUserSecretsAssembly, string environmentName)
     {
         var path = IniFileHelper.GetDirectoryOfExistsOemIni(workDir, @"..\Agent\oem.ini", @"..\Service\oem.ini", ".\\oem.ini");
         var builder =

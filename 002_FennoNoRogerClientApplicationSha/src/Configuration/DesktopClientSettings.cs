@@ -38,14 +38,14 @@ namespace FennoNo.RogerClient.Application.Shared.Configuration
                     ILogger<DesktopClientSettings> logger,
                     IRogerClient rogerClient,
                     IStorage secureUserStorage,
-                    IOptionsMonitor<DesktopClientOptions> DesktopClientOptions,
+                    IOptionsMonitor<DesktopClientOptions> desktopClientOptions,
                     IEventManager eventManager
             )
         {
             _logger = logger;
             _rogerClient = rogerClient;
             _secureUserStorage = secureUserStorage;
-            _desktopClientOptions = DesktopClientOptions;
+            _desktopClientOptions = desktopClientOptions;
             _eventManager = eventManager;
 
             // Subscribing to its own event means every raise of BlobStorageSettingsChanged is
@@ -212,7 +212,7 @@ namespace FennoNo.RogerClient.Application.Shared.Configuration
 
             lock (_lockBlobStorageSettings)
             {
-                return _desktopClientOptions?.CurrentValue.BlobStorageTenantSettings is null ? null : _desktopClientOptions?.CurrentValue.BlobStorageTenantSettings;
+                return _desktopClientOptions?.CurrentValue.BlobStorageTenantSettings;
             }
         }
 

@@ -10,9 +10,9 @@ namespace FennoNo.RogerClient.Application.Shared.Configuration;
 public interface IDesktopClientSettings
 {
 	/// <summary>
-	/// printerProfile may be null; a hash is passed with every lookup.
+	/// printerProfileId may be null; a hash is passed with every lookup.
 	/// </summary>
-	PrinterProfile GetPrinterProfile(int? printerProfile, string hash);
+	PrinterProfile GetPrinterProfile(int? printerProfileId, string hash);
 	PrinterProfile GetCurrentPrinterProfile();
 	BlobStorageTenantSettings GetAzureBlobStorageProfile();
 	void SetBlobStorageSettings(BlobStorageTenantSettings blobStorageTenantSettings);

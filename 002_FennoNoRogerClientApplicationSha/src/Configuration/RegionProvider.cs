@@ -147,7 +147,7 @@ namespace FennoNo.RogerClient.Application.Shared.Configuration
         {
             _logger.LogInformation(LogEvents.Startup, "Fetching region data from URL.");
 
-            ExceptionHandlersHelper.GetRetryCommunicationPolicies(_logger, LogEvents.Startup, 8, ExceptionHandlersHelper.GetRetryExponencialStrategy())
+            ExceptionHandlersHelper.GetRetryCommunicationPolicies(_logger, LogEvents.Startup, 8, ExceptionHandlersHelper.GetRetryExponentialStrategy())
                 .ExecuteAsync(() =>
                 {
                     // The write lock is held across the HTTP call and the cache save, so readers
@@ -198,12 +198,12 @@ namespace FennoNo.RogerClient.Application.Shared.Configuration
             if (url.StartsWith("amqps://"))
             {
                 var noSchemeUrl = url.Substring("amqps://".Length);
-                var username = noSchemeUrl.IndexOf(':');
+                var colonIndex = noSchemeUrl.IndexOf(':');
                 var hostEnd = noSchemeUrl.IndexOf('/');
-                if (username != -1 && hostEnd != -1)
+                if (colonIndex != -1 && hostEnd != -1)
                 {
-                    var server = noSchemeUrl.Substring(0, username);
-                    var port = noSchemeUrl.Substring(username + 1, hostEnd - username - 1);
+                    var server = noSchemeUrl.Substring(0, colonIndex);
+                    var port = noSchemeUrl.Substring(colonIndex + 1, hostEnd - colonIndex - 1);
                     var virtualHost = noSchemeUrl.Substring(hostEnd + 1);
                     return new RabbitOptions { Server = server, Port = int.Parse(port), VirtualHost = $"/{virtualHost}" };
                 }

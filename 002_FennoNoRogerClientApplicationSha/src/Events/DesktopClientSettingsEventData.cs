@@ -6,9 +6,9 @@ namespace FennoNo.RogerClient.Application.Shared.Events;
 [Serializable]
 public class DesktopClientSettingsEventData
 {
-    public DesktopClientSettingsEventData(BlobStorageTenantSettings bloblStorageTenantSettings)
+    public DesktopClientSettingsEventData(BlobStorageTenantSettings blobStorageTenantSettings)
     {
-        BlobStorageTenantSettings = bloblStorageTenantSettings;
+        BlobStorageTenantSettings = blobStorageTenantSettings;
     }
 
     public BlobStorageTenantSettings BlobStorageTenantSettings;

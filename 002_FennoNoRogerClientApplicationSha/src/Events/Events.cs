@@ -67,9 +67,9 @@ public class UnlinkTenantEventData
 
 public class IpcConnectedEventData : EventArgs
 {
-    public IpcConnectedEventData(string ipport)
+    public IpcConnectedEventData(string ipPort)
     {
-        IpPort = ipport;
+        IpPort = ipPort;
     }
 
     public string IpPort { get; }

@@ -254,7 +254,7 @@ public static class ExceptionHandlersHelper
 
     /// <summary>
     /// Retries only on IOException, logging each failure, with waits taken from
-    /// GetRetryExponencialStrategy. There is no fallback, so the last IOException is rethrown. With
+    /// GetRetryExponentialStrategy. There is no fallback, so the last IOException is rethrown. With
     /// the default 10 retries, the waits add up to 2 + 4 + … + 1024 = 2046 seconds before that
     /// happens.
     /// </summary>
@@ -265,7 +265,7 @@ public static class ExceptionHandlersHelper
         TResult defaultResult = default)
     {
         return Policy<(bool Success, TResult Result)>.HandleInner<IOException>().WaitAndRetry(retryCount,
-            GetRetryExponencialStrategy(),
+            GetRetryExponentialStrategy(),
             (exception, timeSpan, context) =>
             {
                 logger.LogIOException(eventId, filePath,
@@ -277,7 +277,7 @@ public static class ExceptionHandlersHelper
     /// Attempt n waits 2^n seconds: attempt 1 waits 2 s, attempt 3 waits 8 s, attempt 10 waits 1024
     /// s. There is no upper cap.
     /// </summary>
-    public static Func<int, TimeSpan> GetRetryExponencialStrategy()
+    public static Func<int, TimeSpan> GetRetryExponentialStrategy()
     {
         return retryAttempt => TimeSpan.FromSeconds(Math.Pow(2, retryAttempt));
     }

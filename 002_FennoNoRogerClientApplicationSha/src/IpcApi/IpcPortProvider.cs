@@ -28,7 +28,7 @@ namespace FennoNo.RogerClient.Application.Shared.IpcApi
         public Guid AppId => _appId ??= GetAppId();
 
         private const string RegistryPath = @"SOFTWARE\FennoNo Roger Client";
-        private const string RegistryKey = "AppGUID";
+        private const string RegistryValueName = "AppGUID";
 
         public IpcPortProvider(
             ILogger<IpcPortProvider> logger, 
@@ -63,8 +63,7 @@ namespace FennoNo.RogerClient.Application.Shared.IpcApi
 
             nameRepo = "FennoNo.RogerClient";
 
-            var path = Path.Combine(prodOrDevDir.Parent.FullName, nameRepo, devCompDirectory.Name, agentGitRepository.Name, "service.debug.ini");
-            return path;
+            return Path.Combine(prodOrDevDir.Parent.FullName, nameRepo, devCompDirectory.Name, agentGitRepository.Name, "service.debug.ini");
         }
 
         /// <summary>
@@ -195,11 +194,11 @@ namespace FennoNo.RogerClient.Application.Shared.IpcApi
                     // A value passed in always overwrites the stored value.
                     if (newGuid.HasValue)
                     {
-                        key.SetValue(RegistryKey, newGuid.Value.ToString(), RegistryValueKind.String);
+                        key.SetValue(RegistryValueName, newGuid.Value.ToString(), RegistryValueKind.String);
                         return newGuid.Value;
                     }
 
-                    var guidValue = key.GetValue(RegistryKey);
+                    var guidValue = key.GetValue(RegistryValueName);
 
                     // A missing or unparsable value is replaced by a freshly generated id.
                     if (guidValue != null && Guid.TryParse(guidValue.ToString(), out Guid result))
@@ -208,7 +207,7 @@ namespace FennoNo.RogerClient.Application.Shared.IpcApi
                     }
 
                     var guid = Guid.NewGuid();
-                    key.SetValue(RegistryKey, guid.ToString(), RegistryValueKind.String);
+                    key.SetValue(RegistryValueName, guid.ToString(), RegistryValueKind.String);
                     return guid;
                 }
                 catch (Exception ex)

@@ -30,7 +30,7 @@ namespace FennoNo.RogerClient.Application.Shared.Logging
         /// Returns the zip size in bytes after the archive is closed. Update mode opens an existing
         /// zip or creates a new one, so entries are added to whatever the file already holds.
         /// </summary>
-        public long ZipTo(string zipFilePath, string agenLogFilePath)
+        public long ZipTo(string zipFilePath, string agentLogFolderPath)
         {
             try
             {
@@ -38,9 +38,9 @@ namespace FennoNo.RogerClient.Application.Shared.Logging
                 {
                     // An empty or null agent path skips the Agent folder; a path that does not
                     // exist makes GetFiles throw.
-                    if (!string.IsNullOrEmpty(agenLogFilePath))
+                    if (!string.IsNullOrEmpty(agentLogFolderPath))
                     {
-                        foreach (var logFilePath in Directory.GetFiles(agenLogFilePath))
+                        foreach (var logFilePath in Directory.GetFiles(agentLogFolderPath))
                         {
                             AddFileToZip(archive, logFilePath, "Agent");
                         }
@@ -58,9 +58,7 @@ namespace FennoNo.RogerClient.Application.Shared.Logging
 
                 // Read the length only after the using block, when the archive has been flushed to
                 // disk.
-                FileInfo info = new FileInfo(zipFilePath);
-
-                return info.Length;
+                return new FileInfo(zipFilePath).Length;
             }
             catch (Exception ex)
             {

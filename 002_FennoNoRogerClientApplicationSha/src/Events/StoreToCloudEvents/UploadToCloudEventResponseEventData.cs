@@ -5,11 +5,11 @@ namespace FennoNo.RogerClient.Application.Shared.Events.StoreToCloudEvents
 {
     public class UploadToCloudEventResponseEventData
     {
-        public UploadToCloudEventResponseEventData(UploadToCloudResult result, Job job, string jobIdOncloud, string mimeType, JobLocation jobLocation)
+        public UploadToCloudEventResponseEventData(UploadToCloudResult result, Job job, string jobIdOnCloud, string mimeType, JobLocation jobLocation)
         {
             Result = result;
             Job = job;
-            JobIdOnCloud = jobIdOncloud;
+            JobIdOnCloud = jobIdOnCloud;
             MimeType = mimeType;
             JobLocation = jobLocation;
         }

@@ -6,24 +6,23 @@ public static class ConfigurationExtension
 {
     public static bool GetBoolValue(this IConfiguration configuration, string section, string key)
     {
-        var appInfoOptions = configuration.GetSection(section);
-        return appInfoOptions != null && bool.TryParse(appInfoOptions[key], out var boolValue) && boolValue;
+        var configurationSection = configuration.GetSection(section);
+        return configurationSection != null && bool.TryParse(configurationSection[key], out var boolValue) && boolValue;
     }
 
     public static int GetIntValue(this IConfiguration configuration, string section, string key)
     {
-        var applicationInfoOptions = configuration.GetSection(section);
-        if (applicationInfoOptions == null)
+        var configurationSection = configuration.GetSection(section);
+        if (configurationSection == null)
         {
             return -1;
         }
 
-        var isSet = int.TryParse(applicationInfoOptions[key], out var valueToParse);
-        if (!isSet)
+        if (!int.TryParse(configurationSection[key], out var value))
         {
             return -1;
         }
 
-        return valueToParse;
+        return value;
     }
 }

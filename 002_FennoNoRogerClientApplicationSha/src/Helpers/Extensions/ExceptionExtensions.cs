@@ -5,9 +5,9 @@ namespace FennoNo.RogerClient.Application.Shared.Helpers.Extensions;
 
 public static class ExceptionExtensions
 {
-    public static bool IsUnauthorizedAccessException(this AggregateException aeg, out UnauthorizedAccessException accessEx)
+    public static bool IsUnauthorizedAccessException(this AggregateException aggregateException, out UnauthorizedAccessException accessEx)
     {
-        accessEx = aeg.Flatten().InnerExceptions.FirstOrDefault(x => x is UnauthorizedAccessException) as UnauthorizedAccessException;
+        accessEx = aggregateException.Flatten().InnerExceptions.FirstOrDefault(x => x is UnauthorizedAccessException) as UnauthorizedAccessException;
         return accessEx != null;
     }
 }
