@@ -32,7 +32,7 @@ public sealed class Installation : IDisposable
     public Installation(Action<Installation> configure = null)
     {
         Directory.CreateDirectory(Path.Combine(Dir, "Contents", "Resources"));
-        File.Copy(Repo.Output("004_RogerClientAgent", "Contents/Resources/appsettings.json"), Path.Combine(Dir, "Contents", "Resources", "appsettings.json"));
+        File.Copy(Repo.Output("RogerClient.Agent", "Contents/Resources/appsettings.json"), Path.Combine(Dir, "Contents", "Resources", "appsettings.json"));
         Directory.CreateDirectory(Path.Combine(Dir, "server"));
         ServerData = JsonNode.Parse(File.ReadAllText(Repo.Output("stubs/RogerServer", "data.json")));
 
@@ -78,7 +78,7 @@ public sealed class Installation : IDisposable
 
     public StandInProcess StartAgentProcess(string browser = null)
     {
-        return StandInProcess.Start(Repo.Output("004_RogerClientAgent", "RogerClient.Agent.dll"), "", Dir, new Dictionary<string, string>
+        return StandInProcess.Start(Repo.Output("RogerClient.Agent", "RogerClient.Agent.dll"), "", Dir, new Dictionary<string, string>
         {
             ["XDG_DATA_HOME"] = UserDataDir,
             ["PATH"] = (browser ?? Path.Combine(Repo.Root, "stubs", "browser")) + ":" + Environment.GetEnvironmentVariable("PATH")
